@@ -193,6 +193,7 @@ namespace JalviNor.Controller
     {	
         SIMULATOR,
 	    TCPIP,
+	    Ethernet = TCPIP,
     };
     
     [Flags]
@@ -212,6 +213,8 @@ namespace JalviNor.Controller
 		ACSC_MST_INPOS	= 0x00000010,	 // Motor in position state is set.
 		ACSC_MST_MOVE	= 0x00000020,	 // Motor moving state is set.
 		ACSC_MST_ACC	= 0x00000040, 	 // Motor acceleration state is set.
+		MST_ENABLE = ACSC_MST_ENABLE, MST_INPOS = ACSC_MST_INPOS, MST_MOVE = ACSC_MST_MOVE, MST_ACC = ACSC_MST_ACC,
+		MotorStateMotorOn = ACSC_MST_ENABLE, MotorStateInPosition = ACSC_MST_INPOS, MotorStateInMotion = ACSC_MST_MOVE, MotorStateInAccel = ACSC_MST_ACC,
 	} // The enumerator of motor states
 
     [Flags]
