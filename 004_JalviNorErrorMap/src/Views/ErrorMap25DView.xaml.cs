@@ -11,7 +11,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using DevExpress.Data.Filtering;
 using DevExpress.Mvvm;
 using DevExpress.Utils;
 using DevExpress.Xpf.Core;
