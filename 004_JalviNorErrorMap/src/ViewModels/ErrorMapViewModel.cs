@@ -105,8 +105,8 @@ namespace JalviNor.ErrorMap.ViewModels
         }
 
         /// <summary>
-        /// This value reaches only the 1D nodes; ApplyGlobalSettings gives 2D and 2.5D nodes a
-        /// different argument list.
+        /// This value reaches the 1D and 2D nodes; ApplyGlobalSettings of the 2.5D nodes takes no
+        /// update interval.
         /// </summary>
         public int StatusUpdateIntervalMs
         {
@@ -221,6 +221,7 @@ namespace JalviNor.ErrorMap.ViewModels
             foreach (var node in Nodes2D) node.Cleanup();
             foreach (var node in Nodes25D) node.Cleanup();
             CodeGenViewModel.Cleanup();
+            _acsManager = null;
             IsConnected = false;
         }
 
@@ -458,6 +459,7 @@ namespace JalviNor.ErrorMap.ViewModels
                     ScalingFactor  = node.ScalingFactor,
                     ScalingOffset  = node.ScalingOffset,
                     CorrVarName    = node.CorrVarName,
+                    PosVarName     = node.PosVarName,
                     CorrectionUnit = (int)node.CorrectionUnit,
                     IsScopeVisible = node.IsScopeVisible
                 });
@@ -529,10 +531,9 @@ namespace JalviNor.ErrorMap.ViewModels
         {
             if (_ipAddress == null) return;
 
-            // Only 1D and 2D nodes are cleaned up here; 2.5D nodes go straight to the load, which
-            // clears them.
             foreach (var node in Nodes1D) node.Cleanup();
             foreach (var node in Nodes2D) node.Cleanup();
+            foreach (var node in Nodes25D) node.Cleanup();
 
             // Reload can replace the settings object, so the subscription is renewed and every
             // settings-backed property is re-raised afterward.
@@ -570,11 +571,9 @@ namespace JalviNor.ErrorMap.ViewModels
             foreach (var n in Nodes1D)
                 n.ApplyGlobalSettings(settings.ParamDecimalPlaces, settings.GridDecimalPlaces,
                     settings.StatusDecimalPlaces, settings.StatusUpdateIntervalMs, settings.MaxAxisCount);
-            // 2D nodes take MaxAxisCount in the fourth position plus a constant 64. They get no
-            // update interval.
             foreach (var n in Nodes2D)
                 n.ApplyGlobalSettings(settings.ParamDecimalPlaces, settings.GridDecimalPlaces,
-                    settings.StatusDecimalPlaces, settings.MaxAxisCount, 64);
+                    settings.StatusDecimalPlaces, settings.StatusUpdateIntervalMs, settings.MaxAxisCount);
             foreach (var n in Nodes25D)
                 n.ApplyGlobalSettings(settings.ParamDecimalPlaces, settings.GridDecimalPlaces,
                     settings.StatusDecimalPlaces, settings.MaxAxisCount);
