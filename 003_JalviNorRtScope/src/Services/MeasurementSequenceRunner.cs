@@ -236,7 +236,7 @@ namespace JalviNor.RtScope.Services
                 // the runner; the sequence loop checks the error after the run.
                 switch (step.ActionType)
                 {
-                    case StepActionType.RunBuffer:
+                    case MeasurementActionType.RunBuffer:
                         ExecuteRunBuffer(step);
                         break;
                     default:

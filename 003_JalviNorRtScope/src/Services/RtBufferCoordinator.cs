@@ -106,7 +106,7 @@ namespace JalviNor.RtScope.Services
                 return false;
             }
             _busy.Add(owner);
-            if (owner == RtBufferOwner.Mpu)
+            if (owner == RtBufferOwner.RT)
                 CurrentRtSessionId = DateTime.Now.ToString("yyyyMMdd_HHmmss_fff");
             RaiseStateChanged();
             return true;
@@ -117,7 +117,7 @@ namespace JalviNor.RtScope.Services
             // Ending a collection that was never begun is a no-op and raises no StateChanged.
             if (!_busy.Remove(owner))
                 return;
-            if (owner == RtBufferOwner.Mpu)
+            if (owner == RtBufferOwner.RT)
                 CurrentRtSessionId = null;
             RaiseStateChanged();
         }
@@ -266,8 +266,8 @@ namespace JalviNor.RtScope.Services
             RaiseStateChanged();
         }
 
-        private static string DescribeOwner(RtBufferOwner owner) => owner == RtBufferOwner.Mpu ? "RT-Scope(MPU)" : "RT-Scope(SP)";
-        private static string DescribeBuffer(RtBufferOwner owner) => owner == RtBufferOwner.Mpu ? "DC 변수(RTDC)" : "SP 버퍼(SPDCBUF)";
+        private static string DescribeOwner(RtBufferOwner owner) => owner == RtBufferOwner.RT ? "RT-Scope(MPU)" : "RT-Scope(SP)";
+        private static string DescribeBuffer(RtBufferOwner owner) => owner == RtBufferOwner.RT ? "DC 변수(RTDC)" : "SP 버퍼(SPDCBUF)";
         private string DescribeBusyOwners() => string.Join(", ", _busy.Select(DescribeOwner));
 
         #endregion

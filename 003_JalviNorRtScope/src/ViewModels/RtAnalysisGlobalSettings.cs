@@ -1,5 +1,4 @@
 using System;
-using System.ComponentModel;
 using System.Windows.Input;
 
 namespace JalviNor.RtScope.ViewModels;

@@ -50,24 +50,6 @@ public enum ExternalCompareOp
 }
 
 /// <summary>
-/// 테스트·시나리오 한 줄의 종류.
-/// </summary>
-public enum MeasurementActionType
-{
-    /// <summary>측정을 실행한다.</summary>
-    RunBuffer
-}
-
-/// <summary>
-/// 측정 대상. RT(MPU)·SP.
-/// </summary>
-public enum MeasurementTarget
-{
-    MPU,
-    SP
-}
-
-/// <summary>
 /// RtScopeTriggerMode and RtScopeTriggerSlope select how RT-Scope starts capturing.
 /// </summary>
 public enum RtScopeTriggerMode

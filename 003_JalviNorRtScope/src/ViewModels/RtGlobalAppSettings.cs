@@ -1,5 +1,3 @@
-using System.ComponentModel;
-
 namespace JalviNor.RtScope.ViewModels;
 
 using Category = System.ComponentModel.CategoryAttribute;

@@ -5,9 +5,6 @@ namespace JalviNor.RtScope.ViewModels
 {
     // ------------------------------------------------------------------ 트리거
 
-    public enum RtScopeTriggerMode { Internal, External }
-    public enum RtScopeTriggerSlope { Rising, Falling }
-
     /// <summary>
     /// RT-Scope 트리거 설정. Internal·External 조건을 한 화면에 두고
     /// Mode로 활성 쪽만 고른다.

@@ -25,7 +25,7 @@ namespace JalviNor.RtScope.Views
             // none is.
             DataContextChanged += (s, e) =>
             {
-                BufferIndexEditSettings.ItemsSource = Vm?.AvailableBufferIndices;
+                ((ComboBoxEditSettings)LstSteps.Resources["BufferIndexEditSettings"]).ItemsSource = Vm?.AvailableBufferIndices;
             };
         }
 

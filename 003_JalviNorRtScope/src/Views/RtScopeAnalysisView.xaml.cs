@@ -26,6 +26,7 @@ using static JalviNor.RtScope.Services.AnalysisMath;
 using Color = ScottPlot.Color;
 using Colors = ScottPlot.Colors;
 using HorizontalAlignment = System.Windows.HorizontalAlignment;
+using VerticalAlignment = System.Windows.VerticalAlignment;
 using Key = System.Windows.Input.Key;
 using KeyEventArgs = System.Windows.Input.KeyEventArgs;
 using MessageBox = DevExpress.Xpf.Core.DXMessageBox;

@@ -16,7 +16,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using DevExpress.Xpf.Grid;
 using MathNet.Numerics.LinearAlgebra.Double;
-using JalviNor.Controller.Managers;
 using JalviNor.RtScope.Services;
 using JalviNor.RtScope.ViewModels;
 using Visibility = System.Windows.Visibility;

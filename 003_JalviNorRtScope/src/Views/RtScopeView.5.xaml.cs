@@ -713,15 +713,15 @@ namespace JalviNor.RtScope.Views
             record.ChartSignalScales = new List<double>[ChartViewModels.Count];
             record.ChartSignalOffsets = new List<double>[ChartViewModels.Count];
 
-            record.ChartTitles = ChartViewModels.Select(vm => vm.ChartTitle).ToArray();
+            record.ChartTitles = ChartViewModels.Select(vm => vm.Title).ToArray();
             for (var ci = 0; ci < ChartViewModels.Count; ci++)
             {
                 record.ChartSignalData[ci] = new List<double[]>();
                 record.ChartSignalNames[ci] = _activeSnap != null && ci < _activeSnap.Count
-                    ? _activeSnap[ci].Select(s => s.Name).ToList()
+                    ? _activeSnap[ci].Select(s => s.VariableName).ToList()
                     : new List<string>();
                 record.ChartSignalColors[ci] = _activeSnap != null && ci < _activeSnap.Count
-                    ? _activeSnap[ci].Select(s => s.Color).ToList()
+                    ? _activeSnap[ci].Select(s => s.ColorHex).ToList()
                     : new List<string>();
                 record.ChartSignalLineWidths[ci] = _activeSnap != null && ci < _activeSnap.Count
                     ? _activeSnap[ci].Select(s => s.LineWidth).ToList()
@@ -738,8 +738,8 @@ namespace JalviNor.RtScope.Views
                 record.ChartSignalOffsets[ci] = Enumerable.Repeat(0.0, sigCount).ToList();
 
                 foreach (var m in _sigMap
-                             .Where(m => m.DstIdx == ci)
-                             .OrderBy(m => m.SigIdx))
+                             .Where(m => m.Item1 == ci)
+                             .OrderBy(m => m.Item2))
                 {
                     // Item3 is the DC row index of the signal. An index beyond the accumulated
                     // buffers adds no data, so a chart's data list can be shorter than its name
@@ -794,8 +794,8 @@ namespace JalviNor.RtScope.Views
                 }
             }
 
-            PlotAllRecords(fitAfter: true);
-            RefreshRecordSignalsView(forceSelect: true);
+            PlotAllRecords(autoFit: true);
+            RefreshRecordSignalsView(autoFit: true);
         }
 
         public RtMeasurementRecord SelectedRecord

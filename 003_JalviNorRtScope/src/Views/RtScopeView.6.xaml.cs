@@ -16,10 +16,11 @@ using ScottPlot;
 using JalviNor.RtScope.Services;
 using JalviNor.RtScope.ViewModels;
 using WpfPlot = ScottPlot.WPF.WpfPlot;
+using VerticalAlignment = System.Windows.VerticalAlignment;
 
 namespace JalviNor.RtScope.Views
 {
-    public partial class RtScopeView : UserControl, INotifyPropertyChanged, IComponentConnector, IStyleConnector, IScopeMeasurementRunner
+    public partial class RtScopeView : UserControl, INotifyPropertyChanged, IScopeMeasurementRunner
 	{
         private Grid BuildRecordChartCell(RtScopeViewModel vm)
         {

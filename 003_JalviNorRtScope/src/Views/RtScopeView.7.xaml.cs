@@ -122,7 +122,5 @@ namespace JalviNor.RtScope.Views
         }
 
         #endregion
-
-        private enum AutoZeroBasis { Mean, MidRange, Reset }
     }
 }

@@ -13,7 +13,6 @@ using JalviNor.Controller;
 using JalviNor.RtScope.Models;
 using JalviNor.RtScope.Services;
 using JalviNor.RtScope.ViewModels;
-using DevExpress.Data.Filtering;
 using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
