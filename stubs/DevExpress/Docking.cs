@@ -1,7 +1,7 @@
 // STAND-IN for DevExpress.Xpf.Docking (not served here). A plain, fixed layout: a LayoutGroup lays its items
 // side by side in a Grid sized by ItemWidth/ItemHeight, a DocumentGroup shows its documents as tabs, a
-// LayoutPanel shows its caption above its content. Nothing floats, docks or auto-hides; Hide collapses an
-// item, Restore shows it again, Close takes it out of its group.
+// LayoutPanel shows its caption above its content. Nothing floats or docks; Hide collapses an item to a tab
+// with its caption, Restore (or a click on that tab) shows it again, Close takes it out of its group.
 using System;
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
@@ -107,11 +107,21 @@ namespace DevExpress.Xpf.Docking
             for (int i = 0; i < Items.Count; i++)
             {
                 var item = Items[i];
-                var size = item.Visibility == Visibility.Collapsed ? new GridLength(0) : horizontal ? item.ItemWidth : item.ItemHeight;
+                bool hidden = item.Visibility == Visibility.Collapsed;
+                var size = hidden ? GridLength.Auto : horizontal ? item.ItemWidth : item.ItemHeight;
                 if (horizontal) grid.ColumnDefinitions.Add(new ColumnDefinition { Width = size });
                 else grid.RowDefinitions.Add(new RowDefinition { Height = size });
-                if (horizontal) System.Windows.Controls.Grid.SetColumn(item, i); else System.Windows.Controls.Grid.SetRow(item, i);
+                UIElement cell = item;
+                if (hidden)
+                {
+                    // A hidden (auto-hidden) item leaves a tab with its caption; clicking it shows the item again.
+                    var tab = new Button { Content = item.Caption, Padding = new Thickness(4, 1, 4, 1) };
+                    tab.Click += (s, e) => Manager?.DockController.Restore(item);
+                    cell = tab;
+                }
+                if (horizontal) System.Windows.Controls.Grid.SetColumn(cell, i); else System.Windows.Controls.Grid.SetRow(cell, i);
                 grid.Children.Add(item);
+                if (hidden) grid.Children.Add(cell);
             }
             Content = grid;
         }
