@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
 using JalviNor.Controller;
 using JalviNor.RtScope.Services;
 using Xunit;
@@ -60,6 +62,47 @@ namespace JalviNor.Tests.RtScope
                 coordinator.SetAcsManager(null);
                 coordinator.RegisterStopHandler(RtBufferOwner.RT, () => { });
                 coordinator.RegisterStopHandler(RtBufferOwner.SP, () => { });
+            }
+        }
+
+        /// <summary>
+        /// The SP scope's path through the services it calls (the view itself needs WPF): SPDCBUF claimed through the
+        /// coordinator, the chosen axes[N].key variables collected behind a TIME row, read back as one matrix.
+        /// </summary>
+        [Fact]
+        public void SpBuffer_CollectsTheChosenAxisVariablesBehindTime()
+        {
+            var coordinator = RtBufferCoordinator.Instance;
+            using var manager = new AcsManager();
+            Assert.True(manager.Connect(Connect_Type.Ethernet, "127.0.0.1", "7622"));
+            coordinator.SetAcsManager(manager);
+            try
+            {
+                Assert.True(coordinator.EnsureDeclared(RtBufferOwner.SP, "SPDCBUF(3)(40)", false, out _));
+                Assert.True(coordinator.TryBeginCollection(RtBufferOwner.SP, out _));
+                Assert.True(manager.FillArray(0.0, "SPDCBUF", 0, 2, 0, 39));
+                Assert.True(manager.Enable(1));
+                Assert.True(manager.Jog(1, true, 8));
+
+                Assert.False(manager.StartDataCollectionCyclic("SPDCBUF", 40, 0.05, "TIME\raxes[1].nosuch"));
+                Assert.True(manager.StartDataCollectionCyclic("SPDCBUF", 40, 0.05, "TIME\raxes[1].fpos\raxes[1].fvel"));
+                Thread.Sleep(25);
+                Assert.True(manager.StopDataCollection("SPDCBUF"));
+                Assert.True(manager.ReadVariableAsMatrix("SPDCBUF", 0, 2, 0, 39, out double[,] buffer));
+                coordinator.EndCollection(RtBufferOwner.SP);
+
+                var order = Enumerable.Range(0, 40).Where(c => buffer[0, c] > 0).OrderBy(c => buffer[0, c]).ToList();
+                Assert.Equal(40, order.Count);
+                Assert.All(order, c => Assert.Equal(8.0, buffer[2, c]));
+                for (int k = 1; k < order.Count; k++)
+                {
+                    Assert.Equal(0.05, buffer[0, order[k]] - buffer[0, order[k - 1]], 9);
+                    Assert.True(buffer[1, order[k]] > buffer[1, order[k - 1]]);
+                }
+            }
+            finally
+            {
+                coordinator.SetAcsManager(null);
             }
         }
     }

@@ -1,0 +1,508 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Data;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using JalviNor.Controller;
+using JalviNor.RtScope.Models;
+using JalviNor.RtScope.Services;
+using JalviNor.RtScope.ViewModels;
+
+namespace JalviNor.RtScope.Views
+{
+    /// <summary>
+    /// RT-Scope(SP): 신호 행이 고른 SP 변수(axes[N].key)를 SPDCBUF 버퍼에 한 번(버스트)씩 수집한다.
+    /// 버퍼 선언은 RtBufferCoordinator 가, 레코드 저장은 RtScopeRecordDbService 가 맡는다.
+    /// </summary>
+    public partial class RtSpScopeView : UserControl, IScopeMeasurementRunner
+    {
+        /// <summary>신호 행(채널) 수. 키가 빈 행은 쓰지 않는 칸이다(RtSpVariableCatalog.UnusedKey).</summary>
+        private const int ChannelSlots = 4;
+        private const string BufferName = "SPDCBUF";
+
+        private AcsManager _acsManager;
+        private string _ipAddress;
+        private int _port;
+        private string _currentTheme = "Light";
+        private int _settingsReloadDepth;
+        private bool _externalControlActive;
+        private bool _running;
+        private bool _stopRequested;
+        private CancellationTokenSource _runCts;
+        private RtSpMeasurementRecord _shownRecord;
+        private RtSpTriggerOptionWindow _triggerOptionWindow;
+
+        public RtSpScopeGlobalSettings GlobalSettings { get; } = new RtSpScopeGlobalSettings();
+        public RtSpTriggerSettings TriggerSettings { get; } = new RtSpTriggerSettings();
+        public RtSpScopeViewModel Chart { get; } = new RtSpScopeViewModel();
+        public ObservableCollection<RtSpMeasurementRecord> SpRecords { get; } = new ObservableCollection<RtSpMeasurementRecord>();
+
+        /// <summary>신호 행의 변수 콤보: 맨 앞이 "사용 안 함", 나머지는 SP 변수 카탈로그.</summary>
+        public List<RtSpVariableComboItem> VariableItems { get; } =
+            new[] { new RtSpVariableComboItem { Key = RtSpVariableCatalog.UnusedKey, DisplayName = RtSpVariableCatalog.UnusedDisplayName } }
+                .Concat(RtSpVariableCatalog.Variables.Select(v => new RtSpVariableComboItem { Key = v.Key, DisplayName = v.DisplayName }))
+                .ToList();
+
+        public RtSpScopeView()
+        {
+            InitializeComponent();
+            DataContext = this;
+            for (int i = 1; i <= ChannelSlots; i++)
+                AddSlot(new RtSpScopeSignal { ChannelIndex = i });
+            ScopeVisuals.ApplyThemeToPlot(SpPlot, _currentTheme);
+
+            GlobalSettings.PropertyChanged += (s, e) =>
+            {
+                if (e.PropertyName == nameof(RtSpScopeGlobalSettings.SpXAxisMode)) PlotRecord(_shownRecord);
+                SaveSpSettings();
+            };
+            TriggerSettings.PropertyChanged += (s, e) => SaveSpSettings();
+            // A global clear of the controller's variables (another owner re-declaring) wipes SPDCBUF too.
+            RtBufferCoordinator.Instance.RegisterStopHandler(RtBufferOwner.SP, StopRun);
+            UpdateToolbar();
+            SetStatus("통신 미연결");
+        }
+
+        private bool IsConnected => _acsManager != null && _acsManager.IsConnected;
+
+        private void AddSlot(RtSpScopeSignal signal)
+        {
+            signal.PropertyChanged += (s, e) => SaveSpSettings();
+            Chart.Signals.Add(signal);
+        }
+
+        #region 호스트(RtScopeMainView) 연동
+
+        public void SetAcsManager(AcsManager manager, string ip, int port)
+        {
+            _acsManager = manager;
+            _ipAddress = ip;
+            _port = port;
+            ReloadSpSettings();
+            UpdateToolbar();
+            SetStatus(IsConnected ? "Idle" : "통신 미연결");
+        }
+
+        public void SetExternalControl(bool active)
+        {
+            _externalControlActive = active;
+            UpdateToolbar();
+        }
+
+        public void SetDisconnected()
+        {
+            StopRun();
+            _acsManager = null;
+            UpdateToolbar();
+            SetStatus("통신 미연결");
+        }
+
+        public void SetTheme(string themeName)
+        {
+            _currentTheme = themeName;
+            ScopeVisuals.ApplyThemeToPlot(SpPlot, themeName);
+        }
+
+        public void ShutdownCleanup() => StopRun();
+
+        public void ClearSpRecordsForDatabaseSwitch()
+        {
+            SpRecords.Clear();
+            PlotRecord(null);
+        }
+
+        public void ApplyLoadedSpRecords(List<RtSpMeasurementRecord> records)
+        {
+            if (records == null) return;
+            foreach (var r in records) SpRecords.Add(r);
+        }
+
+        #endregion
+
+        #region 설정 저장/복원 (RtScopeConfigService 의 SpScope 구역)
+
+        private void ReloadSpSettings()
+        {
+            if (string.IsNullOrEmpty(_ipAddress) || _port <= 0) return;
+            RtSpScopeSettings sp = RtScopeConfigService.Instance.GetOrCreateSettings(_ipAddress, _port).SpScope;
+            _settingsReloadDepth++;
+            try
+            {
+                GlobalSettings.SpPeriodMs = sp.SpPeriodMs;
+                GlobalSettings.SpSampleCount = sp.SpSampleCount;
+                GlobalSettings.SpContinuousRun = sp.SpContinuousRun;
+                GlobalSettings.SpContinueDelaySec = sp.SpContinueDelaySec;
+                GlobalSettings.SpContinuousSaveEveryRun = sp.SpContinuousSaveEveryRun;
+                GlobalSettings.SpXAxisMode = sp.SpXAxisMode;
+                GlobalSettings.SpPreviewVisible = sp.SpPreviewVisible;
+                GlobalSettings.SpPreviewAutoY = sp.SpPreviewAutoY;
+                GlobalSettings.SpVariableDecimalPlaces = sp.SpVariableDecimalPlaces;
+                GlobalSettings.SpCursorLineWidth = sp.SpCursorLineWidth;
+                GlobalSettings.SpCursorLineStyle = sp.SpCursorLineStyle;
+                GlobalSettings.SpCursorValueDecimalPlaces = sp.SpCursorValueDecimalPlaces;
+                GlobalSettings.SpCursorTimeDecimalPlaces = sp.SpCursorTimeDecimalPlaces;
+                GlobalSettings.SpCursorLabelBold = sp.SpCursorLabelBold;
+
+                TriggerSettings.Enabled = sp.SpTriggerEnabled;
+                ExternalTriggerCondition c = TriggerSettings.Condition;
+                c.VariableName = sp.SpTriggerVariable;
+                c.ValueType = ExternalTriggerCondition.ParseValueType(sp.SpTriggerValueType);
+                c.Compare = ExternalTriggerCondition.ParseCompareOp(sp.SpTriggerCompare);
+                c.PollIntervalMs = sp.SpTriggerPollMs;
+                c.UseIndex = sp.SpTriggerUseIndex;
+                c.Index = sp.SpTriggerIndex;
+                c.Value = sp.SpTriggerValue;
+
+                Chart.Title = sp.SpChartTitle;
+                Chart.Signals.Clear();
+                for (int i = 0; i < ChannelSlots; i++)
+                    AddSlot(i < sp.SpSignals.Count ? sp.SpSignals[i].ToSignal(i + 1) : new RtSpScopeSignal { ChannelIndex = i + 1 });
+            }
+            finally
+            {
+                _settingsReloadDepth--;
+            }
+        }
+
+        private void SaveSpSettings()
+        {
+            if (_settingsReloadDepth > 0 || string.IsNullOrEmpty(_ipAddress) || _port <= 0) return;
+            RtSpScopeSettings sp = RtScopeConfigService.Instance.GetOrCreateSettings(_ipAddress, _port).SpScope;
+            sp.SpPeriodMs = GlobalSettings.SpPeriodMs;
+            sp.SpSampleCount = GlobalSettings.SpSampleCount;
+            sp.SpContinuousRun = GlobalSettings.SpContinuousRun;
+            sp.SpContinueDelaySec = GlobalSettings.SpContinueDelaySec;
+            sp.SpContinuousSaveEveryRun = GlobalSettings.SpContinuousSaveEveryRun;
+            sp.SpXAxisMode = GlobalSettings.SpXAxisMode;
+            sp.SpPreviewVisible = GlobalSettings.SpPreviewVisible;
+            sp.SpPreviewAutoY = GlobalSettings.SpPreviewAutoY;
+            sp.SpVariableDecimalPlaces = GlobalSettings.SpVariableDecimalPlaces;
+            sp.SpCursorLineWidth = GlobalSettings.SpCursorLineWidth;
+            sp.SpCursorLineStyle = GlobalSettings.SpCursorLineStyle;
+            sp.SpCursorValueDecimalPlaces = GlobalSettings.SpCursorValueDecimalPlaces;
+            sp.SpCursorTimeDecimalPlaces = GlobalSettings.SpCursorTimeDecimalPlaces;
+            sp.SpCursorLabelBold = GlobalSettings.SpCursorLabelBold;
+
+            ExternalTriggerCondition c = TriggerSettings.Condition;
+            sp.SpTriggerEnabled = TriggerSettings.Enabled;
+            sp.SpTriggerVariable = c.VariableName;
+            sp.SpTriggerValueType = c.ValueType.ToString();
+            sp.SpTriggerCompare = c.Compare.ToString();
+            sp.SpTriggerPollMs = c.PollIntervalMs;
+            sp.SpTriggerUseIndex = c.UseIndex;
+            sp.SpTriggerIndex = c.Index;
+            sp.SpTriggerValue = c.Value;
+
+            sp.SpChartTitle = Chart.Title;
+            sp.SpSignals = Chart.Signals.Select(s => new RtSpScopeSignalConfig(s)).ToList();
+            RtScopeConfigService.Instance.Save();
+        }
+
+        #endregion
+
+        #region 측정 (IScopeMeasurementRunner)
+
+        public string DisplayName => "RT-Scope(SP)";
+
+        bool IScopeMeasurementRunner.IsBusy => _running;
+
+        bool IScopeMeasurementRunner.CanStart(out string reason) => CanStart(GlobalSettings.SpSampleCount, out reason);
+
+        private bool CanStart(int sampleCount, out string reason)
+        {
+            var signals = ActiveSignals();
+            if (!IsConnected) reason = DisplayName + ": 통신 미연결";
+            else if (_running) reason = DisplayName + ": 이미 수집 중";
+            else if (signals.Count == 0) reason = DisplayName + ": 수집할 SP 변수가 없습니다";
+            else if (sampleCount <= 0) reason = DisplayName + ": 샘플 수가 0 이하입니다";
+            else if (TriggerSettings.Enabled && string.IsNullOrWhiteSpace(TriggerSettings.Condition.VariableName))
+                reason = DisplayName + ": Trigger 변수명이 비어 있습니다";
+            else if (!RtBufferCoordinator.Instance.CanStart(RtBufferOwner.SP, BuildDecl(signals.Count, sampleCount), out string busy))
+                reason = DisplayName + ": " + busy;
+            else reason = null;
+            return reason == null;
+        }
+
+        /// <summary>durationSec 을 SP 주기로 나눈 샘플 수로 한 번 수집한다(0 이하면 설정된 샘플 수).</summary>
+        Task<bool> IScopeMeasurementRunner.RunOnceAsync(double durationSec, Action onStarted, CancellationToken ct)
+        {
+            int samples = durationSec > 0 ? (int)Math.Round(durationSec * 1000.0 / GlobalSettings.SpPeriodMs) : GlobalSettings.SpSampleCount;
+            return RunAsync(samples, false, onStarted, ct, showErrors: false);
+        }
+
+        void IScopeMeasurementRunner.RequestStop() => StopRun();
+
+        private void StopRun()
+        {
+            if (!_running) return;
+            _stopRequested = true;
+            _runCts?.Cancel();
+        }
+
+        private List<RtSpScopeSignal> ActiveSignals() => Chart.Signals.Where(s => s.IsUsed && s.IsActive).ToList();
+
+        /// <summary>0행은 TIME, 1행부터 신호. 예: 신호 2개, 2000샘플 → "SPDCBUF(3)(2000)".</summary>
+        private static string BuildDecl(int signalCount, int sampleCount) => $"{BufferName}({signalCount + 1})({sampleCount})";
+
+        private async void BtnSpStart_Click(object sender, RoutedEventArgs e)
+            => await RunAsync(GlobalSettings.SpSampleCount, GlobalSettings.SpContinuousRun, null, CancellationToken.None, showErrors: true);
+
+        private void BtnSpStop_Click(object sender, RoutedEventArgs e) => StopRun();
+
+        /// <summary>
+        /// 수집 1회, 또는 연속이면 Stop 까지 반복한다. 연속 중 Stop 으로 끊긴 회차는 버리고, 회차마다 저장하지
+        /// 않는 설정이면 마지막 완료 회차만 끝에 저장한다. 수집을 하나라도 마쳤으면 true.
+        /// </summary>
+        private async Task<bool> RunAsync(int sampleCount, bool continuous, Action onStarted, CancellationToken ct, bool showErrors)
+        {
+            var signals = ActiveSignals();
+            string error = null;
+            if (!CanStart(sampleCount, out error)
+                || !RtBufferCoordinator.Instance.EnsureDeclared(RtBufferOwner.SP, BuildDecl(signals.Count, sampleCount), false, out error)
+                || !RtBufferCoordinator.Instance.TryBeginCollection(RtBufferOwner.SP, out error))
+            {
+                SetStatus(error.Replace("\n", " "));
+                if (showErrors) MessageBox.Show(error, DisplayName, MessageBoxButton.OK, MessageBoxImage.Warning);
+                return false;
+            }
+
+            _running = true;
+            _stopRequested = false;
+            _runCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            RtScopeRecordDbService.Instance.LockDatabaseSwitch();
+            UpdateToolbar();
+            RtSpMeasurementRecord pending = null;
+            bool collected = false;
+            try
+            {
+                while (true)
+                {
+                    var record = await CollectOnceAsync(signals, sampleCount, onStarted, _runCts.Token);
+                    onStarted = null;
+                    if (record == null) break;
+                    collected = true;
+                    if (!continuous || GlobalSettings.SpContinuousSaveEveryRun) CommitRecord(record);
+                    else if (!record.IsEarlyStopped) pending = record;
+                    if (!continuous || _stopRequested) break;
+                    await Task.Delay(TimeSpan.FromSeconds(GlobalSettings.SpContinueDelaySec), _runCts.Token);
+                }
+            }
+            catch (OperationCanceledException)
+            {
+            }
+            finally
+            {
+                if (pending != null) CommitRecord(pending);
+                RtScopeRecordDbService.Instance.UnlockDatabaseSwitch();
+                RtBufferCoordinator.Instance.EndCollection(RtBufferOwner.SP);
+                _runCts.Dispose();
+                _runCts = null;
+                _running = false;
+                UpdateToolbar();
+                if (collected || _stopRequested) SetStatus(_stopRequested ? "정지" : "Idle");
+            }
+            return collected;
+        }
+
+        /// <summary>버퍼를 비우고, Trigger 가 켜져 있으면 조건을 기다린 뒤, sampleCount 개를 수집해 레코드로 만든다. 실패·취소면 null.</summary>
+        private async Task<RtSpMeasurementRecord> CollectOnceAsync(List<RtSpScopeSignal> signals, int sampleCount, Action onStarted, CancellationToken ct)
+        {
+            // Held locally: a disconnect during the burst clears _acsManager, and the reads below
+            // then fail on the disconnected manager instead of throwing.
+            AcsManager acs = _acsManager;
+            int rows = signals.Count + 1;
+            if (!acs.FillArray(0.0, BufferName, 0, rows - 1, 0, sampleCount - 1))
+            {
+                SetStatus("SP 버퍼 초기화(FILL) 실패: " + acs.GetLastErrorString());
+                RtBufferCoordinator.Instance.ForgetDeclaration(RtBufferOwner.SP);
+                return null;
+            }
+
+            if (TriggerSettings.Enabled)
+            {
+                var result = await ExternalTriggerPoller.WaitAsync(acs, TriggerSettings.Condition.Clone(),
+                    new Progress<string>(SetStatus), ct, "Trigger Armed (SP)");
+                if (result.Outcome != ExternalTriggerOutcome.Fired)
+                {
+                    if (result.Message != null) SetStatus(result.Message);
+                    return null;
+                }
+            }
+
+            // The RT TIME read just before and after the start brackets the first sample, so SP
+            // records can be lined up with an RT-Scope(MPU) session running at the same time.
+            string sessionId = RtBufferCoordinator.Instance.CurrentRtSessionId;
+            double t0Before = acs.ReadRealScalar("TIME", out double before) ? before : double.NaN;
+            string variables = "TIME\r" + string.Join("\r", signals.Select(s => s.SpVariableName));
+            if (!acs.StartDataCollectionCyclic(BufferName, sampleCount, GlobalSettings.SpPeriodMs, variables))
+            {
+                SetStatus("SP 수집 시작 실패: " + acs.GetLastErrorString());
+                return null;
+            }
+            double t0After = acs.ReadRealScalar("TIME", out double after) ? after : double.NaN;
+            onStarted?.Invoke();
+            SetStatus("Collecting");
+
+            // The burst lasts sampleCount periods; a short margin lets the last sample land.
+            try { await Task.Delay(TimeSpan.FromMilliseconds(sampleCount * GlobalSettings.SpPeriodMs + 50), ct); }
+            catch (OperationCanceledException) { }
+            acs.StopDataCollection(BufferName);
+            if (!acs.ReadVariableAsMatrix(BufferName, 0, rows - 1, 0, sampleCount - 1, out double[,] buffer))
+            {
+                SetStatus("SP 버퍼 읽기 실패: " + acs.GetLastErrorString());
+                return null;
+            }
+
+            // Row 0 holds TIME. Columns are put in time order because the ring may have wrapped
+            // during the margin; columns never written keep the 0 from FILL and end up as trailing
+            // zeros of an early-stopped record.
+            var order = Enumerable.Range(0, sampleCount).Where(c => buffer[0, c] > 0).OrderBy(c => buffer[0, c]).ToList();
+            var record = new RtSpMeasurementRecord
+            {
+                TotalSamples = sampleCount,
+                PeriodMs = GlobalSettings.SpPeriodMs,
+                SpIndex = signals[0].SpIndex,
+                IsEarlyStopped = order.Count < sampleCount,
+                SessionId = sessionId,
+                T0TimeBefore = t0Before,
+                T0TimeAfter = t0After,
+            };
+            record.Note = record.RecordedAt.ToString("MM/dd HH:mm:ss");
+            for (int i = 0; i < signals.Count; i++)
+            {
+                var data = new double[sampleCount];
+                for (int k = 0; k < order.Count; k++) data[k] = buffer[i + 1, order[k]];
+                record.SignalData.Add(data);
+                record.SignalKeys.Add(signals[i].VariableKey);
+                record.SignalAxes.Add(signals[i].Axis);
+                record.SignalColors.Add(signals[i].ColorHex);
+                record.SignalLineWidths.Add(signals[i].LineWidth);
+                record.SignalYAxes.Add(signals[i].YAxis);
+                record.SignalScales.Add(signals[i].Scale);
+                record.SignalOffsets.Add(signals[i].Offset);
+            }
+            return record;
+        }
+
+        private void CommitRecord(RtSpMeasurementRecord record)
+        {
+            // A database failure only warns; the record is still listed and shown.
+            try
+            {
+                RtScopeRecordDbService.Instance.SaveSpRecord(record, _ipAddress, _port);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("레코드 DB 저장 실패:\n" + ex.Message, DisplayName, MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
+            SpRecords.Add(record);
+            LstSpRecords.SelectedItem = record;
+        }
+
+        #endregion
+
+        #region 화면
+
+        private void UpdateToolbar()
+        {
+            BtnSpStart.IsEnabled = IsConnected && !_running && !_externalControlActive;
+            BtnSpStop.IsEnabled = _running;
+        }
+
+        private void SetStatus(string text) => TxtSpStatus.Text = text;
+
+        private void LstSpRecords_SelectionChanged(object sender, SelectionChangedEventArgs e)
+            => PlotRecord(LstSpRecords.SelectedItem as RtSpMeasurementRecord);
+
+        /// <summary>레코드의 신호를 스케일/오프셋을 적용한 값으로 그린다. X축은 설정에 따라 시간(s) 또는 샘플 번호.</summary>
+        private void PlotRecord(RtSpMeasurementRecord record)
+        {
+            _shownRecord = record;
+            ScottPlot.Plot plot = SpPlot.Plot;
+            plot.Clear();
+            if (record != null)
+            {
+                if (record.IsDataPending)
+                {
+                    try { RtScopeRecordDbService.Instance.LoadSpRecordData(record); }
+                    catch (Exception ex) { SetStatus("레코드 읽기 실패: " + ex.Message); }
+                }
+                bool byIndex = GlobalSettings.SpXAxisMode == "Index";
+                for (int i = 0; i < record.SignalData.Count; i++)
+                {
+                    var sig = plot.Add.Signal(record.GetDisplaySignalData(i), byIndex ? 1.0 : record.PeriodMs / 1000.0);
+                    sig.LegendText = string.Format("axes[{0}].{1}", i < record.SignalAxes.Count ? record.SignalAxes[i] : 0,
+                        i < record.SignalKeys.Count ? record.SignalKeys[i] : "");
+                    if (i < record.SignalColors.Count) ScopeVisuals.ApplySignalColor(sig, record.SignalColors[i]);
+                    if (i < record.SignalLineWidths.Count) sig.LineWidth = record.SignalLineWidths[i];
+                    if (i < record.SignalYAxes.Count && AnalysisAxis.IsRight(record.SignalYAxes[i])) sig.Axes.YAxis = plot.Axes.Right;
+                }
+                plot.XLabel(byIndex ? "Sample" : "Time (s)");
+                plot.ShowLegend();
+            }
+            plot.Title(Chart.Title);
+            ScopeVisuals.ClearUnusedRightAxis(plot);
+            plot.Axes.AutoScale();
+            SpPlot.Refresh();
+        }
+
+        private void BtnSpTriggerOption_Click(object sender, RoutedEventArgs e)
+        {
+            if (_triggerOptionWindow != null)
+            {
+                _triggerOptionWindow.Activate();
+                return;
+            }
+            _triggerOptionWindow = new RtSpTriggerOptionWindow(TriggerSettings) { Owner = Window.GetWindow(this) };
+            _triggerOptionWindow.Closed += (s, args) => _triggerOptionWindow = null;
+            _triggerOptionWindow.Show();
+        }
+
+        private void BtnSpCsvExport_Click(object sender, RoutedEventArgs e)
+        {
+            if (SpRecords.Count == 0)
+            {
+                MessageBox.Show("내보낼 SP 레코드가 없습니다.", DisplayName, MessageBoxButton.OK, MessageBoxImage.Information);
+                return;
+            }
+            new RtSpScopeCsvExportDialog(SpRecords) { Owner = Window.GetWindow(this) }.ShowDialog();
+        }
+
+        #endregion
+
+        /// <summary>
+        /// CSV 내보내기 표: Index, TIME(ms, 샘플 번호 × 주기), 신호마다 스케일/오프셋을 적용한 값 한 열.
+        /// </summary>
+        public static DataTable BuildSpDataTableForExport(RtSpMeasurementRecord record)
+        {
+            var dt = new DataTable();
+            dt.Columns.Add("Index", typeof(int));
+            dt.Columns.Add("TIME", typeof(double));
+            var names = Enumerable.Range(0, record.SignalData.Count)
+                .Select(i => string.Format("axes[{0}].{1}", i < record.SignalAxes.Count ? record.SignalAxes[i] : 0,
+                    i < record.SignalKeys.Count ? record.SignalKeys[i] : ""))
+                .ToList();
+            var columns = RtScopeDataTableHelper.DedupeColumnNames(names, new[] { "Index", "TIME" });
+            foreach (var name in columns) dt.Columns.Add(name, typeof(double));
+
+            var data = Enumerable.Range(0, record.SignalData.Count).Select(record.GetDisplaySignalData).ToList();
+            int total = data.Count == 0 ? 0 : data.Max(d => d?.Length ?? 0);
+            dt.BeginLoadData();
+            for (int idx = 0; idx < total; idx++)
+            {
+                var row = dt.NewRow();
+                row[0] = idx;
+                row[1] = idx * record.PeriodMs;
+                for (int c = 0; c < data.Count; c++)
+                    row[c + 2] = data[c] != null && idx < data[c].Length ? data[c][idx] : (object)DBNull.Value;
+                dt.Rows.Add(row);
+            }
+            dt.EndLoadData();
+            return dt;
+        }
+    }
+}
