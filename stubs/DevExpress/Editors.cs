@@ -11,9 +11,6 @@ namespace DevExpress.Xpf.Editors
     {
         None,
         Numeric,
-        DateTime,
-        RegEx,
-        Simple,
     }
 
     public abstract class BaseEdit : ContentControl
@@ -78,10 +75,8 @@ namespace DevExpress.Xpf.Editors.Settings
     public enum EditSettingsHorizontalAlignment
     {
         Default,
-        Left,
         Right,
         Center,
-        Stretch,
     }
 
     /// <summary>Settings a grid column hands to its cells. Any change is reported so the column can rebuild its cells.</summary>

@@ -25,10 +25,10 @@ using DevExpress.Xpf.Editors.Settings;
 
 namespace DevExpress.Xpf.Grid
 {
-    public enum AutoGenerateColumnsMode { None, AddNew, KeepOld, RemoveOld }
-    public enum MultiSelectMode { None, Row, MultipleRow, Cell }
-    public enum GridViewNavigationStyle { None, Row, Cell }
-    public enum FixedStyle { None, Left, Right }
+    public enum AutoGenerateColumnsMode { None, AddNew, RemoveOld }
+    public enum MultiSelectMode { None, Row }
+    public enum GridViewNavigationStyle { Cell }
+    public enum FixedStyle { None, Left }
 
     [TypeConverter(typeof(GridColumnWidthConverter))]
     public struct GridColumnWidth
@@ -139,35 +139,20 @@ namespace DevExpress.Xpf.Grid
 
     public class EditorEventArgs : RoutedEventArgs
     {
-        internal EditorEventArgs(BaseEdit editor) => Editor = editor;
-        public BaseEdit Editor { get; }
     }
 
     public delegate void EditorEventHandler(object sender, EditorEventArgs e);
 
     public class FocusedRowHandleChangedEventArgs : RoutedEventArgs
     {
-        internal FocusedRowHandleChangedEventArgs(int oldHandle, int newHandle)
-        {
-            OldRowHandle = oldHandle;
-            RowHandle = newHandle;
-        }
-
-        public int OldRowHandle { get; }
-        public int RowHandle { get; }
     }
 
     public delegate void FocusedRowHandleChangedEventHandler(object sender, FocusedRowHandleChangedEventArgs e);
 
     public class CurrentItemChangedEventArgs : RoutedEventArgs
     {
-        internal CurrentItemChangedEventArgs(object oldItem, object newItem)
-        {
-            OldItem = oldItem;
-            NewItem = newItem;
-        }
+        internal CurrentItemChangedEventArgs(object newItem) => NewItem = newItem;
 
-        public object OldItem { get; }
         public object NewItem { get; }
     }
 
@@ -175,17 +160,15 @@ namespace DevExpress.Xpf.Grid
 
     public class CustomGroupDisplayTextEventArgs : RoutedEventArgs
     {
-        internal CustomGroupDisplayTextEventArgs(GridColumn column, object value, int rowHandle)
+        internal CustomGroupDisplayTextEventArgs(GridColumn column, object value)
         {
             Column = column;
             Value = value;
-            RowHandle = rowHandle;
             DisplayText = Convert.ToString(value, CultureInfo.CurrentCulture);
         }
 
         public GridColumn Column { get; }
         public object Value { get; }
-        public int RowHandle { get; }
         public string DisplayText { get; set; }
     }
 
@@ -233,15 +216,14 @@ namespace DevExpress.Xpf.Grid
         internal void SetFocusedRowHandle(int handle)
         {
             if (_focusedRowHandle == handle) return;
-            int old = _focusedRowHandle;
             _focusedRowHandle = handle;
-            FocusedRowHandleChanged?.Invoke(this, new FocusedRowHandleChangedEventArgs(old, handle));
+            FocusedRowHandleChanged?.Invoke(this, new FocusedRowHandleChangedEventArgs());
         }
 
         internal void OnEditorShown(BaseEdit editor)
         {
             ActiveEditor = editor;
-            ShownEditor?.Invoke(this, new EditorEventArgs(editor));
+            ShownEditor?.Invoke(this, new EditorEventArgs());
         }
 
         internal void OnEditorHidden() => ActiveEditor = null;
@@ -693,10 +675,8 @@ namespace DevExpress.Xpf.Grid
 
         private static HorizontalAlignment? ToAlignment(EditSettingsHorizontalAlignment a) => a switch
         {
-            EditSettingsHorizontalAlignment.Left => HorizontalAlignment.Left,
             EditSettingsHorizontalAlignment.Right => HorizontalAlignment.Right,
             EditSettingsHorizontalAlignment.Center => HorizontalAlignment.Center,
-            EditSettingsHorizontalAlignment.Stretch => HorizontalAlignment.Stretch,
             _ => null,
         };
 
@@ -771,7 +751,7 @@ namespace DevExpress.Xpf.Grid
                 var node = _owner.AllGroups().FirstOrDefault(g => g.Group == group);
                 var columns = _owner.GroupColumns();
                 var column = node != null && node.Level < columns.Count ? columns[node.Level] : null;
-                var args = new CustomGroupDisplayTextEventArgs(column, group.Name, node?.Handle ?? InvalidRowHandle);
+                var args = new CustomGroupDisplayTextEventArgs(column, group.Name);
                 _owner.CustomGroupDisplayText?.Invoke(_owner, args);
                 return $"{column?.Header ?? column?.FieldName}: {args.DisplayText} ({group.ItemCount})";
             }
@@ -795,7 +775,7 @@ namespace DevExpress.Xpf.Grid
         private void OnCurrentItemChanged(DependencyPropertyChangedEventArgs e)
         {
             if (!_syncingCurrent && !Equals(_grid.SelectedItem, e.NewValue)) _grid.SelectedItem = e.NewValue;
-            CurrentItemChanged?.Invoke(this, new CurrentItemChangedEventArgs(e.OldValue, e.NewValue));
+            CurrentItemChanged?.Invoke(this, new CurrentItemChangedEventArgs(e.NewValue));
         }
 
         #endregion
