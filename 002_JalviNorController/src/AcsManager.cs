@@ -102,25 +102,20 @@ namespace JalviNor.Controller
 
         #region 변수
 
-        public bool ReadRealScalar(string name, out double value) => ReadScalar(name, -1, out value);
+        /// <summary>스칼라 변수(또는 TIME)를 읽는다.</summary>
+        public bool ReadRealScalar(string name, out double value) => ReadRealScalar(name, -1, out value);
 
-        public bool ReadRealScalar(string name, int index, out double value) => ReadScalar(name, index, out value);
-
-        public bool ReadIntegerScalar(string name, out int value)
-        {
-            bool ok = ReadScalar(name, -1, out double v);
-            value = (int)v;
-            return ok;
-        }
+        public bool ReadIntegerScalar(string name, out int value) => ReadIntegerScalar(name, -1, out value);
 
         public bool ReadIntegerScalar(string name, int index, out int value)
         {
-            bool ok = ReadScalar(name, index, out double v);
+            bool ok = ReadRealScalar(name, index, out double v);
             value = (int)v;
             return ok;
         }
 
-        private bool ReadScalar(string name, int index, out double value)
+        /// <summary>배열 변수의 한 원소를 읽는다. index -1 은 스칼라.</summary>
+        public bool ReadRealScalar(string name, int index, out double value)
         {
             double v = 0;
             bool ok = Call(() =>
@@ -171,8 +166,9 @@ namespace JalviNor.Controller
         public bool FillArray(double value, string name, int from1, int to1, int from2, int to2)
             => Call(() => _controller.FillVariable(value, name, from1, to1, from2, to2));
 
+        /// <summary>제어기 stand-in 은 선언한 변수를 ClearAllPersistentVariables 까지 모두 유지하므로 staticType 을 구분하지 않는다.</summary>
         public bool DeclareVariable(string declaration, bool staticType)
-            => Call(() => _controller.DeclareVariable(declaration, staticType));
+            => Call(() => _controller.DeclareVariable(declaration));
 
         public bool ClearAllPersistentVariables()
         {

@@ -44,7 +44,6 @@ namespace AcsController
         {
             public int Dims;            // 0 scalar, 1 vector, 2 matrix
             public double[,] Data;      // vector: [1, n]
-            public bool Static;
         }
 
         private sealed class AxisState
@@ -92,7 +91,8 @@ namespace AcsController
 
         // ── variables ───────────────────────────────────────────────
 
-        public void DeclareVariable(string declaration, bool staticType)
+        /// <summary>Every declared variable lives until ClearVariables, static or not.</summary>
+        public void DeclareVariable(string declaration)
         {
             lock (_sync)
             {
@@ -109,7 +109,7 @@ namespace AcsController
                     if (old.Dims == dims && old.Data.GetLength(0) == rows && old.Data.GetLength(1) == cols) return;
                     throw new ControllerException($"Variable '{name}' is already declared with another size");
                 }
-                _vars[name] = new Variable { Dims = dims, Data = new double[rows, cols], Static = staticType };
+                _vars[name] = new Variable { Dims = dims, Data = new double[rows, cols] };
             }
         }
 
@@ -460,10 +460,10 @@ namespace AcsController
             return sb.Length == 0 ? "No error map defined\r\n" : sb.ToString();
         }
 
-        private static int AxisArg(string[] args, int i)
+        private int AxisArg(string[] args, int i)
         {
             int axis = (int)Number(args, i);
-            if (axis < 0 || axis >= AxisCount) throw new ControllerException($"Invalid axis {axis}");
+            Axis(axis);
             return axis;
         }
 
@@ -517,7 +517,7 @@ namespace AcsController
             }
         }
 
-        private static Variable Copy(Variable v) => new Variable { Dims = v.Dims, Static = v.Static, Data = (double[,])v.Data.Clone() };
+        private static Variable Copy(Variable v) => new Variable { Dims = v.Dims, Data = (double[,])v.Data.Clone() };
 
         // ── program buffers ─────────────────────────────────────────
 
@@ -533,7 +533,7 @@ namespace AcsController
                 foreach (var line in (program ?? "").Split('\n'))
                 {
                     var m = GlobalDeclaration.Match(line);
-                    if (m.Success) DeclareVariable(m.Groups[1].Value, line.IndexOf("static", StringComparison.OrdinalIgnoreCase) >= 0);
+                    if (m.Success) DeclareVariable(m.Groups[1].Value);
                 }
                 _buffers[buffer] = program ?? "";
             }

@@ -111,19 +111,22 @@ namespace DevExpress.Xpf.Docking
                 var size = hidden ? GridLength.Auto : horizontal ? item.ItemWidth : item.ItemHeight;
                 if (horizontal) grid.ColumnDefinitions.Add(new ColumnDefinition { Width = size });
                 else grid.RowDefinitions.Add(new RowDefinition { Height = size });
-                UIElement cell = item;
+                Place(grid, item, i, horizontal);
                 if (hidden)
                 {
                     // A hidden (auto-hidden) item leaves a tab with its caption; clicking it shows the item again.
                     var tab = new Button { Content = item.Caption, Padding = new Thickness(4, 1, 4, 1) };
                     tab.Click += (s, e) => Manager?.DockController.Restore(item);
-                    cell = tab;
+                    Place(grid, tab, i, horizontal);
                 }
-                if (horizontal) System.Windows.Controls.Grid.SetColumn(cell, i); else System.Windows.Controls.Grid.SetRow(cell, i);
-                grid.Children.Add(item);
-                if (hidden) grid.Children.Add(cell);
             }
             Content = grid;
+        }
+
+        private static void Place(System.Windows.Controls.Grid grid, UIElement element, int index, bool horizontal)
+        {
+            if (horizontal) System.Windows.Controls.Grid.SetColumn(element, index); else System.Windows.Controls.Grid.SetRow(element, index);
+            grid.Children.Add(element);
         }
     }
 
@@ -146,7 +149,6 @@ namespace DevExpress.Xpf.Docking
 
         internal override void Rebuild()
         {
-            if (_tabs == null) return;
             _syncing = true;
             try
             {

@@ -242,11 +242,9 @@ namespace DevExpress.Xpf.Grid
 
         public TableViewHitInfo CalcHitInfo(DependencyObject source)
         {
-            for (var d = source; d != null; d = d is Visual || d is System.Windows.Media.Media3D.Visual3D ? VisualTreeHelper.GetParent(d) : LogicalTreeHelper.GetParent(d))
-            {
-                if (d is DataGridRow row) return new TableViewHitInfo(Grid.GetRowHandle(row.Item));
-                if (d is GroupItem group && group.DataContext is CollectionViewGroup g) return new TableViewHitInfo(Grid.GetGroupRowHandle(g));
-            }
+            // A data row sits inside its group item, so the row is looked for first.
+            if (GridControl.FindParent<DataGridRow>(source) is DataGridRow row) return new TableViewHitInfo(Grid.GetRowHandle(row.Item));
+            if (GridControl.FindParent<GroupItem>(source)?.DataContext is CollectionViewGroup g) return new TableViewHitInfo(Grid.GetGroupRowHandle(g));
             return new TableViewHitInfo(GridControl.InvalidRowHandle);
         }
     }
@@ -364,14 +362,14 @@ namespace DevExpress.Xpf.Grid
 
         #region rows
 
-        public int VisibleRowCount => VisibleRows().Count();
+        public int VisibleRowCount => VisibleRowHandles().Count();
 
         public object GetRow(int rowHandle) => rowHandle >= 0 && _source != null && rowHandle < _source.Count ? _source[rowHandle] : null;
 
         public int[] GetSelectedRowHandles() => _grid.SelectedItems.Cast<object>().Select(GetRowHandle).Where(h => h >= 0).ToArray();
 
         public int GetRowHandleByVisibleIndex(int visibleIndex)
-            => VisibleRows().Skip(visibleIndex).Select(r => r.Handle).DefaultIfEmpty(InvalidRowHandle).First();
+            => VisibleRowHandles().Skip(visibleIndex).DefaultIfEmpty(InvalidRowHandle).First();
 
         public bool IsGroupRowHandle(int rowHandle) => rowHandle < 0 && rowHandle != InvalidRowHandle;
 
@@ -422,7 +420,9 @@ namespace DevExpress.Xpf.Grid
 
         internal int GetRowHandle(object row) => _source == null || row == null ? InvalidRowHandle : _source.IndexOf(row) is int i && i >= 0 ? i : InvalidRowHandle;
 
-        internal int GetGroupRowHandle(CollectionViewGroup group) => AllGroups().FirstOrDefault(g => g.Group == group)?.Handle ?? InvalidRowHandle;
+        internal int GetGroupRowHandle(CollectionViewGroup group) => NodeOf(group)?.Handle ?? InvalidRowHandle;
+
+        private GroupNode NodeOf(CollectionViewGroup group) => AllGroups().FirstOrDefault(g => g.Group == group);
 
         internal void FocusRow(int rowHandle)
         {
@@ -438,11 +438,6 @@ namespace DevExpress.Xpf.Grid
             public GroupNode Parent;
             public int Handle, Level;
             public string Key;
-        }
-
-        private sealed class VisibleRow
-        {
-            public int Handle;
         }
 
         /// <summary>Group rows in display order, numbered -1, -2, ...</summary>
@@ -463,30 +458,27 @@ namespace DevExpress.Xpf.Grid
             return list;
         }
 
-        private IEnumerable<VisibleRow> VisibleRows()
+        /// <summary>Handles of the rows on screen, in order: group rows, and the rows of expanded groups.</summary>
+        private IEnumerable<int> VisibleRowHandles()
         {
-            if (_collectionView == null) yield break;
-            if (_collectionView.Groups == null)
-            {
-                foreach (var item in _collectionView) yield return new VisibleRow { Handle = GetRowHandle(item) };
-                yield break;
-            }
+            if (_collectionView == null) return Enumerable.Empty<int>();
+            if (_collectionView.Groups == null) return _collectionView.Cast<object>().Select(GetRowHandle);
             var groups = AllGroups();
-            IEnumerable<VisibleRow> Walk(IEnumerable items)
+            IEnumerable<int> Walk(IEnumerable items)
             {
                 foreach (var item in items)
                 {
                     if (item is CollectionViewGroup g)
                     {
                         var node = groups.First(n => n.Group == g);
-                        yield return new VisibleRow { Handle = node.Handle };
+                        yield return node.Handle;
                         if (IsExpanded(node.Key))
-                            foreach (var r in Walk(g.Items)) yield return r;
+                            foreach (var h in Walk(g.Items)) yield return h;
                     }
-                    else yield return new VisibleRow { Handle = GetRowHandle(item) };
+                    else yield return GetRowHandle(item);
                 }
             }
-            foreach (var r in Walk(_collectionView.Groups)) yield return r;
+            return Walk(_collectionView.Groups);
         }
 
         private GroupNode FindGroup(int rowHandle) => IsGroupRowHandle(rowHandle) ? AllGroups().FirstOrDefault(g => g.Handle == rowHandle) : null;
@@ -721,7 +713,7 @@ namespace DevExpress.Xpf.Grid
             return new GroupStyle { ContainerStyle = container };
         }
 
-        private string GroupKeyOf(CollectionViewGroup group) => AllGroups().FirstOrDefault(g => g.Group == group)?.Key;
+        private string GroupKeyOf(CollectionViewGroup group) => NodeOf(group)?.Key;
 
         private void OnExpanderLoaded(object sender, RoutedEventArgs e)
         {
@@ -748,7 +740,7 @@ namespace DevExpress.Xpf.Grid
             public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
             {
                 if (!(value is CollectionViewGroup group)) return "";
-                var node = _owner.AllGroups().FirstOrDefault(g => g.Group == group);
+                var node = _owner.NodeOf(group);
                 var columns = _owner.GroupColumns();
                 var column = node != null && node.Level < columns.Count ? columns[node.Level] : null;
                 var args = new CustomGroupDisplayTextEventArgs(column, group.Name);
@@ -792,7 +784,7 @@ namespace DevExpress.Xpf.Grid
             return (root as ContentPresenter)?.Content is DependencyObject content ? FindChild<T>(content) : null;
         }
 
-        private static T FindParent<T>(DependencyObject d) where T : DependencyObject
+        internal static T FindParent<T>(DependencyObject d) where T : DependencyObject
         {
             for (; d != null; d = d is Visual ? VisualTreeHelper.GetParent(d) : LogicalTreeHelper.GetParent(d))
                 if (d is T t) return t;

@@ -27,13 +27,10 @@ namespace JalviNor.RtScope.Views
         private AcsManager _acsManager;
         private string _ipAddress;
         private int _port;
-        private string _currentTheme = "Light";
         private int _settingsReloadDepth;
         private bool _externalControlActive;
         private bool _running;
-        private bool _stopRequested;
         private CancellationTokenSource _runCts;
-        private RtSpMeasurementRecord _shownRecord;
         private RtSpTriggerOptionWindow _triggerOptionWindow;
 
         public RtSpScopeGlobalSettings GlobalSettings { get; } = new RtSpScopeGlobalSettings();
@@ -53,11 +50,11 @@ namespace JalviNor.RtScope.Views
             DataContext = this;
             for (int i = 1; i <= ChannelSlots; i++)
                 AddSlot(new RtSpScopeSignal { ChannelIndex = i });
-            ScopeVisuals.ApplyThemeToPlot(SpPlot, _currentTheme);
+            ScopeVisuals.ApplyThemeToPlot(SpPlot, ThemeService.CurrentTheme);
 
             GlobalSettings.PropertyChanged += (s, e) =>
             {
-                if (e.PropertyName == nameof(RtSpScopeGlobalSettings.SpXAxisMode)) PlotRecord(_shownRecord);
+                if (e.PropertyName == nameof(RtSpScopeGlobalSettings.SpXAxisMode)) PlotRecord(LstSpRecords.SelectedItem as RtSpMeasurementRecord);
                 SaveSpSettings();
             };
             TriggerSettings.PropertyChanged += (s, e) => SaveSpSettings();
@@ -101,11 +98,7 @@ namespace JalviNor.RtScope.Views
             SetStatus("통신 미연결");
         }
 
-        public void SetTheme(string themeName)
-        {
-            _currentTheme = themeName;
-            ScopeVisuals.ApplyThemeToPlot(SpPlot, themeName);
-        }
+        public void SetTheme(string themeName) => ScopeVisuals.ApplyThemeToPlot(SpPlot, themeName);
 
         public void ShutdownCleanup() => StopRun();
 
@@ -238,9 +231,7 @@ namespace JalviNor.RtScope.Views
 
         private void StopRun()
         {
-            if (!_running) return;
-            _stopRequested = true;
-            _runCts?.Cancel();
+            if (_running) _runCts.Cancel();
         }
 
         private List<RtSpScopeSignal> ActiveSignals() => Chart.Signals.Where(s => s.IsUsed && s.IsActive).ToList();
@@ -271,7 +262,6 @@ namespace JalviNor.RtScope.Views
             }
 
             _running = true;
-            _stopRequested = false;
             _runCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
             RtScopeRecordDbService.Instance.LockDatabaseSwitch();
             UpdateToolbar();
@@ -287,7 +277,7 @@ namespace JalviNor.RtScope.Views
                     collected = true;
                     if (!continuous || GlobalSettings.SpContinuousSaveEveryRun) CommitRecord(record);
                     else if (!record.IsEarlyStopped) pending = record;
-                    if (!continuous || _stopRequested) break;
+                    if (!continuous || _runCts.IsCancellationRequested) break;
                     await Task.Delay(TimeSpan.FromSeconds(GlobalSettings.SpContinueDelaySec), _runCts.Token);
                 }
             }
@@ -299,11 +289,12 @@ namespace JalviNor.RtScope.Views
                 if (pending != null) CommitRecord(pending);
                 RtScopeRecordDbService.Instance.UnlockDatabaseSwitch();
                 RtBufferCoordinator.Instance.EndCollection(RtBufferOwner.SP);
+                bool stopped = _runCts.IsCancellationRequested;
                 _runCts.Dispose();
                 _runCts = null;
                 _running = false;
                 UpdateToolbar();
-                if (collected || _stopRequested) SetStatus(_stopRequested ? "정지" : "Idle");
+                if (collected || stopped) SetStatus(stopped ? "정지" : "Idle");
             }
             return collected;
         }
@@ -421,7 +412,6 @@ namespace JalviNor.RtScope.Views
         /// <summary>레코드의 신호를 스케일/오프셋을 적용한 값으로 그린다. X축은 설정에 따라 시간(s) 또는 샘플 번호.</summary>
         private void PlotRecord(RtSpMeasurementRecord record)
         {
-            _shownRecord = record;
             ScottPlot.Plot plot = SpPlot.Plot;
             plot.Clear();
             if (record != null)
@@ -435,8 +425,7 @@ namespace JalviNor.RtScope.Views
                 for (int i = 0; i < record.SignalData.Count; i++)
                 {
                     var sig = plot.Add.Signal(record.GetDisplaySignalData(i), byIndex ? 1.0 : record.PeriodMs / 1000.0);
-                    sig.LegendText = string.Format("axes[{0}].{1}", i < record.SignalAxes.Count ? record.SignalAxes[i] : 0,
-                        i < record.SignalKeys.Count ? record.SignalKeys[i] : "");
+                    sig.LegendText = SignalName(record, i);
                     if (i < record.SignalColors.Count) ScopeVisuals.ApplySignalColor(sig, record.SignalColors[i]);
                     if (i < record.SignalLineWidths.Count) sig.LineWidth = record.SignalLineWidths[i];
                     if (i < record.SignalYAxes.Count && AnalysisAxis.IsRight(record.SignalYAxes[i])) sig.Axes.YAxis = plot.Axes.Right;
@@ -474,6 +463,11 @@ namespace JalviNor.RtScope.Views
 
         #endregion
 
+        /// <summary>신호 i 의 SP 변수 이름(axes[N].key). 축 목록이 짧으면 축 0.</summary>
+        private static string SignalName(RtSpMeasurementRecord record, int i)
+            => RtSpVariableCatalog.BuildSpVariableName(i < record.SignalAxes.Count ? record.SignalAxes[i] : 0,
+                i < record.SignalKeys.Count ? record.SignalKeys[i] : "");
+
         /// <summary>
         /// CSV 내보내기 표: Index, TIME(ms, 샘플 번호 × 주기), 신호마다 스케일/오프셋을 적용한 값 한 열.
         /// </summary>
@@ -482,10 +476,7 @@ namespace JalviNor.RtScope.Views
             var dt = new DataTable();
             dt.Columns.Add("Index", typeof(int));
             dt.Columns.Add("TIME", typeof(double));
-            var names = Enumerable.Range(0, record.SignalData.Count)
-                .Select(i => string.Format("axes[{0}].{1}", i < record.SignalAxes.Count ? record.SignalAxes[i] : 0,
-                    i < record.SignalKeys.Count ? record.SignalKeys[i] : ""))
-                .ToList();
+            var names = Enumerable.Range(0, record.SignalData.Count).Select(i => SignalName(record, i)).ToList();
             var columns = RtScopeDataTableHelper.DedupeColumnNames(names, new[] { "Index", "TIME" });
             foreach (var name in columns) dt.Columns.Add(name, typeof(double));
 
