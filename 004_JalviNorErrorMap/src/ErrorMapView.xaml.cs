@@ -154,7 +154,16 @@ namespace JalviNor.ErrorMap
         private void OnNodesCollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
             // Only removals matter: added nodes get a panel when they are first selected, not when
-            // they appear in the tree.
+            // they appear in the tree. A Reset (Clear on Connect or Load) names no old items, so
+            // the panels whose node is no longer listed are closed.
+            if (e.Action == NotifyCollectionChangedAction.Reset)
+            {
+                var listed = _viewModel.Nodes1D.Cast<ErrorMapNodeBase>().Concat(_viewModel.Nodes2D)
+                    .Concat(_viewModel.Nodes25D).ToList();
+                foreach (var node in _nodePanels.Keys.Except(listed).ToList())
+                    CloseNodePanel(node);
+                return;
+            }
             if (e.OldItems == null) return;
             foreach (ErrorMapNodeBase node in e.OldItems)
                 CloseNodePanel(node);

@@ -1,14 +1,16 @@
 // STAND-IN: a plain in-process stand-in for the motion controller and its vendor communication
 // library, which are not available here. It holds only the calls AcsManager makes. It is a
 // device stand-in, not a rebuild: it keeps declared variables (with a flash copy), per-axis values,
-// a TIME clock, program buffers, an error-map table and cyclic data collection, and computes every
-// answer from that state. Moves reach their target at once; jogs run at their velocity until a
-// halt. It opens no socket: any address and numeric port reach the controller kept for that
-// endpoint in this process. Failures are thrown as ControllerException, as the vendor library does.
+// a TIME clock, program buffers (its stored programs loaded at creation), an error-map table and
+// cyclic data collection, and computes every answer from that state. Moves reach their target at
+// once; jogs run at their velocity until a halt. It opens no socket: any address and numeric port
+// reach the controller kept for that endpoint in this process. Failures are thrown as
+// ControllerException, as the vendor library does.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -35,7 +37,11 @@ namespace AcsController
             lock (_endpoints)
             {
                 string key = address.Trim() + ":" + port;
-                if (!_endpoints.TryGetValue(key, out var c)) _endpoints[key] = c = new SimulatedController();
+                if (!_endpoints.TryGetValue(key, out var c))
+                {
+                    _endpoints[key] = c = new SimulatedController();
+                    c.LoadStoredPrograms();
+                }
                 return c;
             }
         }
@@ -441,7 +447,11 @@ namespace AcsController
             var args = rest.Replace(" ", "").Split(',');
             int axis = AxisArg(args, 0), zone = (int)Number(args, 1);
             if (!_maps.TryGetValue(axis, out var zones) || !zones.TryGetValue(zone, out var map))
+            {
+                // Unmapping an empty zone has no effect; switching a missing map on or off fails.
+                if (verb == "ERRORUNMAP") return "";
                 throw new ControllerException($"{verb}: no error map on axis {axis}, zone {zone}");
+            }
             if (verb == "ERRORUNMAP") { zones.Remove(zone); if (zones.Count == 0) _maps.Remove(axis); }
             else map.Active = verb == "ERRORMAPON";
             return "";
@@ -537,6 +547,20 @@ namespace AcsController
                 }
                 _buffers[buffer] = program ?? "";
             }
+        }
+
+        /// <summary>
+        /// Like a real controller, it keeps its stored programs: each &lt;n&gt;.prg of the
+        /// ControllerPrograms folder beside the running program is loaded into buffer n (64 is the
+        /// D-Buffer, which declares the global arrays).
+        /// </summary>
+        private void LoadStoredPrograms()
+        {
+            string dir = Path.Combine(AppContext.BaseDirectory, "ControllerPrograms");
+            if (!Directory.Exists(dir)) return;
+            foreach (var file in Directory.GetFiles(dir, "*.prg"))
+                if (int.TryParse(Path.GetFileNameWithoutExtension(file), out int buffer))
+                    LoadBuffer(buffer, File.ReadAllText(file));
         }
 
         public string UploadBuffer(int buffer)

@@ -132,7 +132,8 @@ namespace DevExpress.Xpf.Docking
 
     public class DocumentGroup : LayoutGroup
     {
-        private readonly TabControl _tabs = new TabControl();
+        // No page background of its own, so the panels' labels show on the window's theme colour.
+        private readonly TabControl _tabs = new TabControl { Background = null };
         private bool _syncing;
 
         public DocumentGroup()
