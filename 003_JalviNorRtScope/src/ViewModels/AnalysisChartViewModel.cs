@@ -506,7 +506,7 @@ namespace JalviNor.RtScope.ViewModels
                 SignalRows[i].ChannelIndex = i + 1;
         }
 
-        private static readonly string[] XyPalette =
+        public static readonly string[] XyPalette =
         {
             "#FF4444", "#FFDD00", "#44CC44", "#44DDFF",
             "#FF88FF", "#FF8800", "#AAAAFF", "#44FFAA",

@@ -268,6 +268,12 @@ namespace JalviNor.RtScope.Views {
         /// </summary>
         public int[] FftSpanCounts { get; } = Enumerable.Range(1, 2).ToArray();
 
+        /// <summary>
+        /// Line widths offered for signal rows and XY pairs: 1 to 5, the range the cursor line
+        /// width is held to.
+        /// </summary>
+        public int[] LineWidths { get; } = Enumerable.Range(1, 5).ToArray();
+
         private string _currentTheme = "Light";
 
         private readonly Dictionary<AnalysisChartViewModel, ChartTabParts> _chartParts = new Dictionary<AnalysisChartViewModel, ChartTabParts>();
@@ -2496,8 +2502,8 @@ namespace JalviNor.RtScope.Views {
         }
 
         /// <summary>
-        /// The first toolbar row (chart type / name / spans) shared by every
-        /// chart tab. The Spans count only applies to FFT charts, so
+        /// The first toolbar row (chart type / name / spans and FFT options) shared by every
+        /// chart tab. The Spans count and FFT options only apply to FFT charts, so
         /// <see cref="UpdateChartTypeLayout"/> collapses it whenever another
         /// analysis mode is active.
         /// </summary>
@@ -2603,6 +2609,57 @@ namespace JalviNor.RtScope.Views {
                     Mode = BindingMode.TwoWay
                 });
             spanGroup.Children.Add(spanCountCombo);
+            spanGroup.Children.Add(new TextBlock {
+                Text = "Window:",
+                VerticalAlignment = VerticalAlignment.Center,
+                Margin = new Thickness(8, 0, 5, 0)
+            });
+            var fftWindowCombo = new ComboBox {
+                Width = 110,
+                Height = 26,
+                Margin = new Thickness(2),
+                VerticalContentAlignment = VerticalAlignment.Center,
+                ToolTip = "FFT 전에 구간에 곱할 창 함수입니다. None은 창을 쓰지 않습니다."
+            };
+            fftWindowCombo.SetBinding(ItemsControl.ItemsSourceProperty, new Binding(nameof(FftWindowTypes)) { Source = this });
+            fftWindowCombo.SetBinding(
+                System.Windows.Controls.Primitives.Selector.SelectedItemProperty,
+                new Binding(nameof(AnalysisChartViewModel.FftWindow)) {
+                    Source = vm,
+                    Mode = BindingMode.TwoWay
+                });
+            spanGroup.Children.Add(fftWindowCombo);
+            spanGroup.Children.Add(CreateToggleButton(vm,
+                nameof(AnalysisChartViewModel.FftRemoveDc),
+                "Remove DC",
+                85,
+                "켜면 FFT 전에 구간의 평균(DC)을 빼서 0 Hz 성분을 없앱니다."));
+            spanGroup.Children.Add(CreateToggleButton(vm,
+                nameof(AnalysisChartViewModel.FftUseDb),
+                "dB",
+                40,
+                "켜면 스펙트럼의 크기를 dB로 표시합니다."));
+            // The frequency (X) range of the spectrum panes; an empty or non-numeric box leaves
+            // that end auto-fitted (see ApplyFftXAxisLimits).
+            foreach (var (label, rangeProperty) in new[] {
+                         ("X Min:", nameof(AnalysisChartViewModel.FftXMinText)),
+                         ("X Max:", nameof(AnalysisChartViewModel.FftXMaxText))
+                     }) {
+                spanGroup.Children.Add(new TextBlock {
+                    Text = label,
+                    VerticalAlignment = VerticalAlignment.Center,
+                    Margin = new Thickness(4, 0, 5, 0)
+                });
+                var rangeBox = new TextBox {
+                    Width = 60,
+                    Height = 26,
+                    Margin = new Thickness(2),
+                    VerticalContentAlignment = VerticalAlignment.Center,
+                    ToolTip = "스펙트럼 주파수(X)축의 범위(Hz). 비워 두면 데이터에 맞춥니다."
+                };
+                rangeBox.SetBinding(TextBox.TextProperty, new Binding(rangeProperty) { Source = vm, Mode = BindingMode.TwoWay });
+                spanGroup.Children.Add(rangeBox);
+            }
             toolbarPanel.Children.Add(spanGroup);
             parts.SpanCountGroup = spanGroup;
 
