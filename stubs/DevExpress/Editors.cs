@@ -53,13 +53,20 @@ namespace DevExpress.Xpf.Editors
             DependencyProperty.Register(nameof(ItemsSource), typeof(IEnumerable), typeof(ComboBoxEdit));
         public static readonly DependencyProperty IsTextEditableProperty =
             DependencyProperty.Register(nameof(IsTextEditable), typeof(bool), typeof(ComboBoxEdit), new PropertyMetadata(true));
+        public static readonly DependencyProperty DisplayMemberProperty =
+            DependencyProperty.Register(nameof(DisplayMember), typeof(string), typeof(ComboBoxEdit));
+        public static readonly DependencyProperty ValueMemberProperty =
+            DependencyProperty.Register(nameof(ValueMember), typeof(string), typeof(ComboBoxEdit));
 
         private readonly ComboBox _combo = new ComboBox();
 
         public ComboBoxEdit()
         {
             Bind(_combo, ItemsControl.ItemsSourceProperty, ItemsSourceProperty);
-            Bind(_combo, ComboBox.SelectedItemProperty, EditValueProperty, BindingMode.TwoWay);
+            Bind(_combo, ItemsControl.DisplayMemberPathProperty, DisplayMemberProperty);
+            // With no ValueMember the selected value is the item itself.
+            Bind(_combo, ComboBox.SelectedValuePathProperty, ValueMemberProperty);
+            Bind(_combo, ComboBox.SelectedValueProperty, EditValueProperty, BindingMode.TwoWay);
             Bind(_combo, ComboBox.IsEditableProperty, IsTextEditableProperty);
             Bind(_combo, ComboBox.IsReadOnlyProperty, IsReadOnlyProperty);
             Content = _combo;
@@ -67,6 +74,8 @@ namespace DevExpress.Xpf.Editors
 
         public IEnumerable ItemsSource { get => (IEnumerable)GetValue(ItemsSourceProperty); set => SetValue(ItemsSourceProperty, value); }
         public bool IsTextEditable { get => (bool)GetValue(IsTextEditableProperty); set => SetValue(IsTextEditableProperty, value); }
+        public string DisplayMember { get => (string)GetValue(DisplayMemberProperty); set => SetValue(DisplayMemberProperty, value); }
+        public string ValueMember { get => (string)GetValue(ValueMemberProperty); set => SetValue(ValueMemberProperty, value); }
     }
 }
 

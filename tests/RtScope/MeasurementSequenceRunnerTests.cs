@@ -1,5 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Data.SQLite;
+using System.IO;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using JalviNor.Controller;
@@ -11,8 +14,19 @@ namespace JalviNor.Tests.RtScope
 {
     /// <summary>The runner locks the record DB while it runs, so it shares the DB tests' collection.</summary>
     [Collection("RecordDb")]
-    public class MeasurementSequenceRunnerTests
+    public class MeasurementSequenceRunnerTests : IDisposable
     {
+        /// <summary>Each test starts with a database of its own selected, so a run creates none beside the tests.</summary>
+        private readonly string _dir = Directory.CreateTempSubdirectory("rtscope-seq-").FullName;
+
+        public MeasurementSequenceRunnerTests() => RtScopeRecordDbService.Instance.SelectDatabase(Path.Combine(_dir, "seq.db"));
+
+        public void Dispose()
+        {
+            SQLiteConnection.ClearAllPools();
+            Directory.Delete(_dir, true);
+        }
+
         /// <summary>Plays a scope: runs the step's action, then finishes at once, or waits for a stop when told to.</summary>
         private sealed class FakeScope : IScopeMeasurementRunner
         {
@@ -104,6 +118,31 @@ namespace JalviNor.Tests.RtScope
             Assert.False(finished);
             Assert.Single(_mpu.Runs);
             Assert.Equal("E 중단 — busy", _progress[^1]);
+        }
+
+        [Fact]
+        public async Task WithNoDatabaseSelected_TheRunCreatesAndSelectsOne_BeforeItLocksTheSwitch()
+        {
+            using var manager = Controller(7614);
+            _sequence.Steps.Add(new MeasurementStep { BufferIndex = 3 });
+            // A new record DB service, on which no database is selected.
+            typeof(RtScopeRecordDbService).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            try
+            {
+                await Runner(manager).StartAsync();
+
+                string path = RtScopeRecordDbService.Instance.DbFilePath;
+                Assert.True(File.Exists(path));
+                Assert.Equal(RtScopeRecordDbService.GetDataDirectory(), Path.GetDirectoryName(path));
+                Assert.Equal(path, RtScopeConfigService.Instance.Config.LastDatabasePath);
+                Assert.DoesNotContain(_progress, p => p.StartsWith("E "));
+            }
+            finally
+            {
+                SQLiteConnection.ClearAllPools();
+                if (RtScopeRecordDbService.Instance.DbFilePath != null) File.Delete(RtScopeRecordDbService.Instance.DbFilePath);
+                File.Delete(Path.Combine(AppContext.BaseDirectory, "Settings", "AppSettings_RtScope.xml"));
+            }
         }
 
         [Fact]

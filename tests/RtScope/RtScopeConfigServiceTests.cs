@@ -9,6 +9,8 @@ using Xunit;
 
 namespace JalviNor.Tests.RtScope
 {
+    /// <summary>A sequence run saves the last database path to the same file, so these share the record DB tests' collection.</summary>
+    [Collection("RecordDb")]
     public class RtScopeConfigServiceTests
     {
         [Fact]

@@ -73,6 +73,20 @@ namespace JalviNor.RtScope.Services
             IsRunning = true;
             _cts = new CancellationTokenSource();
             var ct = _cts.Token;
+            // DB가 선택되어 있지 않으면 잠그기 전에 하나를 자동 생성한다 (잠긴 뒤에는 Step마다 만들 수 없다)
+            if (!RtScopeRecordDbService.Instance.IsDatabaseSelected)
+            {
+                try
+                {
+                    string autoPath = RtScopeRecordDbService.BuildNewDbPath(RtScopeRecordDbService.GetDataDirectory());
+                    RtScopeRecordDbService.Instance.SelectDatabase(autoPath);
+                    RtScopeConfigService.Instance.SetLastDatabasePath(autoPath);
+                }
+                catch (Exception ex)
+                {
+                    Report(true, "DB 자동 생성 실패(측정은 계속 진행됩니다): " + ex.Message);
+                }
+            }
             // 시퀀스가 도는 동안은 기록 DB 전환을 막는다
             RtScopeRecordDbService.Instance.LockDatabaseSwitch();
 

@@ -20,6 +20,8 @@ namespace JalviNor.RtScope.Views
         public MeasurementSequenceView()
         {
             InitializeComponent();
+            CmbTarget.ItemsSource = Enum.GetValues(typeof(MeasurementTarget));
+            CmbActionType.ItemsSource = Enum.GetValues(typeof(MeasurementActionType));
 
             // The buffer index choices follow whichever view model is set, and become empty when
             // none is.

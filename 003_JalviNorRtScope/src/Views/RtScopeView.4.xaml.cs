@@ -377,7 +377,9 @@ namespace JalviNor.RtScope.Views
                 }
             }
 
-            GlobalSettings.Duration = durationSec;
+            // A step's own duration leaves the tab setting as it is.
+            if (!_durationOverrideSec.HasValue)
+                GlobalSettings.Duration = durationSec;
             // The configuration is saved only when an endpoint is known.
             if (!string.IsNullOrEmpty(IpAddress) && Port > 0)
                 SaveCurrentConfig();
