@@ -179,6 +179,15 @@ namespace JalviNor.RtScope.ViewModels
             }
         }
 
+        /// <summary>
+        /// SP 링(0행 = TIME)에서 레코드가 될 열: TIME 이 t0 이상인 열 중 TIME 순으로 앞의 sampleCount 개.
+        /// FILL 의 0 이 남은(쓰이지 않은) 열은 빠지므로 일찍 멈춘 버스트는 더 적다. t0 이 NaN(TIME 읽기 실패)이면
+        /// 쓰인 열을 모두 본다.
+        /// </summary>
+        public static List<int> SelectBurstColumns(double[,] ring, int sampleCount, double t0) =>
+            Enumerable.Range(0, ring.GetLength(1)).Where(c => ring[0, c] > 0 && !(ring[0, c] < t0))
+                .OrderBy(c => ring[0, c]).Take(sampleCount).ToList();
+
         public static List<string> OrderGroupKeys(System.Collections.Generic.IEnumerable<RtSpMeasurementRecord> records) =>
             RecordGrouping.OrderGroupKeys(records, r => r.GroupKey, r => r.RecordedAt);
 

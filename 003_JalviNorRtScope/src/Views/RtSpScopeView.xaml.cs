@@ -23,6 +23,8 @@ namespace JalviNor.RtScope.Views
         /// <summary>신호 행(채널) 수. 키가 빈 행은 쓰지 않는 칸이다(RtSpVariableCatalog.UnusedKey).</summary>
         private const int ChannelSlots = 4;
         private const string BufferName = "SPDCBUF";
+        /// <summary>버스트가 끝난 뒤 Stop 까지 기다리는 여유(ms) — 마지막 샘플이 들어올 시간.</summary>
+        private const double StopMarginMs = 50;
 
         private AcsManager _acsManager;
         private string _ipAddress;
@@ -152,7 +154,8 @@ namespace JalviNor.RtScope.Views
 
                 Chart.Title = sp.SpChartTitle;
                 Chart.Signals.Clear();
-                for (int i = 0; i < ChannelSlots; i++)
+                // Every saved row comes back (at least ChannelSlots), so the next save keeps them all.
+                for (int i = 0; i < Math.Max(ChannelSlots, sp.SpSignals.Count); i++)
                     AddSlot(i < sp.SpSignals.Count ? sp.SpSignals[i].ToSignal(i + 1) : new RtSpScopeSignal { ChannelIndex = i + 1 });
             }
             finally
@@ -214,7 +217,7 @@ namespace JalviNor.RtScope.Views
             else if (sampleCount <= 0) reason = DisplayName + ": 샘플 수가 0 이하입니다";
             else if (TriggerSettings.Enabled && string.IsNullOrWhiteSpace(TriggerSettings.Condition.VariableName))
                 reason = DisplayName + ": Trigger 변수명이 비어 있습니다";
-            else if (!RtBufferCoordinator.Instance.CanStart(RtBufferOwner.SP, BuildDecl(signals.Count, sampleCount), out string busy))
+            else if (!RtBufferCoordinator.Instance.CanStart(RtBufferOwner.SP, BuildDecl(signals.Count, RingColumns(sampleCount)), out string busy))
                 reason = DisplayName + ": " + busy;
             else reason = null;
             return reason == null;
@@ -236,8 +239,14 @@ namespace JalviNor.RtScope.Views
 
         private List<RtSpScopeSignal> ActiveSignals() => Chart.Signals.Where(s => s.IsUsed && s.IsActive).ToList();
 
-        /// <summary>0행은 TIME, 1행부터 신호. 예: 신호 2개, 2000샘플 → "SPDCBUF(3)(2000)".</summary>
-        private static string BuildDecl(int signalCount, int sampleCount) => $"{BufferName}({signalCount + 1})({sampleCount})";
+        /// <summary>0행은 TIME, 1행부터 신호. 예: 신호 2개, 링 3000열 → "SPDCBUF(3)(3000)".</summary>
+        private static string BuildDecl(int signalCount, int columns) => $"{BufferName}({signalCount + 1})({columns})";
+
+        /// <summary>
+        /// 링 열 수: 버스트에 Stop 여유의 두 배를 더한다. 여유 동안(대기가 여유를 넘겨도) 들어오는
+        /// 샘플이 버스트 앞부분을 덮어쓰지 않는다. 예: 0.05ms, 2000샘플 → 2000 + 2000 = 4000열.
+        /// </summary>
+        private int RingColumns(int sampleCount) => sampleCount + (int)Math.Ceiling(2 * StopMarginMs / GlobalSettings.SpPeriodMs);
 
         private async void BtnSpStart_Click(object sender, RoutedEventArgs e)
             => await RunAsync(GlobalSettings.SpSampleCount, GlobalSettings.SpContinuousRun, null, CancellationToken.None, showErrors: true);
@@ -253,7 +262,7 @@ namespace JalviNor.RtScope.Views
             var signals = ActiveSignals();
             string error = null;
             if (!CanStart(sampleCount, out error)
-                || !RtBufferCoordinator.Instance.EnsureDeclared(RtBufferOwner.SP, BuildDecl(signals.Count, sampleCount), false, out error)
+                || !RtBufferCoordinator.Instance.EnsureDeclared(RtBufferOwner.SP, BuildDecl(signals.Count, RingColumns(sampleCount)), false, out error)
                 || !RtBufferCoordinator.Instance.TryBeginCollection(RtBufferOwner.SP, out error))
             {
                 SetStatus(error.Replace("\n", " "));
@@ -263,6 +272,21 @@ namespace JalviNor.RtScope.Views
 
             _running = true;
             _runCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            // Without a database SaveSpRecord keeps nothing, so one is created first, as the MPU view does.
+            if (!RtScopeRecordDbService.Instance.IsDatabaseSelected)
+            {
+                try
+                {
+                    string autoPath = RtScopeRecordDbService.BuildNewDbPath(RtScopeRecordDbService.GetDataDirectory());
+                    RtScopeRecordDbService.Instance.SelectDatabase(autoPath);
+                    RtScopeConfigService.Instance.SetLastDatabasePath(autoPath);
+                }
+                catch (Exception ex)
+                {
+                    SetStatus("DB 자동 생성 실패(측정은 계속 진행됩니다): " + ex.Message);
+                    if (showErrors) MessageBox.Show("DB 자동 생성 실패(측정은 계속 진행됩니다):\n" + ex.Message, DisplayName, MessageBoxButton.OK, MessageBoxImage.Warning);
+                }
+            }
             RtScopeRecordDbService.Instance.LockDatabaseSwitch();
             UpdateToolbar();
             RtSpMeasurementRecord pending = null;
@@ -275,7 +299,7 @@ namespace JalviNor.RtScope.Views
                     onStarted = null;
                     if (record == null) break;
                     collected = true;
-                    if (!continuous || GlobalSettings.SpContinuousSaveEveryRun) CommitRecord(record);
+                    if (!continuous || (GlobalSettings.SpContinuousSaveEveryRun && !record.IsEarlyStopped)) CommitRecord(record);
                     else if (!record.IsEarlyStopped) pending = record;
                     if (!continuous || _runCts.IsCancellationRequested) break;
                     await Task.Delay(TimeSpan.FromSeconds(GlobalSettings.SpContinueDelaySec), _runCts.Token);
@@ -306,7 +330,8 @@ namespace JalviNor.RtScope.Views
             // then fail on the disconnected manager instead of throwing.
             AcsManager acs = _acsManager;
             int rows = signals.Count + 1;
-            if (!acs.FillArray(0.0, BufferName, 0, rows - 1, 0, sampleCount - 1))
+            int columns = RingColumns(sampleCount);
+            if (!acs.FillArray(0.0, BufferName, 0, rows - 1, 0, columns - 1))
             {
                 SetStatus("SP 버퍼 초기화(FILL) 실패: " + acs.GetLastErrorString());
                 RtBufferCoordinator.Instance.ForgetDeclaration(RtBufferOwner.SP);
@@ -315,8 +340,13 @@ namespace JalviNor.RtScope.Views
 
             if (TriggerSettings.Enabled)
             {
-                var result = await ExternalTriggerPoller.WaitAsync(acs, TriggerSettings.Condition.Clone(),
+                // Armed first (the first read is the edge baseline), then the step's action runs,
+                // so an action that raises the trigger is not waited for.
+                var wait = ExternalTriggerPoller.WaitAsync(acs, TriggerSettings.Condition.Clone(),
                     new Progress<string>(SetStatus), ct, "Trigger Armed (SP)");
+                onStarted?.Invoke();
+                onStarted = null;
+                var result = await wait;
                 if (result.Outcome != ExternalTriggerOutcome.Fired)
                 {
                     if (result.Message != null) SetStatus(result.Message);
@@ -329,7 +359,7 @@ namespace JalviNor.RtScope.Views
             string sessionId = RtBufferCoordinator.Instance.CurrentRtSessionId;
             double t0Before = acs.ReadRealScalar("TIME", out double before) ? before : double.NaN;
             string variables = "TIME\r" + string.Join("\r", signals.Select(s => s.SpVariableName));
-            if (!acs.StartDataCollectionCyclic(BufferName, sampleCount, GlobalSettings.SpPeriodMs, variables))
+            if (!acs.StartDataCollectionCyclic(BufferName, columns, GlobalSettings.SpPeriodMs, variables))
             {
                 SetStatus("SP 수집 시작 실패: " + acs.GetLastErrorString());
                 return null;
@@ -339,19 +369,18 @@ namespace JalviNor.RtScope.Views
             SetStatus("Collecting");
 
             // The burst lasts sampleCount periods; a short margin lets the last sample land.
-            try { await Task.Delay(TimeSpan.FromMilliseconds(sampleCount * GlobalSettings.SpPeriodMs + 50), ct); }
+            try { await Task.Delay(TimeSpan.FromMilliseconds(sampleCount * GlobalSettings.SpPeriodMs + StopMarginMs), ct); }
             catch (OperationCanceledException) { }
             acs.StopDataCollection(BufferName);
-            if (!acs.ReadVariableAsMatrix(BufferName, 0, rows - 1, 0, sampleCount - 1, out double[,] buffer))
+            if (!acs.ReadVariableAsMatrix(BufferName, 0, rows - 1, 0, columns - 1, out double[,] buffer))
             {
                 SetStatus("SP 버퍼 읽기 실패: " + acs.GetLastErrorString());
                 return null;
             }
 
-            // Row 0 holds TIME. Columns are put in time order because the ring may have wrapped
-            // during the margin; columns never written keep the 0 from FILL and end up as trailing
-            // zeros of an early-stopped record.
-            var order = Enumerable.Range(0, sampleCount).Where(c => buffer[0, c] > 0).OrderBy(c => buffer[0, c]).ToList();
+            // Row 0 holds TIME. The record keeps the first sampleCount samples at or after t0; an
+            // early-stopped record ends in zeros.
+            var order = RtSpMeasurementRecord.SelectBurstColumns(buffer, sampleCount, t0Before);
             var record = new RtSpMeasurementRecord
             {
                 TotalSamples = sampleCount,
