@@ -52,8 +52,10 @@ namespace JalviNor.RtScope.Views
                 }
             };
 
-            // Content view -> analysis view (record-group renames are persisted by content view).
+            // Content and SP views -> analysis view (record-group renames are persisted by those views).
             this.ContentView.RecordGroupRenamed +=
+                (s, e) => this.AnalysisView.RefreshRecordGroups();
+            this.SpScopeView.RecordGroupRenamed +=
                 (s, e) => this.AnalysisView.RefreshRecordGroups();
 
             // Database switch / reset broadcast -> reload records + group list.

@@ -1,12 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.ComponentModel;
 using System.Data;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using JalviNor.Controller;
 using JalviNor.RtScope.Models;
 using JalviNor.RtScope.Services;
@@ -34,6 +36,12 @@ namespace JalviNor.RtScope.Views
         private bool _running;
         private CancellationTokenSource _runCts;
         private RtSpTriggerOptionWindow _triggerOptionWindow;
+        /// <summary>그리드에서 고른 레코드와, 차트가 보여 주는 레코드(ShownRecord).</summary>
+        private RtSpMeasurementRecord _selectedRecord, _shownRecord;
+        private readonly ScopeCursorPair _cursor = new ScopeCursorPair();
+        /// <summary>Preview 의 두 선: 그 사이가 SP 차트에 보이는 구간이다.</summary>
+        private readonly ScopeCursorPair _previewSpan = new ScopeCursorPair();
+        private bool _isLoadingRecordTransform;
 
         public RtSpScopeGlobalSettings GlobalSettings { get; } = new RtSpScopeGlobalSettings();
         public RtSpTriggerSettings TriggerSettings { get; } = new RtSpTriggerSettings();
@@ -53,10 +61,23 @@ namespace JalviNor.RtScope.Views
             for (int i = 1; i <= ChannelSlots; i++)
                 AddSlot(new RtSpScopeSignal { ChannelIndex = i });
             ScopeVisuals.ApplyThemeToPlot(SpPlot, ThemeService.CurrentTheme);
+            ScopeVisuals.ApplyThemeToPlot(SpPreviewPlot, ThemeService.CurrentTheme);
+            SpRecords.CollectionChanged += OnSpRecordsCollectionChanged;
+            SpRecordsGrid.EndGrouping += (s, e) => UpdateSpRecordCheckability();
+            SpPlot.MouseDown += (s, e) => { if (_cursor.TryBeginDrag(SpPlot, e.GetPosition(SpPlot))) e.Handled = true; };
+            SpPlot.MouseMove += SpPlot_MouseMove;
+            SpPlot.MouseUp += (s, e) => _cursor.EndDrag(SpPlot);
+            SpPreviewPlot.MouseDown += (s, e) => { if (_previewSpan.TryBeginDrag(SpPreviewPlot, e.GetPosition(SpPreviewPlot))) e.Handled = true; };
+            SpPreviewPlot.MouseMove += SpPreviewPlot_MouseMove;
+            SpPreviewPlot.MouseUp += (s, e) => _previewSpan.EndDrag(SpPreviewPlot);
 
             GlobalSettings.PropertyChanged += (s, e) =>
             {
-                if (e.PropertyName == nameof(RtSpScopeGlobalSettings.SpXAxisMode)) PlotRecord(LstSpRecords.SelectedItem as RtSpMeasurementRecord);
+                string name = e.PropertyName;
+                if (name == nameof(RtSpScopeGlobalSettings.SpVariableDecimalPlaces)) ApplySpDataViewDecimalFormat();
+                else if (name == nameof(RtSpScopeGlobalSettings.SpXAxisMode) || name.StartsWith("SpPreview")
+                         || (name.StartsWith("SpCursor") && name != nameof(RtSpScopeGlobalSettings.SpCursorValueDecimalPlaces)))
+                    PlotRecords();
                 SaveSpSettings();
             };
             TriggerSettings.PropertyChanged += (s, e) => SaveSpSettings();
@@ -70,8 +91,20 @@ namespace JalviNor.RtScope.Views
 
         private void AddSlot(RtSpScopeSignal signal)
         {
-            signal.PropertyChanged += (s, e) => SaveSpSettings();
+            signal.PropertyChanged += OnSpSignalPropertyChanged;
             Chart.Signals.Add(signal);
+        }
+
+        private void OnSpSignalPropertyChanged(object sender, PropertyChangedEventArgs e)
+        {
+            // Cursor readings are not settings, and a record's transform being loaded is no edit.
+            if (e.PropertyName is nameof(ScopeSignalBase.CursorA) or nameof(ScopeSignalBase.CursorB) or nameof(ScopeSignalBase.CursorDiff)
+                or nameof(ScopeSignalBase.MaxValue) or nameof(ScopeSignalBase.MinValue) || _isLoadingRecordTransform) return;
+            SaveSpSettings();
+            if (e.PropertyName == nameof(RtSpScopeSignal.Scale) || e.PropertyName == nameof(RtSpScopeSignal.Offset))
+                PersistRecordSignalTransform((RtSpScopeSignal)sender);
+            else UpdateSpRecordCheckability();
+            PlotRecords();
         }
 
         #region 호스트(RtScopeMainView) 연동
@@ -100,20 +133,36 @@ namespace JalviNor.RtScope.Views
             SetStatus("통신 미연결");
         }
 
-        public void SetTheme(string themeName) => ScopeVisuals.ApplyThemeToPlot(SpPlot, themeName);
+        public void SetTheme(string themeName)
+        {
+            ScopeVisuals.ApplyThemeToPlot(SpPlot, themeName);
+            ScopeVisuals.ApplyThemeToPlot(SpPreviewPlot, themeName);
+        }
 
         public void ShutdownCleanup() => StopRun();
 
         public void ClearSpRecordsForDatabaseSwitch()
         {
+            // Clear raises no removed items, so the records are unsubscribed first.
+            foreach (var r in SpRecords) r.PropertyChanged -= OnSpRecordPropertyChanged;
             SpRecords.Clear();
-            PlotRecord(null);
+            _selectedRecord = null;
+            SetSpDataView(null);
+            PlotRecords();
         }
 
         public void ApplyLoadedSpRecords(List<RtSpMeasurementRecord> records)
         {
             if (records == null) return;
-            foreach (var r in records) SpRecords.Add(r);
+            SpRecordsGrid.BeginDataUpdate();
+            try
+            {
+                foreach (var r in records) SpRecords.Add(r);
+            }
+            finally
+            {
+                SpRecordsGrid.EndDataUpdate();
+            }
         }
 
         #endregion
@@ -420,7 +469,11 @@ namespace JalviNor.RtScope.Views
                 MessageBox.Show("레코드 DB 저장 실패:\n" + ex.Message, DisplayName, MessageBoxButton.OK, MessageBoxImage.Warning);
             }
             SpRecords.Add(record);
-            LstSpRecords.SelectedItem = record;
+            // Only the new record stays shown, as in the MPU view.
+            foreach (var r in SpRecords)
+                if (r != record) r.IsVisible = false;
+            SpRecordsGrid.CurrentItem = record;
+            PlotRecords();
         }
 
         #endregion
@@ -431,42 +484,199 @@ namespace JalviNor.RtScope.Views
         {
             BtnSpStart.IsEnabled = IsConnected && !_running && !_externalControlActive;
             BtnSpStop.IsEnabled = _running;
+            UpdateSpRecordCheckability();
         }
 
         private void SetStatus(string text) => TxtSpStatus.Text = text;
 
-        private void LstSpRecords_SelectionChanged(object sender, SelectionChangedEventArgs e)
-            => PlotRecord(LstSpRecords.SelectedItem as RtSpMeasurementRecord);
-
-        /// <summary>레코드의 신호를 스케일/오프셋을 적용한 값으로 그린다. X축은 설정에 따라 시간(s) 또는 샘플 번호.</summary>
-        private void PlotRecord(RtSpMeasurementRecord record)
+        /// <summary>
+        /// 보이는(Show) 레코드를 모두 그린다. 보여 줄 레코드(ShownRecord)만 색·굵기·범례를 갖고 나머지는 흐리게,
+        /// 값은 스케일/오프셋을 적용한 값. X축은 설정에 따라 시간(s) 또는 샘플 번호. 커서 A/B 와 Preview 도 다시 만든다.
+        /// </summary>
+        private void PlotRecords()
         {
+            RtSpMeasurementRecord shown = ShownRecord();
+            if (!ReferenceEquals(shown, _shownRecord))
+            {
+                _shownRecord = shown;
+                LoadRecordTransformIntoSignals(shown);
+            }
+            bool byIndex = GlobalSettings.SpXAxisMode == "Index";
             ScottPlot.Plot plot = SpPlot.Plot;
             plot.Clear();
-            if (record != null)
+            // Dimmed records first, so the shown one is drawn above them.
+            foreach (var record in SpRecords.Where(r => r.IsVisible && r != shown))
+                AddRecordSignals(plot, record, byIndex, false);
+            if (shown != null)
             {
-                if (record.IsDataPending)
-                {
-                    try { RtScopeRecordDbService.Instance.LoadSpRecordData(record); }
-                    catch (Exception ex) { SetStatus("레코드 읽기 실패: " + ex.Message); }
-                }
-                bool byIndex = GlobalSettings.SpXAxisMode == "Index";
-                for (int i = 0; i < record.SignalData.Count; i++)
-                {
-                    var sig = plot.Add.Signal(record.GetDisplaySignalData(i), byIndex ? 1.0 : record.PeriodMs / 1000.0);
-                    sig.LegendText = SignalName(record, i);
-                    if (i < record.SignalColors.Count) ScopeVisuals.ApplySignalColor(sig, record.SignalColors[i]);
-                    if (i < record.SignalLineWidths.Count) sig.LineWidth = record.SignalLineWidths[i];
-                    if (i < record.SignalYAxes.Count && AnalysisAxis.IsRight(record.SignalYAxes[i])) sig.Axes.YAxis = plot.Axes.Right;
-                }
+                AddRecordSignals(plot, shown, byIndex, true);
                 plot.XLabel(byIndex ? "Sample" : "Time (s)");
                 plot.ShowLegend();
             }
             plot.Title(Chart.Title);
             ScopeVisuals.ClearUnusedRightAxis(plot);
             plot.Axes.AutoScale();
+            // Clear dropped the cursor lines; they come back over the shown record.
+            _cursor.Discard();
+            if (shown != null)
+            {
+                _cursor.Create(SpPlot, Chart.R1, Chart.R2, GlobalSettings.SpCursorLineWidth,
+                    ScopeVisuals.ToLinePattern(GlobalSettings.SpCursorLineStyle), GlobalSettings.SpCursorLabelBold);
+                UpdateCursorLabels();
+            }
+            UpdateSpCursorValues();
+            PlotPreview(shown, byIndex);
             SpPlot.Refresh();
         }
+
+        /// <summary>그리드에서 고른 레코드가 보이면 그것, 아니면 가장 최근의 보이는 레코드(없으면 null).</summary>
+        private RtSpMeasurementRecord ShownRecord()
+            => _selectedRecord != null && _selectedRecord.IsVisible && SpRecords.Contains(_selectedRecord)
+                ? _selectedRecord
+                : SpRecords.Where(r => r.IsVisible).OrderByDescending(r => r.RecordedAt).FirstOrDefault();
+
+        /// <summary>레코드의 신호를 그린다(꺼진 신호 제외).</summary>
+        private void AddRecordSignals(ScottPlot.Plot plot, RtSpMeasurementRecord record, bool byIndex, bool highlighted)
+        {
+            for (int i = 0; i < record.SignalData.Count; i++)
+            {
+                string name = SignalName(record, i);
+                if (IsSignalOff(name)) continue;
+                var sig = plot.Add.Signal(record.GetDisplaySignalData(i), byIndex ? 1.0 : record.PeriodMs / 1000.0);
+                if (i < record.SignalYAxes.Count && AnalysisAxis.IsRight(record.SignalYAxes[i])) sig.Axes.YAxis = plot.Axes.Right;
+                if (!highlighted)
+                {
+                    sig.LegendText = "";
+                    sig.Color = ScopeVisuals.DimmedSignal;
+                    sig.LineWidth = ScopeVisuals.DimmedLineWidth;
+                    continue;
+                }
+                sig.LegendText = name;
+                if (i < record.SignalColors.Count) ScopeVisuals.ApplySignalColor(sig, record.SignalColors[i]);
+                if (i < record.SignalLineWidths.Count) sig.LineWidth = record.SignalLineWidths[i];
+            }
+        }
+
+        /// <summary>On 을 끈 신호 행과 이름이 같은 신호는 그리지 않는다.</summary>
+        private bool IsSignalOff(string name) => Chart.Signals.Any(s => !s.IsActive && s.SpVariableName == name);
+
+        /// <summary>레코드에서 이름(axes[N].key)이 같은 신호의 번호, 없으면 -1.</summary>
+        private static int IndexOfSignal(RtSpMeasurementRecord record, string name)
+            => Enumerable.Range(0, record.SignalData.Count).FirstOrDefault(i => SignalName(record, i) == name, -1);
+
+        #region 커서 A/B
+
+        private void SpPlot_MouseMove(object sender, MouseEventArgs e)
+        {
+            Point position = e.GetPosition(SpPlot);
+            if (!_cursor.TryDrag(SpPlot, position, out _))
+            {
+                _cursor.UpdateHoverCursor(SpPlot, position);
+                return;
+            }
+            Chart.R1 = _cursor.PositionA;
+            Chart.R2 = _cursor.PositionB;
+            UpdateCursorLabels();
+            UpdateSpCursorValues();
+            SpPlot.Refresh();
+        }
+
+        private void UpdateCursorLabels() => _cursor.SetLabels(Chart.R1, Chart.R2, "F" + GlobalSettings.SpCursorTimeDecimalPlaces);
+
+        /// <summary>신호 행마다 보여 주는 레코드의 같은 이름 신호에서 커서 A/B 값과 최대·최소(표시값)를 읽는다. 없으면 0.</summary>
+        private void UpdateSpCursorValues()
+        {
+            RtSpMeasurementRecord record = _shownRecord;
+            foreach (var sig in Chart.Signals)
+            {
+                double[] data = record == null ? null : record.GetDisplaySignalData(IndexOfSignal(record, sig.SpVariableName));
+                if (data == null || data.Length == 0)
+                {
+                    sig.CursorA = sig.CursorB = sig.MaxValue = sig.MinValue = 0;
+                    continue;
+                }
+                double step = GlobalSettings.SpXAxisMode == "Index" ? 1.0 : record.PeriodMs / 1000.0;
+                sig.CursorA = data[SampleAt(data, step, Chart.R1)];
+                sig.CursorB = data[SampleAt(data, step, Chart.R2)];
+                sig.MaxValue = data.Max();
+                sig.MinValue = data.Min();
+            }
+        }
+
+        /// <summary>x 에 가장 가까운 샘플 번호, 양 끝으로 잘린다. 예: 0.0126s, 간격 0.001s → 13.</summary>
+        private static int SampleAt(double[] data, double step, double x)
+            => Math.Max(0, Math.Min(data.Length - 1, (int)Math.Round(x / step)));
+
+        #endregion
+
+        #region Preview
+
+        /// <summary>Preview 에 보여 주는 레코드 전체를 그리고, SP 차트에 보이는 구간에 두 선을 놓는다.</summary>
+        private void PlotPreview(RtSpMeasurementRecord shown, bool byIndex)
+        {
+            ScottPlot.Plot preview = SpPreviewPlot.Plot;
+            preview.Clear();
+            _previewSpan.Discard();
+            if (shown != null && GlobalSettings.SpPreviewVisible)
+            {
+                AddRecordSignals(preview, shown, byIndex, true);
+                ScopeVisuals.ClearUnusedRightAxis(preview);
+                preview.Axes.AutoScale();
+                ScottPlot.AxisLimits limits = SpPlot.Plot.Axes.GetLimits();
+                _previewSpan.Create(SpPreviewPlot, limits.Left, limits.Right, 1, ScottPlot.LinePattern.Solid, false);
+            }
+            SpPreviewPlot.Refresh();
+        }
+
+        /// <summary>Preview 의 선을 끌면 SP 차트의 X 범위가 두 선 사이가 된다. SpPreviewAutoY 면 Y 도 그 구간의 값 범위로.</summary>
+        private void SpPreviewPlot_MouseMove(object sender, MouseEventArgs e)
+        {
+            Point position = e.GetPosition(SpPreviewPlot);
+            if (!_previewSpan.TryDrag(SpPreviewPlot, position, out _))
+            {
+                _previewSpan.UpdateHoverCursor(SpPreviewPlot, position);
+                return;
+            }
+            double left = Math.Min(_previewSpan.PositionA, _previewSpan.PositionB);
+            double right = Math.Max(_previewSpan.PositionA, _previewSpan.PositionB);
+            if (right > left)
+            {
+                SpPlot.Plot.Axes.SetLimitsX(left, right);
+                if (GlobalSettings.SpPreviewAutoY && _shownRecord != null)
+                {
+                    FitYToSpan(_shownRecord, left, right, false);
+                    FitYToSpan(_shownRecord, left, right, true);
+                }
+                SpPlot.Refresh();
+            }
+            SpPreviewPlot.Refresh();
+        }
+
+        /// <summary>왼쪽(또는 오른쪽) Y축을 그 축의 그려진 신호가 [left, right] 구간에서 갖는 값 범위에 맞춘다.</summary>
+        private void FitYToSpan(RtSpMeasurementRecord record, double left, double right, bool rightAxis)
+        {
+            double step = GlobalSettings.SpXAxisMode == "Index" ? 1.0 : record.PeriodMs / 1000.0;
+            double min = double.MaxValue, max = double.MinValue;
+            for (int i = 0; i < record.SignalData.Count; i++)
+            {
+                bool onRight = i < record.SignalYAxes.Count && AnalysisAxis.IsRight(record.SignalYAxes[i]);
+                string name = SignalName(record, i);
+                if (onRight != rightAxis || IsSignalOff(name)) continue;
+                double[] data = record.GetDisplaySignalData(i);
+                for (int k = Math.Max(0, (int)Math.Ceiling(left / step)); k < data.Length && k * step <= right; k++)
+                {
+                    min = Math.Min(min, data[k]);
+                    max = Math.Max(max, data[k]);
+                }
+            }
+            // A flat or empty span keeps the axis as it is.
+            if (max > min) SpPlot.Plot.Axes.SetLimitsY(min, max, rightAxis ? SpPlot.Plot.Axes.Right : SpPlot.Plot.Axes.Left);
+        }
+
+        #endregion
+
+        private void BtnSpXAxisToggle_Click(object sender, RoutedEventArgs e)
+            => GlobalSettings.SpXAxisMode = GlobalSettings.SpXAxisMode == "Index" ? "Time" : "Index";
 
         private void BtnSpTriggerOption_Click(object sender, RoutedEventArgs e)
         {
