@@ -70,6 +70,7 @@ namespace JalviNor.RtScope.Views
             SpPreviewPlot.MouseDown += (s, e) => { if (_previewSpan.TryBeginDrag(SpPreviewPlot, e.GetPosition(SpPreviewPlot))) e.Handled = true; };
             SpPreviewPlot.MouseMove += SpPreviewPlot_MouseMove;
             SpPreviewPlot.MouseUp += (s, e) => _previewSpan.EndDrag(SpPreviewPlot);
+            UpdateSpGroupInfo();
 
             GlobalSettings.PropertyChanged += (s, e) =>
             {
