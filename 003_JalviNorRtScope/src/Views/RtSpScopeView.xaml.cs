@@ -310,9 +310,11 @@ namespace JalviNor.RtScope.Views
         private async Task<bool> RunAsync(int sampleCount, bool continuous, Action onStarted, CancellationToken ct, bool showErrors)
         {
             var signals = ActiveSignals();
+            // Fixed for the whole run: a period changed during a Continue run does not resize the declared ring.
+            int columns = RingColumns(sampleCount);
             string error = null;
             if (!CanStart(sampleCount, out error)
-                || !RtBufferCoordinator.Instance.EnsureDeclared(RtBufferOwner.SP, BuildDecl(signals.Count, RingColumns(sampleCount)), false, out error)
+                || !RtBufferCoordinator.Instance.EnsureDeclared(RtBufferOwner.SP, BuildDecl(signals.Count, columns), false, out error)
                 || !RtBufferCoordinator.Instance.TryBeginCollection(RtBufferOwner.SP, out error))
             {
                 SetStatus(error.Replace("\n", " "));
@@ -345,7 +347,7 @@ namespace JalviNor.RtScope.Views
             {
                 while (true)
                 {
-                    var record = await CollectOnceAsync(signals, sampleCount, onStarted, _runCts.Token);
+                    var record = await CollectOnceAsync(signals, sampleCount, columns, onStarted, _runCts.Token);
                     onStarted = null;
                     if (record == null) break;
                     collected = true;
@@ -374,13 +376,12 @@ namespace JalviNor.RtScope.Views
         }
 
         /// <summary>버퍼를 비우고, Trigger 가 켜져 있으면 조건을 기다린 뒤, sampleCount 개를 수집해 레코드로 만든다. 실패·취소면 null.</summary>
-        private async Task<RtSpMeasurementRecord> CollectOnceAsync(List<RtSpScopeSignal> signals, int sampleCount, Action onStarted, CancellationToken ct)
+        private async Task<RtSpMeasurementRecord> CollectOnceAsync(List<RtSpScopeSignal> signals, int sampleCount, int columns, Action onStarted, CancellationToken ct)
         {
             // Held locally: a disconnect during the burst clears _acsManager, and the reads below
             // then fail on the disconnected manager instead of throwing.
             AcsManager acs = _acsManager;
             int rows = signals.Count + 1;
-            int columns = RingColumns(sampleCount);
             if (!acs.FillArray(0.0, BufferName, 0, rows - 1, 0, columns - 1))
             {
                 SetStatus("SP 버퍼 초기화(FILL) 실패: " + acs.GetLastErrorString());
