@@ -267,7 +267,7 @@ namespace JalviNor.RtScope.Views
             else if (sampleCount <= 0) reason = DisplayName + ": 샘플 수가 0 이하입니다";
             else if (TriggerSettings.Enabled && string.IsNullOrWhiteSpace(TriggerSettings.Condition.VariableName))
                 reason = DisplayName + ": Trigger 변수명이 비어 있습니다";
-            else if (!RtBufferCoordinator.Instance.CanStart(RtBufferOwner.SP, BuildDecl(signals.Count, RingColumns(sampleCount)), out string busy))
+            else if (!RtBufferCoordinator.Instance.CanStart(RtBufferOwner.SP, BuildDecl(signals.Count, RingColumns(sampleCount, GlobalSettings.SpPeriodMs)), out string busy))
                 reason = DisplayName + ": " + busy;
             else reason = null;
             return reason == null;
@@ -296,7 +296,7 @@ namespace JalviNor.RtScope.Views
         /// 링 열 수: 버스트에 Stop 여유의 두 배를 더한다. 여유 동안(대기가 여유를 넘겨도) 들어오는
         /// 샘플이 버스트 앞부분을 덮어쓰지 않는다. 예: 0.05ms, 2000샘플 → 2000 + 2000 = 4000열.
         /// </summary>
-        private int RingColumns(int sampleCount) => sampleCount + (int)Math.Ceiling(2 * StopMarginMs / GlobalSettings.SpPeriodMs);
+        private static int RingColumns(int sampleCount, double periodMs) => sampleCount + (int)Math.Ceiling(2 * StopMarginMs / periodMs);
 
         private async void BtnSpStart_Click(object sender, RoutedEventArgs e)
             => await RunAsync(GlobalSettings.SpSampleCount, GlobalSettings.SpContinuousRun, null, CancellationToken.None, showErrors: true);
@@ -311,7 +311,8 @@ namespace JalviNor.RtScope.Views
         {
             var signals = ActiveSignals();
             // Fixed for the whole run: a period changed during a Continue run does not resize the declared ring.
-            int columns = RingColumns(sampleCount);
+            double periodMs = GlobalSettings.SpPeriodMs;
+            int columns = RingColumns(sampleCount, periodMs);
             string error = null;
             if (!CanStart(sampleCount, out error)
                 || !RtBufferCoordinator.Instance.EnsureDeclared(RtBufferOwner.SP, BuildDecl(signals.Count, columns), false, out error)
@@ -347,7 +348,7 @@ namespace JalviNor.RtScope.Views
             {
                 while (true)
                 {
-                    var record = await CollectOnceAsync(signals, sampleCount, columns, onStarted, _runCts.Token);
+                    var record = await CollectOnceAsync(signals, sampleCount, columns, periodMs, onStarted, _runCts.Token);
                     onStarted = null;
                     if (record == null) break;
                     collected = true;
@@ -376,7 +377,7 @@ namespace JalviNor.RtScope.Views
         }
 
         /// <summary>버퍼를 비우고, Trigger 가 켜져 있으면 조건을 기다린 뒤, sampleCount 개를 수집해 레코드로 만든다. 실패·취소면 null.</summary>
-        private async Task<RtSpMeasurementRecord> CollectOnceAsync(List<RtSpScopeSignal> signals, int sampleCount, int columns, Action onStarted, CancellationToken ct)
+        private async Task<RtSpMeasurementRecord> CollectOnceAsync(List<RtSpScopeSignal> signals, int sampleCount, int columns, double periodMs, Action onStarted, CancellationToken ct)
         {
             // Held locally: a disconnect during the burst clears _acsManager, and the reads below
             // then fail on the disconnected manager instead of throwing.
@@ -410,7 +411,7 @@ namespace JalviNor.RtScope.Views
             string sessionId = RtBufferCoordinator.Instance.CurrentRtSessionId;
             double t0Before = acs.ReadRealScalar("TIME", out double before) ? before : double.NaN;
             string variables = "TIME\r" + string.Join("\r", signals.Select(s => s.SpVariableName));
-            if (!acs.StartDataCollectionCyclic(BufferName, columns, GlobalSettings.SpPeriodMs, variables))
+            if (!acs.StartDataCollectionCyclic(BufferName, columns, periodMs, variables))
             {
                 SetStatus("SP 수집 시작 실패: " + acs.GetLastErrorString());
                 return null;
@@ -420,7 +421,7 @@ namespace JalviNor.RtScope.Views
             SetStatus("Collecting");
 
             // The burst lasts sampleCount periods; a short margin lets the last sample land.
-            try { await Task.Delay(TimeSpan.FromMilliseconds(sampleCount * GlobalSettings.SpPeriodMs + StopMarginMs), ct); }
+            try { await Task.Delay(TimeSpan.FromMilliseconds(sampleCount * periodMs + StopMarginMs), ct); }
             catch (OperationCanceledException) { }
             acs.StopDataCollection(BufferName);
             if (!acs.ReadVariableAsMatrix(BufferName, 0, rows - 1, 0, columns - 1, out double[,] buffer))
@@ -435,7 +436,7 @@ namespace JalviNor.RtScope.Views
             var record = new RtSpMeasurementRecord
             {
                 TotalSamples = sampleCount,
-                PeriodMs = GlobalSettings.SpPeriodMs,
+                PeriodMs = periodMs,
                 SpIndex = signals[0].SpIndex,
                 IsEarlyStopped = order.Count < sampleCount,
                 SessionId = sessionId,
