@@ -78,9 +78,7 @@ namespace JalviNor.RtScope.Services
             {
                 try
                 {
-                    string autoPath = RtScopeRecordDbService.BuildNewDbPath(RtScopeRecordDbService.GetDataDirectory());
-                    RtScopeRecordDbService.Instance.SelectDatabase(autoPath);
-                    RtScopeConfigService.Instance.SetLastDatabasePath(autoPath);
+                    RtScopeRecordDbService.SelectAutoCreatedDatabase();
                 }
                 catch (Exception ex)
                 {

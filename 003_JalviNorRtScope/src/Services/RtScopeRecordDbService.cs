@@ -328,6 +328,17 @@ namespace JalviNor.RtScope.Services
             return Convert.ToInt32(cmd.ExecuteScalar());
         }
 
+        /// <summary>
+        /// With no database selected, a measurement creates one in the data directory, selects it
+        /// and remembers it as the last database. Failures throw; each caller reports them its way.
+        /// </summary>
+        public static void SelectAutoCreatedDatabase()
+        {
+            string autoPath = BuildNewDbPath(GetDataDirectory());
+            Instance.SelectDatabase(autoPath);
+            RtScopeConfigService.Instance.SetLastDatabasePath(autoPath);
+        }
+
         /// <summary>충돌하지 않는 새 DB 파일 경로 생성 (예: RtScope_20260614.db, 중복 시 _2 등 추가)</summary>
         public static string BuildNewDbPath(string dataDir)
         {

@@ -366,9 +366,7 @@ namespace JalviNor.RtScope.Views
                 // without it.
                 try
                 {
-                    string autoPath = RtScopeRecordDbService.BuildNewDbPath(RtScopeRecordDbService.GetDataDirectory());
-                    RtScopeRecordDbService.Instance.SelectDatabase(autoPath);
-                    RtScopeConfigService.Instance.SetLastDatabasePath(autoPath);
+                    RtScopeRecordDbService.SelectAutoCreatedDatabase();
                 }
                 catch (Exception ex)
                 {

@@ -330,9 +330,7 @@ namespace JalviNor.RtScope.Views
             {
                 try
                 {
-                    string autoPath = RtScopeRecordDbService.BuildNewDbPath(RtScopeRecordDbService.GetDataDirectory());
-                    RtScopeRecordDbService.Instance.SelectDatabase(autoPath);
-                    RtScopeConfigService.Instance.SetLastDatabasePath(autoPath);
+                    RtScopeRecordDbService.SelectAutoCreatedDatabase();
                 }
                 catch (Exception ex)
                 {
