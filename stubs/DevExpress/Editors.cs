@@ -1,6 +1,7 @@
 // STAND-IN for DevExpress.Xpf.Editors (not served here): editors over a plain TextBox / ComboBox, and the
 // column edit settings the grid stand-in reads when it builds its cells.
 using System.Collections;
+using System.Collections.Specialized;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
@@ -66,7 +67,10 @@ namespace DevExpress.Xpf.Editors
             Bind(_combo, ItemsControl.DisplayMemberPathProperty, DisplayMemberProperty);
             // With no ValueMember the selected value is the item itself.
             Bind(_combo, ComboBox.SelectedValuePathProperty, ValueMemberProperty);
-            Bind(_combo, ComboBox.SelectedValueProperty, EditValueProperty, BindingMode.TwoWay);
+            // The value belongs to the editor: a pick sets it, a cleared or replaced list leaves it, and the
+            // selection follows it again whenever it or the items change.
+            _combo.SelectionChanged += (s, e) => { if (_combo.SelectedItem != null) EditValue = _combo.SelectedValue; };
+            ((INotifyCollectionChanged)_combo.Items).CollectionChanged += (s, e) => SelectEditValue();
             Bind(_combo, ComboBox.IsEditableProperty, IsTextEditableProperty);
             Bind(_combo, ComboBox.IsReadOnlyProperty, IsReadOnlyProperty);
             Content = _combo;
@@ -76,6 +80,20 @@ namespace DevExpress.Xpf.Editors
         public bool IsTextEditable { get => (bool)GetValue(IsTextEditableProperty); set => SetValue(IsTextEditableProperty, value); }
         public string DisplayMember { get => (string)GetValue(DisplayMemberProperty); set => SetValue(DisplayMemberProperty, value); }
         public string ValueMember { get => (string)GetValue(ValueMemberProperty); set => SetValue(ValueMemberProperty, value); }
+
+        protected override void OnPropertyChanged(DependencyPropertyChangedEventArgs e)
+        {
+            base.OnPropertyChanged(e);
+            if (e.Property == EditValueProperty) SelectEditValue();
+        }
+
+        private void SelectEditValue()
+        {
+            if (_combo.SelectedItem != null && Equals(_combo.SelectedValue, EditValue)) return;
+            // Cleared first, so the combo looks the value up in its current items even when it already holds it.
+            _combo.SelectedValue = null;
+            _combo.SelectedValue = EditValue;
+        }
     }
 }
 

@@ -313,6 +313,7 @@ namespace JalviNor.ErrorMap.ViewModels
         /// </summary>
         public void ApplyGlobalSettings(int paramDecimalPlaces, int gridDecimalPlaces, int statusDecimalPlaces, int maxAxisCount)
         {
+            bool paramChanged = _paramDecimalPlaces != paramDecimalPlaces;
             _paramDecimalPlaces = paramDecimalPlaces;
             _gridDecimalPlaces = gridDecimalPlaces;
             _statusDecimalPlaces = statusDecimalPlaces;
@@ -322,6 +323,29 @@ namespace JalviNor.ErrorMap.ViewModels
             if (!newAxisItems.SequenceEqual(_axisItems))
             {
                 AxisItems = newAxisItems;
+            }
+            if (paramChanged)
+            {
+                // 파라미터 박스(ParamDecimalConverter) 재포맷
+                RaisePropertyChanged(() => TestXTargetPosition);
+                RaisePropertyChanged(() => TestYTargetPosition);
+                RaisePropertyChanged(() => TestZTargetPosition);
+                RaisePropertyChanged(() => XBase);
+                RaisePropertyChanged(() => XStep);
+                RaisePropertyChanged(() => YBase);
+                RaisePropertyChanged(() => YStep);
+                RaisePropertyChanged(() => TestXVelocity);
+                RaisePropertyChanged(() => TestXAccelDecel);
+                RaisePropertyChanged(() => TestXKillDecel);
+                RaisePropertyChanged(() => TestXJerk);
+                RaisePropertyChanged(() => TestYVelocity);
+                RaisePropertyChanged(() => TestYAccelDecel);
+                RaisePropertyChanged(() => TestYKillDecel);
+                RaisePropertyChanged(() => TestYJerk);
+                RaisePropertyChanged(() => TestZVelocity);
+                RaisePropertyChanged(() => TestZAccelDecel);
+                RaisePropertyChanged(() => TestZKillDecel);
+                RaisePropertyChanged(() => TestZJerk);
             }
             RaisePropertyChanged(() => GridDisplayFormat);
         }
