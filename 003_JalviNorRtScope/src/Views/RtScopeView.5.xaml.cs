@@ -497,6 +497,10 @@ namespace JalviNor.RtScope.Views
                 }
 
                 _totalAccumulated++;
+                if (_totalAccumulated >= _targetSamples)
+                {
+                    break;
+                }
             }
 
             return accepted;
