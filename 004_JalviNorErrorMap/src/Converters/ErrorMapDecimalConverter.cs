@@ -34,14 +34,16 @@ namespace JalviNor.ErrorMap.Converters
         {
             if (value is string s)
             {
-                // NumberStyles.Any accepts group separators too, so in a culture using a comma as
-                // decimal separator "1,5" reads as 1.5, while under the invariant fallback it
-                // would read as 15.
+                // The binding culture is read without group separators first, so in a culture
+                // using a comma as decimal separator "1.5" is not read as 15 but falls through to
+                // the invariant parse, while "1,5" reads as 1.5; grouped input such as "1.000,5"
+                // is read with the culture's separators last.
                 s = s.Trim();
                 // Parse with binding culture first; fall back to InvariantCulture so
                 // users can type either locale-style ("1,5") or invariant ("1.5").
-                if (double.TryParse(s, NumberStyles.Any, culture, out double r)) return r;
+                if (double.TryParse(s, NumberStyles.Any & ~NumberStyles.AllowThousands, culture, out double r)) return r;
                 if (double.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out r)) return r;
+                if (double.TryParse(s, NumberStyles.Any, culture, out r)) return r;
             }
             // Input that cannot be parsed yields no value.
             return DependencyProperty.UnsetValue;
