@@ -120,7 +120,7 @@ namespace JalviNor.ErrorMap.Services
                     sb.AppendLine($"ERRORMAPN1D{switchP} axis_{suffix}, zone_{suffix}, {cmdVarName}, {corrVarName}");
                     break;
                 case ErrorMapMode.Alignment:
-                    sb.AppendLine($"ERRORMAP1D/a{switchP} axis_{suffix}, zone_{suffix}, base_{suffix}, step_{suffix}, {corrVarName}, ref_{suffix}");
+                    sb.AppendLine($"ERRORMAP1D/{(usePSwitch ? "ap" : "a")} axis_{suffix}, zone_{suffix}, base_{suffix}, step_{suffix}, {corrVarName}, ref_{suffix}");
                     break;
             }
 
