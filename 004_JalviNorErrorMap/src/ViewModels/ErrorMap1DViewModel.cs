@@ -1187,18 +1187,17 @@ namespace JalviNor.ErrorMap.ViewModels
                     }
 
                 case ErrorMapMode.Alignment:
-                    // The :F6 format uses the current culture. Under a culture with a comma
-                    // decimal separator, this would mix up the argument list. The CSV export uses
-                    // InvariantCulture instead.
-                    cmd = $"ERRORMAPA1D{pSwFlag} {_axis},{Zone},{_scalingFactor:F6},{_scalingOffset:F6}";
+                    // The values are formatted with InvariantCulture, as in the CSV export, so a
+                    // comma decimal separator cannot mix up the argument list.
+                    cmd = $"ERRORMAPA1D{pSwFlag} {_axis},{Zone},{_scalingFactor.ToString("F6", CultureInfo.InvariantCulture)},{_scalingOffset.ToString("F6", CultureInfo.InvariantCulture)}";
                     break;
 
                 default: // Interval
                     // Interval mode sends Base and Step, and the controller builds the positions
                     // from them. The grid positions are not sent in this mode.
                     cmd = _useASwitch
-                        ? $"ERRORMAP1D{swFlag} {_axis},{Zone},{_baseVal:F6},{_step:F6},{_corrVarName},{_refAxis}"
-                        : $"ERRORMAP1D{swFlag} {_axis},{Zone},{_baseVal:F6},{_step:F6},{_corrVarName}";
+                        ? $"ERRORMAP1D{swFlag} {_axis},{Zone},{_baseVal.ToString("F6", CultureInfo.InvariantCulture)},{_step.ToString("F6", CultureInfo.InvariantCulture)},{_corrVarName},{_refAxis}"
+                        : $"ERRORMAP1D{swFlag} {_axis},{Zone},{_baseVal.ToString("F6", CultureInfo.InvariantCulture)},{_step.ToString("F6", CultureInfo.InvariantCulture)},{_corrVarName}";
                     break;
             }
 
