@@ -110,13 +110,13 @@ namespace JalviNor.ErrorMap.ViewModels
         public double XBase
         {
             get => _xBase;
-            set { if (SetProperty(ref _xBase, value, () => XBase)) RefreshPositionsAndTables(); }
+            set { SyncDataFromTables(); if (SetProperty(ref _xBase, value, () => XBase)) RefreshPositionsAndTables(); }
         }
 
         public double XStep
         {
             get => _xStep;
-            set { if (SetProperty(ref _xStep, value, () => XStep)) RefreshPositionsAndTables(); }
+            set { SyncDataFromTables(); if (SetProperty(ref _xStep, value, () => XStep)) RefreshPositionsAndTables(); }
         }
 
         public int XCount
@@ -126,6 +126,7 @@ namespace JalviNor.ErrorMap.ViewModels
             {
                 // Counts below 2 are raised to 2, so interpolation always has at least one cell.
                 if (value < 2) value = 2;
+                SyncDataFromTables();
                 if (SetProperty(ref _xCount, value, () => XCount)) RebuildTables();
             }
         }
@@ -133,13 +134,13 @@ namespace JalviNor.ErrorMap.ViewModels
         public double YBase
         {
             get => _yBase;
-            set { if (SetProperty(ref _yBase, value, () => YBase)) RefreshPositionsAndTables(); }
+            set { SyncDataFromTables(); if (SetProperty(ref _yBase, value, () => YBase)) RefreshPositionsAndTables(); }
         }
 
         public double YStep
         {
             get => _yStep;
-            set { if (SetProperty(ref _yStep, value, () => YStep)) RefreshPositionsAndTables(); }
+            set { SyncDataFromTables(); if (SetProperty(ref _yStep, value, () => YStep)) RefreshPositionsAndTables(); }
         }
 
         public int YCount
@@ -148,6 +149,7 @@ namespace JalviNor.ErrorMap.ViewModels
             set
             {
                 if (value < 2) value = 2;
+                SyncDataFromTables();
                 if (SetProperty(ref _yCount, value, () => YCount)) RebuildTables();
             }
         }
