@@ -371,6 +371,8 @@ namespace DevExpress.Xpf.Grid
         public int GetRowHandleByVisibleIndex(int visibleIndex)
             => VisibleRowHandles().Skip(visibleIndex).DefaultIfEmpty(InvalidRowHandle).First();
 
+        public int GetRowVisibleIndexByHandle(int rowHandle) => VisibleRowHandles().ToList().IndexOf(rowHandle);
+
         public bool IsGroupRowHandle(int rowHandle) => rowHandle < 0 && rowHandle != InvalidRowHandle;
 
         public int GetRowLevelByRowHandle(int rowHandle)

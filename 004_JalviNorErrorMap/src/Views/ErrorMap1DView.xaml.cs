@@ -538,6 +538,7 @@ namespace JalviNor.ErrorMap.Views
             // value.
             tableView.HideEditor();
             int startRowHandle = tableView.FocusedRowHandle;
+            int startVisibleIndex = gridControl!.GetRowVisibleIndexByHandle(startRowHandle);
 
             string? currentField = gridControl!.CurrentColumn?.FieldName;
             List<string> columns = new List<string>();
@@ -550,17 +551,15 @@ namespace JalviNor.ErrorMap.Views
 
             int numRows = clipboard.GetLength(0);
             int numCols = clipboard.GetLength(1);
-            ObservableCollection<CorrectionPoint1D> points = _viewModel.CorrectionPoints;
             List<Action> undoActions = new List<Action>();
 
             for (int dr = 0; dr < numRows; dr++)
             {
-                int targetRow = startRowHandle + dr;
+                int targetHandle = gridControl.GetRowHandleByVisibleIndex(startVisibleIndex + dr);
                 // Pasted rows past the end of the table are dropped, never appended. A negative
                 // focused handle (no row or a group/new-item row) stops the paste before anything
                 // is written.
-                if (targetRow < 0 || targetRow >= points.Count) break;
-                CorrectionPoint1D point = points[targetRow];
+                if (startRowHandle < 0 || targetHandle < 0 || gridControl.GetRow(targetHandle) is not CorrectionPoint1D point) break;
 
                 for (int dc = 0; dc < numCols; dc++)
                 {
