@@ -617,9 +617,9 @@ namespace JalviNor.ErrorMap.Views
             double pos = t * 4.0;
             int idx = Math.Max(0, Math.Min(3, (int)pos));
             double frac = pos - idx;
-            return new ScottPlot.Color((float)(int)(r[idx] + frac * (r[idx + 1] - r[idx])),
-                                        (float)(int)(g[idx] + frac * (g[idx + 1] - g[idx])),
-                                        (float)(int)(b[idx] + frac * (b[idx + 1] - b[idx])));
+            return new ScottPlot.Color((byte)(r[idx] + frac * (r[idx + 1] - r[idx])),
+                                        (byte)(g[idx] + frac * (g[idx + 1] - g[idx])),
+                                        (byte)(b[idx] + frac * (b[idx + 1] - b[idx])));
         }
 
         private void OnAutoScaleRequested()
