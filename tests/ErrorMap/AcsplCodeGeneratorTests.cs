@@ -7,7 +7,7 @@ using Xunit;
 
 namespace JalviNor.Tests.ErrorMap
 {
-    /// <summary>The generator formats with the current culture, so each test pins it.</summary>
+    /// <summary>Each test pins the current culture, so a case can set a comma-decimal one.</summary>
     public class AcsplCodeGeneratorTests : IDisposable
     {
         private readonly CultureInfo _saved = CultureInfo.CurrentCulture;
@@ -45,6 +45,12 @@ namespace JalviNor.Tests.ErrorMap
                 "Corr(0)=0.100000;  Corr(1)=0.200000;  Corr(2)=0.300000;  Corr(3)=0.400000;  Corr(4)=0.500000",
                 "Corr(5)=0.600000",
             }, data);
+
+            // A comma-decimal culture still writes the dot decimals the controller reads.
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            Assert.Equal("ERRORMAP1D/ap 2, 0, -5.000000, 2.500000, Corr, 3",
+                Lines(AcsplCodeGenerator.Generate1D_ErrorMapCmds(2, 0, ErrorMapMode.Interval, -5, 2.5, "Corr", "Pos", 3, true, true, 1, 0))[1]);
+            Assert.Equal("Corr(0)=0.100000", AcsplCodeGenerator.Generate1D_DataWriteCode(ErrorMapMode.Interval, "Corr", "Pos", new[] { 0.1 }, null).TrimEnd());
         }
 
         [Fact]

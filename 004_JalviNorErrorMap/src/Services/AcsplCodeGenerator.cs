@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text;
 using JalviNor.ErrorMap.Models;
 
@@ -88,8 +89,8 @@ namespace JalviNor.ErrorMap.Services
 
             if (mode != ErrorMapMode.Custom)
             {
-                sb.AppendLine($"base_{suffix} = {baseVal:F6}");
-                sb.AppendLine($"step_{suffix} = {step:F6}");
+                sb.AppendLine(CultureInfo.InvariantCulture, $"base_{suffix} = {baseVal:F6}");
+                sb.AppendLine(CultureInfo.InvariantCulture, $"step_{suffix} = {step:F6}");
             }
 
             if (mode == ErrorMapMode.Alignment)
@@ -209,10 +210,10 @@ namespace JalviNor.ErrorMap.Services
 
             if (mode != ErrorMapMode.Custom)
             {
-                sb.AppendLine($"X_base_{suffix} = {xBase:F6}");
-                sb.AppendLine($"X_step_{suffix} = {xStep:F6}");
-                sb.AppendLine($"Y_base_{suffix} = {yBase:F6}");
-                sb.AppendLine($"Y_step_{suffix} = {yStep:F6}");
+                sb.AppendLine(CultureInfo.InvariantCulture, $"X_base_{suffix} = {xBase:F6}");
+                sb.AppendLine(CultureInfo.InvariantCulture, $"X_step_{suffix} = {xStep:F6}");
+                sb.AppendLine(CultureInfo.InvariantCulture, $"Y_base_{suffix} = {yBase:F6}");
+                sb.AppendLine(CultureInfo.InvariantCulture, $"Y_step_{suffix} = {yStep:F6}");
             }
 
             if (mode == ErrorMapMode.Alignment)
@@ -333,12 +334,12 @@ namespace JalviNor.ErrorMap.Services
                     {
                         // When both switches are set they merge into one "/ap" qualifier. The
                         // reference axis is passed only when the a switch is on.
-                        sb.AppendLine($"ERRORMAP1D/{(usePSwitch ? "ap" : "a")} {axis}, {zone}, " +
+                        sb.AppendLine(CultureInfo.InvariantCulture, $"ERRORMAP1D/{(usePSwitch ? "ap" : "a")} {axis}, {zone}, " +
                                      $"{baseVal:F6}, {step:F6}, {corrVarName}, {refAxis}");
                     }
                     else
                     {
-                        sb.AppendLine($"ERRORMAP1D{pSwitch} {axis}, {zone}, " +
+                        sb.AppendLine(CultureInfo.InvariantCulture, $"ERRORMAP1D{pSwitch} {axis}, {zone}, " +
                                      $"{baseVal:F6}, {step:F6}, {corrVarName}");
                     }
                     break;
@@ -359,7 +360,7 @@ namespace JalviNor.ErrorMap.Services
                 case ErrorMapMode.Alignment:
                     // 1D Alignment takes a scaling factor and offset instead of a table, so base,
                     // step and the array names go unused here.
-                    sb.AppendLine($"ERRORMAPA1D{pSwitch} {axis}, {zone}, " +
+                    sb.AppendLine(CultureInfo.InvariantCulture, $"ERRORMAPA1D{pSwitch} {axis}, {zone}, " +
                                  $"{scalingFactor:F6}, {scalingOffset:F6}");
                     break;
             }
@@ -421,10 +422,10 @@ namespace JalviNor.ErrorMap.Services
             {
                 case ErrorMapMode.Interval:
                     if (applyX)
-                        sb.AppendLine($"ERRORMAP2D/0 ({xAxis},{yAxis}), {zone}, " +
+                        sb.AppendLine(CultureInfo.InvariantCulture, $"ERRORMAP2D/0 ({xAxis},{yAxis}), {zone}, " +
                                      $"{xBase:F6}, {xStep:F6}, {yBase:F6}, {yStep:F6}, {corrVarNameX}");
                     if (applyY)
-                        sb.AppendLine($"ERRORMAP2D/1 ({xAxis},{yAxis}), {zone}, " +
+                        sb.AppendLine(CultureInfo.InvariantCulture, $"ERRORMAP2D/1 ({xAxis},{yAxis}), {zone}, " +
                                      $"{xBase:F6}, {xStep:F6}, {yBase:F6}, {yStep:F6}, {corrVarNameY}");
                     break;
                 case ErrorMapMode.Custom:
@@ -438,8 +439,8 @@ namespace JalviNor.ErrorMap.Services
                 case ErrorMapMode.Alignment:
                     // Alignment writes both the /0 and /1 commands with the same angle, whatever
                     // applyX and applyY say.
-                    sb.AppendLine($"ERRORMAPA2D/0 ({xAxis},{yAxis}), {zone}, {angleRad:F6}");
-                    sb.AppendLine($"ERRORMAPA2D/1 ({xAxis},{yAxis}), {zone}, {angleRad:F6}");
+                    sb.AppendLine(CultureInfo.InvariantCulture, $"ERRORMAPA2D/0 ({xAxis},{yAxis}), {zone}, {angleRad:F6}");
+                    sb.AppendLine(CultureInfo.InvariantCulture, $"ERRORMAPA2D/1 ({xAxis},{yAxis}), {zone}, {angleRad:F6}");
                     break;
             }
 
@@ -610,7 +611,7 @@ namespace JalviNor.ErrorMap.Services
                     // The axis pair is written as (zAxis,xAxis), and X and Y are appended again at
                     // the end as the lookup axes. Interval mode passes base and step, while Custom
                     // at 577 passes the position arrays instead.
-                    sb.AppendLine($"ERRORMAP2D/a0 ({zAxis},{xAxis}), {zone}, " +
+                    sb.AppendLine(CultureInfo.InvariantCulture, $"ERRORMAP2D/a0 ({zAxis},{xAxis}), {zone}, " +
                                  $"{xBase:F6}, {xStep:F6}, {yBase:F6}, {yStep:F6}, {corrVarNameZ}, {xAxis}, {yAxis}");
                     break;
 
@@ -781,7 +782,7 @@ namespace JalviNor.ErrorMap.Services
 
             for (int i = 0; i < values.Length; i++)
             {
-                line.Add($"{name}({i})={values[i]:F6}");
+                line.Add(string.Create(CultureInfo.InvariantCulture, $"{name}({i})={values[i]:F6}"));
                 // Assignments are grouped ValuesPerLine to a line, and the last partial group is
                 // flushed. For example, 12 values give lines of 5, 5 and 2.
                 if (line.Count == ValuesPerLine || i == values.Length - 1)
@@ -811,7 +812,7 @@ namespace JalviNor.ErrorMap.Services
                 var line = new List<string>();
                 for (int c = 0; c < cols; c++)
                 {
-                    line.Add($"{name}({r})({c})={values[r, c]:F6}");
+                    line.Add(string.Create(CultureInfo.InvariantCulture, $"{name}({r})({c})={values[r, c]:F6}"));
                     // The group is flushed at the end of each row, so one line never holds values
                     // from two rows. With 7 columns, each row gives lines of 5 and 2.
                     if (line.Count == ValuesPerLine || c == cols - 1)
@@ -847,7 +848,7 @@ namespace JalviNor.ErrorMap.Services
                 var line = new List<string>();
                 for (int c = 0; c < cols; c++)
                 {
-                    line.Add($"{name}({r})({c})={values[r, c]:F6}");
+                    line.Add(string.Create(CultureInfo.InvariantCulture, $"{name}({r})({c})={values[r, c]:F6}"));
                     if (line.Count == ValuesPerLine || c == cols - 1)
                     {
                         sb.AppendLine(string.Join(";  ", line));

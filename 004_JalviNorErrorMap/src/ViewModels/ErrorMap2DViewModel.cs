@@ -1013,9 +1013,9 @@ namespace JalviNor.ErrorMap.ViewModels
         private string BuildUniformCmd(string func, string sw, string corrVar)
         {
             string axes   = $"({_xAxis},{_yAxis})";
-            // Base and Step are always formatted with six decimals. These numbers are not
+            // Base and Step are always formatted with six decimals and a dot. These numbers are not
             // converted by CorrectionUnit; only the correction values are.
-            string params2D = $"{_xBase:F6},{_xStep:F6},{_yBase:F6},{_yStep:F6}";
+            string params2D = string.Create(CultureInfo.InvariantCulture, $"{_xBase:F6},{_xStep:F6},{_yBase:F6},{_yStep:F6}");
             // The final command has the form ERRORMAP2D/0
             // (0,1),0,-50.000000,10.000000,0.000000,10.000000,VarName.
             return $"{func}{sw} {axes},{Zone},{params2D},{corrVar}";
@@ -1086,13 +1086,13 @@ namespace JalviNor.ErrorMap.ViewModels
             if (_applyX)
             {
                 string recv = "";
-                _acsManager.Transaction($"ERRORMAPA2D/0 {axes},{Zone},{_angleRad:F8}", ref recv);
+                _acsManager.Transaction($"ERRORMAPA2D/0 {axes},{Zone},{_angleRad.ToString("F8", CultureInfo.InvariantCulture)}", ref recv);
                 results.Add(string.IsNullOrWhiteSpace(recv) ? "/0: OK" : $"/0: {recv.Trim()}");
             }
             if (_applyY)
             {
                 string recv = "";
-                _acsManager.Transaction($"ERRORMAPA2D/1 {axes},{Zone},{_angleRad:F8}", ref recv);
+                _acsManager.Transaction($"ERRORMAPA2D/1 {axes},{Zone},{_angleRad.ToString("F8", CultureInfo.InvariantCulture)}", ref recv);
                 results.Add(string.IsNullOrWhiteSpace(recv) ? "/1: OK" : $"/1: {recv.Trim()}");
             }
             ErrorMapCmdResult = results.Count > 0 ? string.Join("  |  ", results) : "Nothing sent";
