@@ -120,8 +120,8 @@ namespace JalviNor.ErrorMap.ViewModels
                 }
             }
         }
-        public double XBase { get => _xBase; set { if (SetProperty(ref _xBase, value, () => XBase)) RefreshPositionsAndTables(); } }
-        public double XStep { get => _xStep; set { if (SetProperty(ref _xStep, value, () => XStep)) RefreshPositionsAndTables(); } }
+        public double XBase { get => _xBase; set { SyncDataFromTable(); if (SetProperty(ref _xBase, value, () => XBase)) RefreshPositionsAndTables(); } }
+        public double XStep { get => _xStep; set { SyncDataFromTable(); if (SetProperty(ref _xStep, value, () => XStep)) RefreshPositionsAndTables(); } }
         /// <summary>
         /// Values below 2 are raised to 2. A real change rebuilds the grid and clears all
         /// correction data, unlike a base or step change.
@@ -138,8 +138,8 @@ namespace JalviNor.ErrorMap.ViewModels
             }
         }
 
-        public double YBase { get => _yBase; set { if (SetProperty(ref _yBase, value, () => YBase)) RefreshPositionsAndTables(); } }
-        public double YStep { get => _yStep; set { if (SetProperty(ref _yStep, value, () => YStep)) RefreshPositionsAndTables(); } }
+        public double YBase { get => _yBase; set { SyncDataFromTable(); if (SetProperty(ref _yBase, value, () => YBase)) RefreshPositionsAndTables(); } }
+        public double YStep { get => _yStep; set { SyncDataFromTable(); if (SetProperty(ref _yStep, value, () => YStep)) RefreshPositionsAndTables(); } }
         public int YCount
         {
             get => _yCount;
