@@ -944,7 +944,7 @@ namespace JalviNor.ErrorMap.Views
                         string colName = orderedCols[dispIdx].ToString();
 
                         var row = table.Rows[handle];
-                        double oldVal = (double)row[colName];
+                        object oldVal = row[colName];
                         // Each cell's prior value is captured so that one Ctrl+Z restores the
                         // whole paste.
                         undoActions.Add(() => row[colName] = oldVal);
