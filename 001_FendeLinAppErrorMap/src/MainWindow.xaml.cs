@@ -118,8 +118,8 @@ namespace FendeLinAppErrorMap
         private static string GetModuleVersion(Type moduleType)
         {
             var assembly = moduleType.Assembly;
-            var attr = assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion;
-            if (!string.IsNullOrWhiteSpace(attr)) return attr;
+            var informationalVersion = assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion;
+            if (!string.IsNullOrWhiteSpace(informationalVersion)) return informationalVersion;
             return assembly.GetName().Version.ToString(3);
         }
 

@@ -142,21 +142,21 @@ namespace AcsController
                     for (int i = 0; i < v.Length; i++) v[i] = AxisValue(name, from1 + i, Now);
                     return v;
                 }
-                var var = Find(name);
-                if (var.Dims == 0) return var.Data[0, 0];
-                if (var.Dims == 1)
+                var variable = Find(name);
+                if (variable.Dims == 0) return variable.Data[0, 0];
+                if (variable.Dims == 1)
                 {
-                    Range(var.Data.GetLength(1), ref from1, ref to1, name);
+                    Range(variable.Data.GetLength(1), ref from1, ref to1, name);
                     var v = new double[to1 - from1 + 1];
-                    for (int i = 0; i < v.Length; i++) v[i] = var.Data[0, from1 + i];
+                    for (int i = 0; i < v.Length; i++) v[i] = variable.Data[0, from1 + i];
                     return v;
                 }
-                Range(var.Data.GetLength(0), ref from1, ref to1, name);
-                Range(var.Data.GetLength(1), ref from2, ref to2, name);
+                Range(variable.Data.GetLength(0), ref from1, ref to1, name);
+                Range(variable.Data.GetLength(1), ref from2, ref to2, name);
                 var r = new double[to1 - from1 + 1, to2 - from2 + 1];
                 for (int i = 0; i < r.GetLength(0); i++)
                     for (int j = 0; j < r.GetLength(1); j++)
-                        r[i, j] = var.Data[from1 + i, from2 + j];
+                        r[i, j] = variable.Data[from1 + i, from2 + j];
                 return r;
             }
         }
@@ -173,22 +173,22 @@ namespace AcsController
                     for (int i = 0; i < values.Length; i++) SetAxisValue(name, from1 + i, values[i]);
                     return;
                 }
-                var var = Find(name);
-                if (var.Dims == 0) { var.Data[0, 0] = ToVector(value, 1)[0]; return; }
-                if (var.Dims == 1)
+                var variable = Find(name);
+                if (variable.Dims == 0) { variable.Data[0, 0] = ToVector(value, 1)[0]; return; }
+                if (variable.Dims == 1)
                 {
-                    Range(var.Data.GetLength(1), ref from1, ref to1, name);
+                    Range(variable.Data.GetLength(1), ref from1, ref to1, name);
                     var values = ToVector(value, to1 - from1 + 1);
-                    for (int i = 0; i < values.Length; i++) var.Data[0, from1 + i] = values[i];
+                    for (int i = 0; i < values.Length; i++) variable.Data[0, from1 + i] = values[i];
                     return;
                 }
-                Range(var.Data.GetLength(0), ref from1, ref to1, name);
-                Range(var.Data.GetLength(1), ref from2, ref to2, name);
+                Range(variable.Data.GetLength(0), ref from1, ref to1, name);
+                Range(variable.Data.GetLength(1), ref from2, ref to2, name);
                 if (!(value is double[,] m) || m.GetLength(0) != to1 - from1 + 1 || m.GetLength(1) != to2 - from2 + 1)
                     throw new ControllerException($"Value does not match the range of '{name}'");
                 for (int i = 0; i < m.GetLength(0); i++)
                     for (int j = 0; j < m.GetLength(1); j++)
-                        var.Data[from1 + i, from2 + j] = m[i, j];
+                        variable.Data[from1 + i, from2 + j] = m[i, j];
             }
         }
 
@@ -196,13 +196,13 @@ namespace AcsController
         {
             lock (_sync)
             {
-                var var = Find(name);
-                if (var.Dims < 2) { from2 = from1; to2 = to1; from1 = to1 = 0; }
-                Range(var.Data.GetLength(0), ref from1, ref to1, name);
-                Range(var.Data.GetLength(1), ref from2, ref to2, name);
+                var variable = Find(name);
+                if (variable.Dims < 2) { from2 = from1; to2 = to1; from1 = to1 = 0; }
+                Range(variable.Data.GetLength(0), ref from1, ref to1, name);
+                Range(variable.Data.GetLength(1), ref from2, ref to2, name);
                 for (int i = from1; i <= to1; i++)
                     for (int j = from2; j <= to2; j++)
-                        var.Data[i, j] = value;
+                        variable.Data[i, j] = value;
             }
         }
 

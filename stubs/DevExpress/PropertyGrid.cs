@@ -51,25 +51,25 @@ namespace DevExpress.Xpf.PropertyGrid
         private Control Editor(PropertyDescriptor property)
         {
             Control editor;
-            DependencyProperty value;
+            DependencyProperty valueProperty;
             if (property.PropertyType == typeof(bool))
             {
                 editor = new CheckBox { VerticalAlignment = VerticalAlignment.Center };
-                value = ToggleButton.IsCheckedProperty;
+                valueProperty = ToggleButton.IsCheckedProperty;
             }
             else if (property.PropertyType.IsEnum)
             {
                 editor = new ComboBox { ItemsSource = Enum.GetValues(property.PropertyType) };
-                value = Selector.SelectedItemProperty;
+                valueProperty = Selector.SelectedItemProperty;
             }
             else
             {
                 editor = new TextBox();
-                value = TextBox.TextProperty;
+                valueProperty = TextBox.TextProperty;
             }
             editor.Margin = new Thickness(0, 2, 4, 2);
             editor.IsEnabled = !property.IsReadOnly;
-            editor.SetBinding(value, new Binding(property.Name) { Source = SelectedObject, Mode = property.IsReadOnly ? BindingMode.OneWay : BindingMode.TwoWay });
+            editor.SetBinding(valueProperty, new Binding(property.Name) { Source = SelectedObject, Mode = property.IsReadOnly ? BindingMode.OneWay : BindingMode.TwoWay });
             return editor;
         }
     }

@@ -71,11 +71,11 @@ namespace JalviNor.RtScope.Services
 
 				// A successful read resets the error counter, so only back-to-back failures end
 				// the wait.
-				if (TryRead(manager, varName, useIndex, index, integer, out double now))
+				if (TryRead(manager, varName, useIndex, index, integer, out double current))
 				{
 					consecutiveErrors = 0;
 					// Equal compares doubles exactly, so a real-valued target may never match.
-					bool matched = Matches(cond.Compare, now, cond.Value);
+					bool matched = Matches(cond.Compare, current, cond.Value);
 					// In edge mode the first read only sets the baseline, because null is not
 					// false. It fires only on a false-to-true change, so a condition already true
 					// when armed does not fire.
@@ -95,7 +95,7 @@ namespace JalviNor.RtScope.Services
 						}
 						return fired;
 					}
-					status?.Report($"{armedLabel} — 트리거 대기 중... {summary}  (현재 {FormatValue(now, integer)}, {elapsedSec:F1}s)");
+					status?.Report($"{armedLabel} — 트리거 대기 중... {summary}  (현재 {FormatValue(current, integer)}, {elapsedSec:F1}s)");
 				}
 				else
 				{
@@ -133,15 +133,15 @@ namespace JalviNor.RtScope.Services
 			return useIndex ? manager.ReadRealScalar(varName, index, out value) : manager.ReadRealScalar(varName, out value);
 		}
 
-		private static bool Matches(ExternalCompareOp op, double now, double target)
+		private static bool Matches(ExternalCompareOp op, double current, double target)
 		{
 			switch (op)
 			{
-				case ExternalCompareOp.Greater:        return now > target;
-				case ExternalCompareOp.GreaterOrEqual: return now >= target;
-				case ExternalCompareOp.Equal:           return now == target;
-				case ExternalCompareOp.LessOrEqual:     return now <= target;
-				case ExternalCompareOp.Less:            return now < target;
+				case ExternalCompareOp.Greater:        return current > target;
+				case ExternalCompareOp.GreaterOrEqual: return current >= target;
+				case ExternalCompareOp.Equal:           return current == target;
+				case ExternalCompareOp.LessOrEqual:     return current <= target;
+				case ExternalCompareOp.Less:            return current < target;
 				default:
 					// An unknown operator never matches, so the wait ends only by timeout or
 					// cancellation.

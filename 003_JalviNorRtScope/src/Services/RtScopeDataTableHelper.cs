@@ -15,9 +15,9 @@ namespace JalviNor.RtScope.Services {
         /// "A","a","A" with reserved "A" give "A_2","a_3","A_4".
         /// </summary>
         public static List <string> DedupeColumnNames(IReadOnlyList <string> names, IEnumerable <string> reservedNames) {
-            HashSet <string> normalizedReserved = new HashSet <string>(StringComparer.OrdinalIgnoreCase);
+            HashSet <string> takenNames = new HashSet <string>(StringComparer.OrdinalIgnoreCase);
             foreach (string reservedName in reservedNames) {
-                normalizedReserved.Add(reservedName);
+                takenNames.Add(reservedName);
             }
             List <string> result = new List <string>(names.Count);
             foreach (string raw in names) {
@@ -26,14 +26,14 @@ namespace JalviNor.RtScope.Services {
                 string baseName = string.IsNullOrWhiteSpace(raw) ? "VAR" : raw;
                 string candidate = baseName;
                 int suffix = 2;
-                while (normalizedReserved.Contains(candidate)) {
+                while (takenNames.Contains(candidate)) {
                     // The suffix starts at 2 for each name and keeps climbing until the candidate
                     // is free, so an existing "X_2" pushes the next "X" to "X_3".
                     candidate = string.Format("{0}_{1}", baseName, suffix++);
                 }
                 // The accepted candidate is added back to the set so later duplicates in the same
                 // list skip it.
-                normalizedReserved.Add(candidate);
+                takenNames.Add(candidate);
                 result.Add(candidate);
             }
             return result;

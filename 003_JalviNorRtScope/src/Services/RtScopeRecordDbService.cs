@@ -631,7 +631,7 @@ VALUES (@recordId, @chartIndex, @signalOrder, @variableName, @sampleData, @color
                     var types = ci < record.ChartSignalTypes?.Length ? record.ChartSignalTypes[ci] : null;
                     // Each per-signal list is optional and may be shorter than the samples;
                     // missing entries become NULL, or 1.0 scale and 0.0 offset, i.e. no transform.
-                    var slots  = ci < (record.ChartSignalYAxis?.Length ?? 0)   ? record.ChartSignalYAxis[ci]   : null;
+                    var yAxes  = ci < (record.ChartSignalYAxis?.Length ?? 0)   ? record.ChartSignalYAxis[ci]   : null;
                     var scales  = ci < (record.ChartSignalScales?.Length   ?? 0) ? record.ChartSignalScales[ci]  : null;
                     var offsets = ci < (record.ChartSignalOffsets?.Length  ?? 0) ? record.ChartSignalOffsets[ci] : null;
                     for (int oi = 0; oi < samples.Count; oi++)
@@ -646,7 +646,7 @@ VALUES (@recordId, @chartIndex, @signalOrder, @variableName, @sampleData, @color
                         pColor.Value = (colors != null && oi < colors.Count) ? (object)colors[oi] : DBNull.Value;
                         pWidth.Value = (widths != null && oi < widths.Count) ? (object)widths[oi] : DBNull.Value;
                         pType.Value   = (types   != null && oi < types.Count)   ? (object)types[oi]   : DBNull.Value;
-                        pYAxis.Value  = (slots   != null && oi < slots.Count)   ? (object)slots[oi]   : DBNull.Value;
+                        pYAxis.Value  = (yAxes   != null && oi < yAxes.Count)   ? (object)yAxes[oi]   : DBNull.Value;
                         pScale.Value  = (scales  != null && oi < scales.Count)  ? (object)scales[oi]  : 1.0;
                         pOffset.Value = (offsets != null && oi < offsets.Count) ? (object)offsets[oi] : 0.0;
                         cmd.ExecuteNonQuery();

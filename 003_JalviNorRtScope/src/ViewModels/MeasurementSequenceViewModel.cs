@@ -70,7 +70,7 @@ namespace JalviNor.RtScope.ViewModels
             }
         }
 
-        public MeasurementStep[] EnabledSteps => Steps.Where(a => a.IsEnabled).ToArray();
+        public MeasurementStep[] EnabledSteps => Steps.Where(step => step.IsEnabled).ToArray();
 
         /// <summary>
         /// A new step copies the selected one and goes right after it. With nothing selected it is
@@ -128,12 +128,12 @@ namespace JalviNor.RtScope.ViewModels
         private void Steps_CollectionChanged(object sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
         {
             if (e.OldItems != null)
-                foreach (MeasurementStep a in e.OldItems)
-                    a.PropertyChanged -= Step_PropertyChanged;
+                foreach (MeasurementStep step in e.OldItems)
+                    step.PropertyChanged -= Step_PropertyChanged;
 
             if (e.NewItems != null)
-                foreach (MeasurementStep a in e.NewItems)
-                    a.PropertyChanged += Step_PropertyChanged;
+                foreach (MeasurementStep step in e.NewItems)
+                    step.PropertyChanged += Step_PropertyChanged;
 
             RenumberSteps();
 
@@ -187,18 +187,18 @@ namespace JalviNor.RtScope.ViewModels
             MeasurementSequenceSettings seq = settings.MeasurementSequence ?? (settings.MeasurementSequence = new MeasurementSequenceSettings());
 
             seq.SequenceRepeatCount = SequenceRepeatCount;
-            seq.Steps = Steps.Select(a => new MeasurementStepConfig
+            seq.Steps = Steps.Select(step => new MeasurementStepConfig
             {
-                IsEnabled = a.IsEnabled,
-                Name = a.Name,
-                RepeatCount = a.RepeatCount,
-                RepeatDelaySec = a.RepeatDelaySec,
-                Target = a.Target.ToString(),
-                DurationSec = a.DurationSec,
-                ActionType = a.ActionType.ToString(),
-                BufferIndex = a.BufferIndex,
-                UseLabel = a.UseLabel,
-                Label = a.Label
+                IsEnabled = step.IsEnabled,
+                Name = step.Name,
+                RepeatCount = step.RepeatCount,
+                RepeatDelaySec = step.RepeatDelaySec,
+                Target = step.Target.ToString(),
+                DurationSec = step.DurationSec,
+                ActionType = step.ActionType.ToString(),
+                BufferIndex = step.BufferIndex,
+                UseLabel = step.UseLabel,
+                Label = step.Label
             }).ToList();
 
             RtScopeConfigService.Instance.Save();
@@ -220,8 +220,8 @@ namespace JalviNor.RtScope.ViewModels
             {
                 // Handlers are removed by hand first. Clear raises Reset with no OldItems, so the
                 // collection handler cannot unsubscribe these steps.
-                foreach (MeasurementStep a in Steps)
-                    a.PropertyChanged -= Step_PropertyChanged;
+                foreach (MeasurementStep step in Steps)
+                    step.PropertyChanged -= Step_PropertyChanged;
 
                 Steps.Clear();
 

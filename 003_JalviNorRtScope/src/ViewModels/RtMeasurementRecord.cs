@@ -181,12 +181,12 @@ namespace JalviNor.RtScope.ViewModels
 
             for (int ci = 0; ci < ChartSignalData.Length; ci++)
             {
-                List<double[]> charts = ChartSignalData[ci];
-                if (charts == null) continue;
+                List<double[]> signals = ChartSignalData[ci];
+                if (signals == null) continue;
 
-                for (int si = 0; si < charts.Count; si++)
+                for (int si = 0; si < signals.Count; si++)
                 {
-                    double[] data = charts[si];
+                    double[] data = signals[si];
                     if (data == null || data.Length == 0) continue;
 
                     double min = double.MaxValue, max = double.MinValue, sum = 0;

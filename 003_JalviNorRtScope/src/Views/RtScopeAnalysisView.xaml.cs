@@ -1898,13 +1898,13 @@ namespace JalviNor.RtScope.Views {
             var timeAxis = IsDeltaCursorTimeAxis(vm.ChartType);
             // Positions and Δ are in the x-axis unit, while 1/Δ is in the other one: seconds give
             // Hz on a waveform, and Hz give seconds on an FFT.
-            var unitA = timeAxis ? "(sec)" : "(Hz)";       // positions/span live on the x axis
+            var xUnit = timeAxis ? "(sec)" : "(Hz)";       // positions/span live on the x axis
             var unitInv = timeAxis ? "(Hz)" : "(sec)";     // 1/Δ is the other axis
             var valueFmt = "F" + (timeAxis ? CursorTimeDecimalPlaces : CursorValueDecimalPlaces);
 
-            parts.DeltaLabelA.Text = "A" + unitA + ":";
-            parts.DeltaLabelB.Text = "B" + unitA + ":";
-            parts.DeltaLabelSpan.Text = "Δ" + unitA + ":";
+            parts.DeltaLabelA.Text = "A" + xUnit + ":";
+            parts.DeltaLabelB.Text = "B" + xUnit + ":";
+            parts.DeltaLabelSpan.Text = "Δ" + xUnit + ":";
             parts.DeltaLabelInverse.Text = "1/Δ" + unitInv + ":";
 
             parts.DeltaValueA.EditValue = vm.DeltaCursorX1.ToString(valueFmt, ci);
@@ -2044,8 +2044,8 @@ namespace JalviNor.RtScope.Views {
 
             vm.XySignalPairs.CollectionChanged += (s, e) => {
                 if (e.NewItems != null) {
-                    foreach (AnalysisXySignalPair row in e.NewItems) {
-                        row.PropertyChanged += (s2, e2) => {
+                    foreach (AnalysisXySignalPair pair in e.NewItems) {
+                        pair.PropertyChanged += (s2, e2) => {
                             PlotChart(vm);
                         };
                     }
@@ -2268,12 +2268,12 @@ namespace JalviNor.RtScope.Views {
             // The original-signal plot (FFT only) sits above the main row;
             // Spectrum 2 (span 1) takes the row below the main one while a
             // second span is chosen.
-            var spectrumPane = new WpfPlot {
+            var sourcePlot = new WpfPlot {
                 Visibility = Visibility.Collapsed
             };
-            ScopeVisuals.ApplyThemeToPlot(spectrumPane, _currentTheme);
-            Grid.SetRow(spectrumPane, 1);
-            _ = plotGrid.Children.Add(spectrumPane);
+            ScopeVisuals.ApplyThemeToPlot(sourcePlot, _currentTheme);
+            Grid.SetRow(sourcePlot, 1);
+            _ = plotGrid.Children.Add(sourcePlot);
 
             var spectrum2Pane = new WpfPlot {
                 Visibility = Visibility.Collapsed
@@ -2288,7 +2288,7 @@ namespace JalviNor.RtScope.Views {
             _ = plotGrid.Children.Add(spectrum2Splitter);
 
             var parts = new ChartTabParts {
-                SourcePlot = spectrumPane,
+                SourcePlot = sourcePlot,
                 SourceRow = sourceRow,
                 SplitterRow = splitterRow,
                 Splitter = splitter,
@@ -2302,7 +2302,7 @@ namespace JalviNor.RtScope.Views {
             parts.Panes[1].Plot = spectrum2Pane;
             _chartParts[vm] = parts;
 
-            HookFftSpanDrag(vm, spectrumPane);
+            HookFftSpanDrag(vm, sourcePlot);
 
             var topToolbarPanel = BuildChartTopToolbar(vm, parts);
             Grid.SetRow(topToolbarPanel, 0);

@@ -42,7 +42,7 @@ namespace JalviNor.RtScope.Views
                 // Color, width and type arrays may be shorter than the name array or missing; any
                 // gap falls back to a default instead of throwing.
                 var colors = c < (rec.ChartSignalColors?.Length ?? 0) ? rec.ChartSignalColors[c] : null;
-                var lws = c < (rec.ChartSignalLineWidths?.Length ?? 0) ? rec.ChartSignalLineWidths[c] : null;
+                var widths = c < (rec.ChartSignalLineWidths?.Length ?? 0) ? rec.ChartSignalLineWidths[c] : null;
                 var types = c < (rec.ChartSignalTypes?.Length ?? 0) ? rec.ChartSignalTypes[c] : null;
                 for (int i = 0; i < names.Count; i++)
                 {
@@ -53,7 +53,7 @@ namespace JalviNor.RtScope.Views
                         IsActive = true,
                         VariableName = names[i],
                         VariableType = types != null && i < types.Count && !string.IsNullOrEmpty(types[i]) ? types[i] : "Real",
-                        LineWidth = lws != null && i < lws.Count ? lws[i] : 2,
+                        LineWidth = widths != null && i < widths.Count ? widths[i] : 2,
                     });
                 }
             }

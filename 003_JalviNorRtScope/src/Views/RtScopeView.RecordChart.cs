@@ -640,10 +640,10 @@ namespace JalviNor.RtScope.Views
                 return;
             }
 
-            int maxRow = BuildChartGridScaffold(RecordChartGrid, count);
+            int cols = BuildChartGridScaffold(RecordChartGrid, count);
             for (int ci = 0; ci < count; ci++)
             {
-                PlaceChartCell(RecordChartGrid, BuildRecordChartCell(visible[ci]), ci, count, maxRow);
+                PlaceChartCell(RecordChartGrid, BuildRecordChartCell(visible[ci]), ci, count, cols);
             }
 
             _recordChartsBuilt = true;

@@ -425,16 +425,16 @@ namespace JalviNor.RtScope.Views
 
         private Grid BuildChartCell(RtScopeViewModel vm)
         {
-            var border = new Grid
+            var cell = new Grid
             {
                 Margin = new Thickness(1),
                 DataContext = vm
             };
-            border.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-            border.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
-            border.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-            border.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-            border.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            cell.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            cell.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
+            cell.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            cell.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            cell.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
             var titleTextBox = new TextBox
             {
@@ -451,7 +451,7 @@ namespace JalviNor.RtScope.Views
             titleTextBox.LostFocus += ChartTitleTextBox_LostFocus;
             Grid.SetRow(titleTextBox, 0);
             Grid.SetColumn(titleTextBox, 0);
-            border.Children.Add(titleTextBox);
+            cell.Children.Add(titleTextBox);
 
             var chartAutoFitButton = new DevExpress.Xpf.Core.SimpleButton
             {
@@ -465,7 +465,7 @@ namespace JalviNor.RtScope.Views
             chartAutoFitButton.Click += (s, e) => AutoFitChart(vm);
             Grid.SetRow(chartAutoFitButton, 0);
             Grid.SetColumn(chartAutoFitButton, 1);
-            border.Children.Add(chartAutoFitButton);
+            cell.Children.Add(chartAutoFitButton);
 
             var chartCursorCenterButton = new DevExpress.Xpf.Core.SimpleButton
             {
@@ -479,13 +479,13 @@ namespace JalviNor.RtScope.Views
             chartCursorCenterButton.Click += (s, e) => CenterCursorOnChart(_liveLayer, vm);
             Grid.SetRow(chartCursorCenterButton, 0);
             Grid.SetColumn(chartCursorCenterButton, 2);
-            border.Children.Add(chartCursorCenterButton);
+            cell.Children.Add(chartCursorCenterButton);
 
             var plot = new WpfPlot();
             Grid.SetRow(plot, 1);
             Grid.SetColumn(plot, 0);
             Grid.SetColumnSpan(plot, 3);
-            border.Children.Add(plot);
+            cell.Children.Add(plot);
             vm.PlotControl = plot;
 
             plot.MouseDown += (s, e) => PlotMouseDown(_liveLayer, vm, plot, e);
@@ -495,7 +495,7 @@ namespace JalviNor.RtScope.Views
 
             ScopeVisuals.ApplyThemeToPlot(plot, _currentTheme);
 
-            return border;
+            return cell;
         }
 
         private void AutoFitChart(RtScopeViewModel vm)
@@ -573,32 +573,32 @@ namespace JalviNor.RtScope.Views
                 var rows = _sigMap.Where(m => m.Item1 == ci).OrderBy(m => m.Item2).ToList();
                 for (int j = 0; j < rows.Count; j++)
                 {
-                    var (chartIdx, yAxisIdx, sigIdx) = rows[j];
+                    var (_, signalIdx, dcRow) = rows[j];
                     // Entries whose buffer index is out of range are skipped rather than throwing.
-                    if (sigIdx >= _accBuf.Length) continue;
+                    if (dcRow >= _accBuf.Length) continue;
                     // Inactive signals are hidden. A map entry with no matching signal is still
                     // drawn, but without a label or style.
-                    if (yAxisIdx < activeList.Count && !activeList[yAxisIdx].IsActive) continue;
+                    if (signalIdx < activeList.Count && !activeList[signalIdx].IsActive) continue;
 
                     // Copies only the filled part of the buffer, so unwritten zeros are not
                     // plotted.
-                    int len = Math.Min(_totalAccumulated, _accBuf[sigIdx].Length);
+                    int len = Math.Min(_totalAccumulated, _accBuf[dcRow].Length);
                     if (len <= 0) continue;
 
                     // 누적된 길이만큼 복사
                     var sliceY = new double[len];
-                    Array.Copy(_accBuf[sigIdx], sliceY, len);
+                    Array.Copy(_accBuf[dcRow], sliceY, len);
 
                     // X축 간격: _actualPeriodMs(ms) → 초
                     double xInterval = _actualPeriodMs / 1000.0;
                     var sig = vm.PlotControl.Plot.Add.Signal(sliceY, xInterval);
 
-                    if (yAxisIdx < activeList.Count)
+                    if (signalIdx < activeList.Count)
                     {
-                        sig.LegendText = activeList[yAxisIdx].VariableName;
-                        ApplySignalStyle(sig, activeList[yAxisIdx]);
-                        ApplySignalMinMax(activeList[yAxisIdx], sliceY);
-                        if (activeList[yAxisIdx].YAxis == "Y-Right")
+                        sig.LegendText = activeList[signalIdx].VariableName;
+                        ApplySignalStyle(sig, activeList[signalIdx]);
+                        ApplySignalMinMax(activeList[signalIdx], sliceY);
+                        if (activeList[signalIdx].YAxis == "Y-Right")
                             sig.Axes.YAxis = GetOrCreateYRAxis(_liveLayer, vm);
                     }
                 }

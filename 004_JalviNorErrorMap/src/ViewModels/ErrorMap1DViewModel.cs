@@ -1678,7 +1678,7 @@ namespace JalviNor.ErrorMap.ViewModels
             _acsManager?.Halt(_axis);
         }
 
-        private void ExecuteJog(int axis, bool direction)
+        private void ExecuteJog(int axis, bool positive)
         {
             if (_acsManager == null) return;
             // Reference-axis jogs use the reference profile only while the dual panel is shown.
@@ -1686,12 +1686,12 @@ namespace JalviNor.ErrorMap.ViewModels
             if (ShowDualAxisControl && axis == _refAxis)
             {
                 ExecuteRefWriteProfile();
-                _acsManager.Jog(axis, direction, _refTestVelocity);
+                _acsManager.Jog(axis, positive, _refTestVelocity);
             }
             else
             {
                 ExecuteWriteProfile();
-                _acsManager.Jog(axis, direction, _testVelocity);
+                _acsManager.Jog(axis, positive, _testVelocity);
             }
         }
 

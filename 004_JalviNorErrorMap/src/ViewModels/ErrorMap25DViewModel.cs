@@ -590,8 +590,8 @@ namespace JalviNor.ErrorMap.ViewModels
             {
                 if (arr.Rank == 2)
                 {
-                    var ar = Math.Min(arr.GetLength(0), rows); var ac = Math.Min(arr.GetLength(1), cols);
-                    for (int r = 0; r < ar; r++) for (int c = 0; c < ac; c++) data[r, c] = Convert.ToDouble(arr.GetValue(r, c));
+                    var copyRows = Math.Min(arr.GetLength(0), rows); var copyCols = Math.Min(arr.GetLength(1), cols);
+                    for (int r = 0; r < copyRows; r++) for (int c = 0; c < copyCols; c++) data[r, c] = Convert.ToDouble(arr.GetValue(r, c));
                 }
                 else if (arr.Rank == 1)
                 {

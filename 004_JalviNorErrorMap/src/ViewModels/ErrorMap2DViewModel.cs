@@ -2271,72 +2271,72 @@ namespace JalviNor.ErrorMap.ViewModels
             string fmt = $"F{_statusDecimalPlaces}";
 
             // ── X 축 위치값 ──
-            int xi = _xAxis;
+            int xAxis = _xAxis;
             double epos, decomp;
             // Each value is updated only when its own read succeeds. A failed read keeps the
             // previous text rather than showing "---".
-            bool posReadX  = _acsManager.ReadRealScalar("EPOS",    xi, out epos);
-            bool decompOkX = _acsManager.ReadRealScalar("DECOMP",  xi, out decomp);
+            bool eposOkX   = _acsManager.ReadRealScalar("EPOS",    xAxis, out epos);
+            bool decompOkX = _acsManager.ReadRealScalar("DECOMP",  xAxis, out decomp);
 
-            if (_acsManager.ReadRealScalar("APOS",    xi, out double apos))
+            if (_acsManager.ReadRealScalar("APOS",    xAxis, out double apos))
                 StatusXApos = apos.ToString(fmt);
-            if (posReadX)
+            if (eposOkX)
                 StatusXEpos = epos.ToString(fmt);
             if (decompOkX)
                 StatusXDecomp = decomp.ToString(fmt);
-            if (_acsManager.ReadRealScalar("RPOSCOMP", xi, out double rposcompX))
+            if (_acsManager.ReadRealScalar("RPOSCOMP", xAxis, out double rposcompX))
                 StatusXRposcomp = rposcompX.ToString(fmt);
 
             // ── X 축 드라이브 상태 (Enable·InPos·Move·Acc/Dec 인디케이터용) ────
-            bool xFresh = _acsManager.UpdateAxisStatus(xi);
+            bool xFresh = _acsManager.UpdateAxisStatus(xAxis);
             if (xFresh)
             {
-                var xState = _acsManager.axisStatus[xi].MotorStateFlags;
+                var xState = _acsManager.axisStatus[xAxis].MotorStateFlags;
 
                 StatusXEnable = xState.HasFlag(MotorStates.MST_ENABLE);
                 StatusXInPos  = xState.HasFlag(MotorStates.MST_INPOS);
                 StatusXMove   = xState.HasFlag(MotorStates.MST_MOVE);
                 StatusXAccel  = xState.HasFlag(MotorStates.MST_ACC);
 
-                StatusXRpos = _acsManager.axisStatus[xi].RPosition.ToString(fmt);
-                StatusXFpos = _acsManager.axisStatus[xi].FPosition.ToString(fmt);
+                StatusXRpos = _acsManager.axisStatus[xAxis].RPosition.ToString(fmt);
+                StatusXFpos = _acsManager.axisStatus[xAxis].FPosition.ToString(fmt);
             }
 
             // ── Y 축 위치값 ──────
-            int yi = _yAxis;
-            bool posReadY  = _acsManager.ReadRealScalar("EPOS",    yi, out double eposY);
-            bool decompOkY = _acsManager.ReadRealScalar("DECOMP",  yi, out double decompY);
+            int yAxis = _yAxis;
+            bool eposOkY   = _acsManager.ReadRealScalar("EPOS",    yAxis, out double eposY);
+            bool decompOkY = _acsManager.ReadRealScalar("DECOMP",  yAxis, out double decompY);
 
-            if (_acsManager.ReadRealScalar("APOS",    yi, out double aposY))
+            if (_acsManager.ReadRealScalar("APOS",    yAxis, out double aposY))
                 StatusYApos = aposY.ToString(fmt);
-            if (posReadY)
+            if (eposOkY)
                 StatusYEpos = eposY.ToString(fmt);
             if (decompOkY)
                 StatusYDecomp = decompY.ToString(fmt);
-            if (_acsManager.ReadRealScalar("RPOSCOMP", yi, out double rposcompY))
+            if (_acsManager.ReadRealScalar("RPOSCOMP", yAxis, out double rposcompY))
                 StatusYRposcomp = rposcompY.ToString(fmt);
 
             // ── Y 축 드라이브 상태 ─────────────────────
-            bool yFresh = _acsManager.UpdateAxisStatus(yi);
+            bool yFresh = _acsManager.UpdateAxisStatus(yAxis);
             if (yFresh)
             {
-                var yState = _acsManager.axisStatus[yi].MotorStateFlags;
+                var yState = _acsManager.axisStatus[yAxis].MotorStateFlags;
 
                 StatusYEnable = yState.HasFlag(MotorStates.MST_ENABLE);
                 StatusYInPos  = yState.HasFlag(MotorStates.MST_INPOS);
                 StatusYMove   = yState.HasFlag(MotorStates.MST_MOVE);
                 StatusYAccel  = yState.HasFlag(MotorStates.MST_ACC);
 
-                StatusYRpos = _acsManager.axisStatus[yi].RPosition.ToString(fmt);
-                StatusYFpos = _acsManager.axisStatus[yi].FPosition.ToString(fmt);
+                StatusYRpos = _acsManager.axisStatus[yAxis].RPosition.ToString(fmt);
+                StatusYFpos = _acsManager.axisStatus[yAxis].FPosition.ToString(fmt);
             }
 
             // ── 실시간 분해 추적 신호 ────────────────────
             // IsDecompTracking = true 이고 RPOS + DECOMP 를 모두 읽었을 때만 신호 전송
             if (_isDecompTracking && decompOkX && decompOkY && xFresh && yFresh)
             {
-                _currentRposX   = _acsManager.axisStatus[xi].RPosition;
-                _currentRposY   = _acsManager.axisStatus[yi].RPosition;
+                _currentRposX   = _acsManager.axisStatus[xAxis].RPosition;
+                _currentRposY   = _acsManager.axisStatus[yAxis].RPosition;
                 _currentDecompX = decomp;
                 _currentDecompY = decompY;
                 _hasCurrentDecomp = true;

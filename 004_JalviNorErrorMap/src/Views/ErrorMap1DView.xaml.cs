@@ -656,12 +656,12 @@ namespace JalviNor.ErrorMap.Views
             btn.CaptureMouse();
             if (_viewModel != null)
             {
-                // Motor B is the pair of jog buttons whose StackPanel sits in column 2 of the
-                // bottom grid; the left pair is in column 0. Moving either StackPanel to another
-                // column changes which motor these buttons drive.
-                bool isMotorB = (btn.Parent as UIElement) is UIElement hostEl && System.Windows.Controls.Grid.GetColumn(hostEl) == 2;
+                // The reference axis has the pair of jog buttons whose StackPanel sits in column 2
+                // of the bottom grid; the left pair is in column 0. Moving either StackPanel to
+                // another column changes which motor these buttons drive.
+                bool isRefAxis = btn.Parent is UIElement hostEl && System.Windows.Controls.Grid.GetColumn(hostEl) == 2;
                 bool isPlus = "plus".Equals(btn.Tag?.ToString());
-                _viewModel.StartJog(isMotorB, isPlus);
+                _viewModel.StartJog(isRefAxis, isPlus);
             }
             e.Handled = true;
         }
@@ -682,8 +682,8 @@ namespace JalviNor.ErrorMap.Views
             {
                 // This must compute the motor the same way as OnJogButtonDown, so the StopJog
                 // reaches the motor that StartJog began.
-                bool isMotorB = (btn.Parent as UIElement) is UIElement hostEl && System.Windows.Controls.Grid.GetColumn(hostEl) == 2;
-                _viewModel.StopJog(isMotorB);
+                bool isRefAxis = btn.Parent is UIElement hostEl && System.Windows.Controls.Grid.GetColumn(hostEl) == 2;
+                _viewModel.StopJog(isRefAxis);
             }
         }
     }

@@ -276,16 +276,16 @@ namespace JalviNor.ErrorMap.Views
 
             // 추종 위치 표시(빨간 점) — 목표 + 값 × 표시 스케일
             if (_viewModel.IsDecompTracking &&
-                _viewModel.TryGetCurrentDecompTracking(out double tx, out double ty,
-                                                        out double a1, out double a2))
+                _viewModel.TryGetCurrentDecompTracking(out double rposX, out double rposY,
+                                                        out double decompX, out double decompY))
             {
-                double px = tx + a1 * _deformScale;
-                double py = ty + a2 * _deformScale;
-                var target = plot.Add.Scatter(new[] { px }, new[] { py });
-                target.Color = new ScottPlot.Color(220, 50, 50);
-                target.LineWidth = 0;
-                target.MarkerSize = 8;
-                target.MarkerShape = MarkerShape.FilledCircle;
+                double px = rposX + decompX * _deformScale;
+                double py = rposY + decompY * _deformScale;
+                var decompPoint = plot.Add.Scatter(new[] { px }, new[] { py });
+                decompPoint.Color = new ScottPlot.Color(220, 50, 50);
+                decompPoint.LineWidth = 0;
+                decompPoint.MarkerSize = 8;
+                decompPoint.MarkerShape = MarkerShape.FilledCircle;
             }
 
             if (_autoScaleOnNextRender)
@@ -323,17 +323,17 @@ namespace JalviNor.ErrorMap.Views
                     int yStart = ty * _tileSize;
                     int yEnd = Math.Min(yStart + _tileSize - 1, yCount - 1);
 
-                    double sumSq = 0;
+                    double tileMaxMag = 0;
                     for (int y = yStart; y <= yEnd; y++)
                     {
                         for (int x = xStart; x <= xEnd; x++)
                         {
                             double mag = Math.Sqrt(xCorr[y, x] * xCorr[y, x] + yCorr[y, x] * yCorr[y, x]);
-                            if (mag > sumSq) sumSq = mag;
+                            if (mag > tileMaxMag) tileMaxMag = mag;
                         }
                     }
-                    tileErrorMag[ty, tx] = sumSq;
-                    if (sumSq > maxError) maxError = sumSq;
+                    tileErrorMag[ty, tx] = tileMaxMag;
+                    if (tileMaxMag > maxError) maxError = tileMaxMag;
                 }
             }
 
@@ -1015,9 +1015,9 @@ namespace JalviNor.ErrorMap.Views
             {
                 // A button whose parent panel sits in grid column 2 is treated as the Y pair.
                 // Moving the panels changes which axis jogs.
-                bool isCorrColumn = fe.Parent is UIElement el && Grid.GetColumn(el) == 2;
+                bool isYAxis = fe.Parent is UIElement el && Grid.GetColumn(el) == 2;
                 bool isPlusButton = "plus".Equals(fe.Tag?.ToString());
-                _viewModel.StartJog(isCorrColumn, isPlusButton);
+                _viewModel.StartJog(isYAxis, isPlusButton);
             }
             e.Handled = true;
         }
@@ -1036,8 +1036,8 @@ namespace JalviNor.ErrorMap.Views
             var fe = sender as FrameworkElement;
             if (fe != null && _viewModel != null)
             {
-                bool isCorrColumn = fe.Parent is UIElement el && Grid.GetColumn(el) == 2;
-                _viewModel.StopJog(isCorrColumn);
+                bool isYAxis = fe.Parent is UIElement el && Grid.GetColumn(el) == 2;
+                _viewModel.StopJog(isYAxis);
             }
         }
     }
