@@ -266,7 +266,7 @@ namespace JalviNor.RtScope.Views {
         /// Only 1 or 2 spans are offered, matching the two panes, the two span slots and the two
         /// colours.
         /// </summary>
-        public int[] FftSpanCounts { get; } = Enumerable.Range(1, 2).ToArray();
+        public int[] FftSpanCounts { get; } = Enumerable.Range(1, AnalysisChartViewModel.MaxFftSpanCount).ToArray();
 
         /// <summary>
         /// Line widths offered for signal rows and XY pairs: 1 to 5, the range the cursor line
@@ -2733,7 +2733,7 @@ namespace JalviNor.RtScope.Views {
             public TextEdit DeltaValueSpan;
             public TextEdit DeltaValueInverse;
             public readonly ChartPane[] Panes = new ChartPane[] { new ChartPane(), new ChartPane() };
-            public readonly HorizontalSpan[] Spans = new HorizontalSpan[2];
+            public readonly HorizontalSpan[] Spans = new HorizontalSpan[AnalysisChartViewModel.MaxFftSpanCount];
         }
 
         private enum FftSpanGrab {

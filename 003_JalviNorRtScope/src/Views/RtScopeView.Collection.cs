@@ -229,12 +229,12 @@ namespace JalviNor.RtScope.Views
             // A missing or non-positive period falls back to 1 ms, so the later divisions never
             // divide by zero.
             _dcPeriodMs = (GlobalSettings != null && GlobalSettings.DcPeriodMs > 0)
-                              ? GlobalSettings.DcPeriodMs : 1.0;
+                              ? GlobalSettings.DcPeriodMs : DC_PERIOD_MS_BASE;
             double sampleRateHz = 1.0 / _dcPeriodMs;
             _chunkSize     = CalcChunkSize();
             // The poll limit covers about 300 periods' worth of samples. For example, a 0.5 ms
             // period gives ceil(300 × 2) = 600.
-            _pollSamplesMax = (int)Math.Ceiling(300 * sampleRateHz); // 300ms drain poll
+            _pollSamplesMax = (int)Math.Ceiling(POLL_SAMPLES_MAX_BASE * sampleRateHz); // 300ms drain poll
         }
 
         private int CalcChunkSize()
@@ -244,7 +244,7 @@ namespace JalviNor.RtScope.Views
             // This reads GlobalSettings directly rather than _dcPeriodMs, and a non-positive
             // period falls back to 1.0 in both places. For example, a 1 ms period gives 800 and a
             // 0.25 ms period gives 3200.
-            return (int)Math.Ceiling(800 * sampleRateHz);
+            return (int)Math.Ceiling(CHUNK_SIZE_BASE * sampleRateHz);
         }
 
         private void BuildDcCollectionPlan(out List<string> varList,
@@ -496,7 +496,7 @@ namespace JalviNor.RtScope.Views
             if (_uiRefreshTimer == null)
             {
                 _uiRefreshTimer      = new DispatcherTimer();
-                _uiRefreshTimer.Interval = TimeSpan.FromMilliseconds(200); // 5 Hz UI refresh
+                _uiRefreshTimer.Interval = TimeSpan.FromMilliseconds(TIMER_INTERVAL_MS); // 5 Hz UI refresh
                 _uiRefreshTimer.Tick += UiRefreshTimer_Tick;
             }
             _uiRefreshTimer.Start();

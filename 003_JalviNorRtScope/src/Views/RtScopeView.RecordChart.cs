@@ -21,7 +21,7 @@ namespace JalviNor.RtScope.Views
         {
             // Index 0 is Measure Signals and index 1 is Record Signals; this mapping must match
             // the tab order in the layout.
-            get { return IsConnected ? 0 : 1; }
+            get { return IsConnected ? RtMeasureTabIndex : RtRecordTabIndex; }
         }
 
         private void ApplyRtSignalTabForConnection()
@@ -86,7 +86,7 @@ namespace JalviNor.RtScope.Views
 
             // The chart area follows the tab: the Record tab shows the record charts, and any
             // other tab shows the live charts.
-            bool isRecordTab = SignalTabControl.SelectedIndex == 1;
+            bool isRecordTab = SignalTabControl.SelectedIndex == RtRecordTabIndex;
             ChartGrid.Visibility = isRecordTab ? Visibility.Collapsed : Visibility.Visible;
             RecordChartGrid.Visibility = isRecordTab ? Visibility.Visible : Visibility.Collapsed;
             // The active readout chart depends on which grid is visible, so bindings to it are
@@ -150,7 +150,7 @@ namespace JalviNor.RtScope.Views
             int channel = 0;
             // At most six charts are built; this limit must match BuildRecordChartsSignature, or
             // reuse would compare a different set of charts.
-            int chartCount = Math.Min(record.ChartSignalNames.Length, 6);
+            int chartCount = Math.Min(record.ChartSignalNames.Length, MaxCharts);
             for (int ci = 0; ci < chartCount; ci++)
             {
                 var chart = new RtScopeViewModel
@@ -572,7 +572,7 @@ namespace JalviNor.RtScope.Views
                 return null;
             }
             var sb = new System.Text.StringBuilder();
-            int chartCount = System.Math.Min(record.ChartSignalNames.Length, 6);
+            int chartCount = System.Math.Min(record.ChartSignalNames.Length, MaxCharts);
             for (int ci = 0; ci < chartCount; ci++)
             {
                 // '|' separates charts, '~' ends a title, ',' separates fields and ';' ends a

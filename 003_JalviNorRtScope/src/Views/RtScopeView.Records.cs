@@ -167,7 +167,7 @@ namespace JalviNor.RtScope.Views
                         {
                             plottable.LegendText = "";
                             plottable.Color = ScopeVisuals.DimmedSignal;
-                            plottable.LineWidth = 1;
+                            plottable.LineWidth = ScopeVisuals.DimmedLineWidth;
                         }
                     }
                 }

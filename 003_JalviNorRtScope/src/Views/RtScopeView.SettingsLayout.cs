@@ -224,7 +224,7 @@ namespace JalviNor.RtScope.Views
         {
             // Clamps the count to 1..6, so 0 or a negative value gives one chart and anything
             // above 6 gives six.
-            count = Math.Max(1, Math.Min(6, count));
+            count = Math.Max(1, Math.Min(MaxCharts, count));
 
             // 레이아웃 변경 전 현재 채널 설정을 마스터 보관소에 백업
             UpdateMasterConfig();

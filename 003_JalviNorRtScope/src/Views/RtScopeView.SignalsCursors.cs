@@ -196,7 +196,7 @@ namespace JalviNor.RtScope.Views
                             // the legend.
                             plottable.LegendText = "";
                             plottable.Color = ScopeVisuals.DimmedSignal;
-                            plottable.LineWidth = 1f;
+                            plottable.LineWidth = ScopeVisuals.DimmedLineWidth;
                         }
                     }
                 }

@@ -169,7 +169,7 @@ namespace JalviNor.RtScope.Views
             {
                 // Index 1 is the record tab. There, the readout comes from the first record chart
                 // that has a plot control, falling back to the first record chart.
-                if (SignalTabControl != null && SignalTabControl.SelectedIndex == 1)
+                if (SignalTabControl != null && SignalTabControl.SelectedIndex == RtRecordTabIndex)
                     return RecordChartViewModels.FirstOrDefault(vm => vm.PlotControl != null) ?? RecordChartViewModels.FirstOrDefault();
                 return SelectedChart;
             }
@@ -185,9 +185,9 @@ namespace JalviNor.RtScope.Views
 
         #region Engine / config
 
-        private double _dcPeriodMs = 1;
-        private int _chunkSize = 800;
-        private int _pollSamplesMax = 300;
+        private double _dcPeriodMs = DC_PERIOD_MS_BASE;
+        private int _chunkSize = CHUNK_SIZE_BASE;
+        private int _pollSamplesMax = POLL_SAMPLES_MAX_BASE;
         private double _actualPeriodMs = 1;
         private string _currentTheme = "Light";
 
@@ -470,7 +470,7 @@ namespace JalviNor.RtScope.Views
 
         private void BtnRtAutoFit_Click(object sender, RoutedEventArgs e)
         {
-            var charts = SignalTabControl != null && SignalTabControl.SelectedIndex == 1 ? RecordChartViewModels : ChartViewModels;
+            var charts = SignalTabControl != null && SignalTabControl.SelectedIndex == RtRecordTabIndex ? RecordChartViewModels : ChartViewModels;
             foreach (var vm in charts)
             {
                 if (vm.PlotControl == null) continue;

@@ -1144,7 +1144,7 @@ namespace JalviNor.ErrorMap.ViewModels
                 CorrectionUnit = confI("CorrectionUnit", (int)_correctionUnit)
             };
             // 하위 호환: 모드 2는 Mode 0으로 취급
-            if (cfg.Mode == 2) cfg.Mode = 0;
+            if (cfg.Mode == (int)ErrorMapMode.Alignment) cfg.Mode = (int)ErrorMapMode.Interval;
 
             ApplyFromConfig(cfg);
 
