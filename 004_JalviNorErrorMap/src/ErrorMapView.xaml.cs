@@ -188,10 +188,8 @@ namespace JalviNor.ErrorMap
 
         private void OnDockItemClosed(object sender, DockItemClosedEventArgs e)
         {
-            BaseLayoutItem closed = e.Item;
-
             // The welcome panel has no map entry and is handled by the restore below.
-            if (!(closed is DocumentPanel closedPanel) || closedPanel == MapWelcomePanel) return;
+            if (!(e.Item is DocumentPanel closedPanel) || closedPanel == MapWelcomePanel) return;
 
             // A panel closed from its tab is looked up by value so the node can reopen it later.
             var key = _nodePanels.FirstOrDefault(kvp => kvp.Value == closedPanel).Key;

@@ -378,8 +378,7 @@ namespace DevExpress.Xpf.Grid
         public int GetRowLevelByRowHandle(int rowHandle)
         {
             if (!IsGroupRowHandle(rowHandle)) return GroupColumns().Count;
-            var g = FindGroup(rowHandle);
-            return g?.Level ?? -1;
+            return FindGroup(rowHandle)?.Level ?? -1;
         }
 
         public int GetParentRowHandle(int rowHandle)
@@ -560,8 +559,7 @@ namespace DevExpress.Xpf.Grid
             int frozen = 0;
             foreach (var column in Columns.Where(c => !grouped.Contains(c)))
             {
-                var built = BuildColumn(column, properties[column.FieldName ?? ""]);
-                _grid.Columns.Add(built);
+                _grid.Columns.Add(BuildColumn(column, properties[column.FieldName ?? ""]));
                 if (column.Fixed == FixedStyle.Left && frozen == _grid.Columns.Count - 1) frozen++;
             }
             _grid.FrozenColumnCount = frozen;

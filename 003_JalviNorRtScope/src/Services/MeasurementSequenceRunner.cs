@@ -180,8 +180,7 @@ namespace JalviNor.RtScope.Services
         {
             // Negative delays count as zero. Example: 0.25 s gives 250 ms, slept as 100, 100 and
             // 50 ms.
-            int totalMs = (int)Math.Round(Math.Max(0, seconds) * 1000);
-            int remaining = totalMs;
+            int remaining = (int)Math.Round(Math.Max(0, seconds) * 1000);
             // do-while so even a zero delay sleeps 1 ms once and still checks cancellation.
             do
             {

@@ -647,8 +647,8 @@ VALUES (@recordId, @chartIndex, @signalOrder, @variableName, @sampleData, @color
                         pWidth.Value = (widths != null && oi < widths.Count) ? (object)widths[oi] : DBNull.Value;
                         pType.Value   = (types   != null && oi < types.Count)   ? (object)types[oi]   : DBNull.Value;
                         pYAxis.Value  = (yAxes   != null && oi < yAxes.Count)   ? (object)yAxes[oi]   : DBNull.Value;
-                        pScale.Value  = (scales  != null && oi < scales.Count)  ? (object)scales[oi]  : 1.0;
-                        pOffset.Value = (offsets != null && oi < offsets.Count) ? (object)offsets[oi] : 0.0;
+                        pScale.Value  = (scales  != null && oi < scales.Count)  ? scales[oi]  : 1.0;
+                        pOffset.Value = (offsets != null && oi < offsets.Count) ? offsets[oi] : 0.0;
                         cmd.ExecuteNonQuery();
                     }
                 }
@@ -699,7 +699,7 @@ VALUES (@recordId, @chartIndex, @title);";
                     while (r.Read())
                     {
                         var id = r.GetInt64(0);
-                        var rec = new RtMeasurementRecord
+                        map[id] = new RtMeasurementRecord
                         {
                             DbId         = id,
                             RecordedAt   = DateTime.ParseExact(r.GetString(1), RecordedAtFormat, CultureInfo.InvariantCulture),
@@ -711,8 +711,6 @@ VALUES (@recordId, @chartIndex, @title);";
                             IsDataPending = true,
                             IsVisible     = false,   // 상세 로딩은 체크 시점으로 미룸
                         };
-
-                        map[id] = rec;
                     }
                 }
 

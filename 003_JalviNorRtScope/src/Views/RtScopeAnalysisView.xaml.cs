@@ -1202,7 +1202,7 @@ namespace JalviNor.RtScope.Views {
 
                     var signal = vm.PlotControl.Plot.Add.Signal(processed, recordPeriodSec);
                     signal.Color = ScopeVisuals.ToScottColor(row.MediaColor);
-                    signal.LineWidth = (float)row.LineWidth;
+                    signal.LineWidth = row.LineWidth;
                     signal.LegendText = BuildSignalLabel(row, withScaleOffset: true);
 
                     IYAxis yAxis = null;
@@ -1309,7 +1309,7 @@ namespace JalviNor.RtScope.Views {
 
                     var scatter = vm.PlotControl.Plot.Add.Scatter(xValues, yValues);
                     scatter.Color = ScopeVisuals.ToScottColor(pair.MediaColor);
-                    scatter.LineWidth = (float)pair.LineWidth;
+                    scatter.LineWidth = pair.LineWidth;
                     scatter.LegendText = $"{pair.YVariableName} vs {pair.XVariableName}";
                     anyPlotted = true;
 
@@ -1528,7 +1528,7 @@ namespace JalviNor.RtScope.Views {
                     processed = AnalysisMath.ApplyScaleOffset(processed, row.Scale, row.Offset);
                     var signal = plot.Add.Signal(processed, recordPeriodSec);
                     signal.Color = ScopeVisuals.ToScottColor(row.MediaColor);
-                    signal.LineWidth = (float)row.LineWidth;
+                    signal.LineWidth = row.LineWidth;
                     signal.LegendText = BuildSignalLabel(row, withScaleOffset: true);
                     if (AnalysisAxis.IsRight(row.YAxis)) {
                         signal.Axes.YAxis = GetRightAxis(plot);
@@ -1628,7 +1628,7 @@ namespace JalviNor.RtScope.Views {
 
                     var signal = plot.Add.SignalXY(freqs, displayMagnitudes);
                     signal.Color = ScopeVisuals.ToScottColor(row.MediaColor);
-                    signal.LineWidth = (float)row.LineWidth;
+                    signal.LineWidth = row.LineWidth;
                     signal.LegendText = BuildSignalLabel(row, withScaleOffset: false);
                     IYAxis fftYAxis = null;
                     if (AnalysisAxis.IsRight(row.YAxis)) {
@@ -2322,8 +2322,7 @@ namespace JalviNor.RtScope.Views {
                         return;
                     }
                     if (vm.IsHoverCrossLineOn) {
-                        var mousePos = e.GetPosition(targetPlot);
-                        UpdateHoverCrossLine(vm, owned, mousePos);
+                        UpdateHoverCrossLine(vm, owned, e.GetPosition(targetPlot));
                     }
                 };
                 targetPlot.MouseLeave += (s, e) => {

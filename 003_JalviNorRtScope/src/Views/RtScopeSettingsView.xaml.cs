@@ -356,8 +356,7 @@ namespace JalviNor.RtScope.Views
                 Owner = Window.GetWindow(this)
             };
 
-            bool? result = dlg.ShowDialog();
-            if (result != true) return;
+            if (dlg.ShowDialog() != true) return;
 
             try
             {

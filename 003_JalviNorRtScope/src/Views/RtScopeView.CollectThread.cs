@@ -209,8 +209,7 @@ namespace JalviNor.RtScope.Views
 
         private bool EnsureDcBuffer(string varDecl, int rows, int cols)
         {
-            var result = RtBufferCoordinator.Instance.EnsureDeclared(RtBufferOwner.RT, varDecl, false, out var detail);
-            if (!result)
+            if (!RtBufferCoordinator.Instance.EnsureDeclared(RtBufferOwner.RT, varDecl, false, out var detail))
             {
                 MessageBox.Show(detail, "RT-Scope(MPU)", MessageBoxButton.OK, MessageBoxImage.Error);
                 return false;

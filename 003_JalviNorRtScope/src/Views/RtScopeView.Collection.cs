@@ -194,7 +194,7 @@ namespace JalviNor.RtScope.Views
         private static void ApplySignalStyle(ScottPlot.Plottables.Signal sig, RtScopeSignal signal)
         {
             ScopeVisuals.ApplySignalColor(sig, signal.ColorHex);
-            sig.LineWidth = (float)signal.LineWidth;
+            sig.LineWidth = signal.LineWidth;
         }
 
         private ScottPlot.IYAxis GetOrCreateYRAxis(RtScopeCanvasLayer layer, RtScopeViewModel vm)

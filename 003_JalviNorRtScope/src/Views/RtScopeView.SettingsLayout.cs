@@ -150,8 +150,7 @@ namespace JalviNor.RtScope.Views
                 _masterSignalConfigs.RemoveAll(c => c.ChartIndex == ci);
                 foreach (var sig in ChartViewModels[ci].Signals)
                 {
-                    var cfg = new RtScopeSignalConfig(sig) { ChartIndex = ci };
-                    _masterSignalConfigs.Add(cfg);
+                    _masterSignalConfigs.Add(new RtScopeSignalConfig(sig) { ChartIndex = ci });
                 }
             }
         }

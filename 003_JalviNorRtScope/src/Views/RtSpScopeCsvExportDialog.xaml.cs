@@ -88,8 +88,7 @@ namespace JalviNor.RtScope.Views
             var sb = new StringBuilder();
             AppendHeaderComments(sb, record);
 
-            var dt = RtSpScopeView.BuildSpDataTableForExport(record);
-            CsvExportHelper.AppendTable(sb, dt);
+            CsvExportHelper.AppendTable(sb, RtSpScopeView.BuildSpDataTableForExport(record));
             return sb.ToString();
         }
 

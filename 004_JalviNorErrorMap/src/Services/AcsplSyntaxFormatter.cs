@@ -53,8 +53,7 @@ namespace JalviNor.ErrorMap.Services
 
             // Splitting on '\n' and trimming '\r' handles both CRLF and LF text. A trailing
             // newline produces one final empty paragraph.
-            var lines = code.Split('\n');
-            foreach (var rawLine in lines)
+            foreach (var rawLine in code.Split('\n'))
             {
                 var line = rawLine.TrimEnd('\r');
                 // Fixed margin and line height keep every line the same height, including empty
@@ -63,8 +62,7 @@ namespace JalviNor.ErrorMap.Services
 
                 foreach (var (text, type) in Tokenize(line))
                 {
-                    var run = new Run(text) { Foreground = GetBrush(type, darkMode) };
-                    paragraph.Inlines.Add(run);
+                    paragraph.Inlines.Add(new Run(text) { Foreground = GetBrush(type, darkMode) });
                 }
 
                 doc.Blocks.Add(paragraph);

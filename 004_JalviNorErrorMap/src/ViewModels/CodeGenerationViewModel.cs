@@ -163,8 +163,7 @@ namespace JalviNor.ErrorMap.ViewModels
             var readPrefix = _includeDataWrite ? "! " : "";
             foreach (var item in selected)
             {
-                var varNames = GetDBufferVarNames(item);
-                foreach (var v in varNames)
+                foreach (var v in GetDBufferVarNames(item))
                     sb.AppendLine(readPrefix + "READ " + v);
             }
 

@@ -1323,9 +1323,7 @@ namespace JalviNor.ErrorMap.ViewModels
 
             // Reads exactly one element per grid row. Extra controller elements are ignored, and a
             // shorter array fails the read.
-            bool success = _acsManager.ReadRealVector(_corrVarName, 0, count - 1, ref resultObj);
-
-            if (!success)
+            if (!_acsManager.ReadRealVector(_corrVarName, 0, count - 1, ref resultObj))
             {
                 string lastError = _acsManager.GetLastErrorString();
 
@@ -1535,9 +1533,7 @@ namespace JalviNor.ErrorMap.ViewModels
             }
             object resultObj = null;
 
-            bool success = _acsManager.ReadRealVector(_posVarName, 0, count - 1, ref resultObj);
-
-            if (!success)
+            if (!_acsManager.ReadRealVector(_posVarName, 0, count - 1, ref resultObj))
             {
                 string lastError = _acsManager.GetLastErrorString();
 

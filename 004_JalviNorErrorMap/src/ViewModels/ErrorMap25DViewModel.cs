@@ -732,8 +732,7 @@ namespace JalviNor.ErrorMap.ViewModels
                 return false;
             }
 
-            var sendData = ToMmArray(_zCorrData);
-            if (!WriteVar2D(_corrVarNameZ, sendData))
+            if (!WriteVar2D(_corrVarNameZ, ToMmArray(_zCorrData)))
             {
                 string err = _acsManager.GetLastErrorString();
                 errorMsg = $"변수 쓰기 실패: {_corrVarNameZ}\n오류: {err}\n\nD-Buffer에 아래 변수를 선언하세요:\nglobal real static {_corrVarNameZ}({_yCount})({_xCount})";

@@ -1299,8 +1299,7 @@ namespace JalviNor.ErrorMap.ViewModels
                 return false;
             }
 
-            var toWrite = ToMmArray(source);
-            if (!WriteVar2D(varName, toWrite))
+            if (!WriteVar2D(varName, ToMmArray(source)))
             {
                 string err = _acsManager.GetLastErrorString();
                 errorMsg = $"변수 쓰기 실패: {varName}\n오류: {err}\n\n" +

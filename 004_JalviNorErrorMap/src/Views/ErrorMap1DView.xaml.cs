@@ -573,17 +573,15 @@ namespace JalviNor.ErrorMap.Views
                     if (columns[targetCol] == "Position" && _viewModel.IsMapNMode)
                     {
                         double oldVal = point.Position;
-                        CorrectionPoint1D capturedPt = point;
                         // The old value and the point are captured per cell, so undo restores each
                         // cell even if the collection is later reordered.
-                        undoActions.Add(() => capturedPt.Position = oldVal);
+                        undoActions.Add(() => point.Position = oldVal);
                         point.Position = val;
                     }
                     else if (columns[targetCol] == "Correction")
                     {
                         double oldVal = point.Correction;
-                        CorrectionPoint1D capturedPt = point;
-                        undoActions.Add(() => capturedPt.Correction = oldVal);
+                        undoActions.Add(() => point.Correction = oldVal);
                         point.Correction = val;
                     }
                 }
@@ -593,8 +591,7 @@ namespace JalviNor.ErrorMap.Views
             // changed. A paste that changed nothing pushes no entry.
             if (undoActions.Count > 0)
             {
-                List<Action> captured = undoActions;
-                _undoStack.Push(() => { foreach (Action a in captured) a(); });
+                _undoStack.Push(() => { foreach (Action a in undoActions) a(); });
             }
             e.Handled = true;
         }

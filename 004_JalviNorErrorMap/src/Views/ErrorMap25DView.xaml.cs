@@ -647,12 +647,7 @@ namespace JalviNor.ErrorMap.Views
                         object prevVal = table.Rows[tableRow][colName];
                         double newVal = matrix[r, c];
                         table.Rows[tableRow][colName] = newVal;
-                        // Fresh locals per iteration so each undo closure captures its own row,
-                        // column and old value.
-                        int capturedRow = tableRow;
-                        string capturedCol = colName;
-                        object capturedOld = prevVal;
-                        undoActions.Add(() => { table.Rows[capturedRow][capturedCol] = capturedOld; });
+                        undoActions.Add(() => { table.Rows[tableRow][colName] = prevVal; });
                     }
                 }
                 if (undoActions.Count > 0)

@@ -954,9 +954,8 @@ namespace JalviNor.ErrorMap.Views
 
                 if (undoActions.Count > 0)
                 {
-                    var captured = undoActions;
                     // A single stack entry replays all cell restores of this paste.
-                    _undoStack.Push(() => { foreach (var fn in captured) fn(); });
+                    _undoStack.Push(() => { foreach (var fn in undoActions) fn(); });
                     _autoScaleOnNextRender = true;
                 }
                 e.Handled = true;
