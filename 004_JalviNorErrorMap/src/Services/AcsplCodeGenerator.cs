@@ -609,8 +609,8 @@ namespace JalviNor.ErrorMap.Services
             {
                 case ErrorMapMode.Interval:
                     // The axis pair is written as (zAxis,xAxis), and X and Y are appended again at
-                    // the end as the lookup axes. Interval mode passes base and step, while Custom
-                    // at 577 passes the position arrays instead.
+                    // the end as the lookup axes. Interval mode passes base and step, while the
+                    // Custom case below passes the position arrays instead.
                     sb.AppendLine(CultureInfo.InvariantCulture, $"ERRORMAP2D/a0 ({zAxis},{xAxis}), {zone}, " +
                                  $"{xBase:F6}, {xStep:F6}, {yBase:F6}, {yStep:F6}, {corrVarNameZ}, {xAxis}, {yAxis}");
                     break;
