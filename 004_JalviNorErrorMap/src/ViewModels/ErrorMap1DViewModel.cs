@@ -1189,15 +1189,15 @@ namespace JalviNor.ErrorMap.ViewModels
                 case ErrorMapMode.Alignment:
                     // The values are formatted with InvariantCulture, as in the CSV export, so a
                     // comma decimal separator cannot mix up the argument list.
-                    cmd = $"ERRORMAPA1D{pSwFlag} {_axis},{Zone},{_scalingFactor.ToString("F6", CultureInfo.InvariantCulture)},{_scalingOffset.ToString("F6", CultureInfo.InvariantCulture)}";
+                    cmd = string.Create(CultureInfo.InvariantCulture, $"ERRORMAPA1D{pSwFlag} {_axis},{Zone},{_scalingFactor:F6},{_scalingOffset:F6}");
                     break;
 
                 default: // Interval
                     // Interval mode sends Base and Step, and the controller builds the positions
                     // from them. The grid positions are not sent in this mode.
                     cmd = _useASwitch
-                        ? $"ERRORMAP1D{swFlag} {_axis},{Zone},{_baseVal.ToString("F6", CultureInfo.InvariantCulture)},{_step.ToString("F6", CultureInfo.InvariantCulture)},{_corrVarName},{_refAxis}"
-                        : $"ERRORMAP1D{swFlag} {_axis},{Zone},{_baseVal.ToString("F6", CultureInfo.InvariantCulture)},{_step.ToString("F6", CultureInfo.InvariantCulture)},{_corrVarName}";
+                        ? string.Create(CultureInfo.InvariantCulture, $"ERRORMAP1D{swFlag} {_axis},{Zone},{_baseVal:F6},{_step:F6},{_corrVarName},{_refAxis}")
+                        : string.Create(CultureInfo.InvariantCulture, $"ERRORMAP1D{swFlag} {_axis},{Zone},{_baseVal:F6},{_step:F6},{_corrVarName}");
                     break;
             }
 

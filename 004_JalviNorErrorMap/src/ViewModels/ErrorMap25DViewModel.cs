@@ -969,7 +969,7 @@ namespace JalviNor.ErrorMap.ViewModels
                 // Interval mode passes base and step with six decimals. The controller derives the
                 // grid positions itself, so any hand-edited positions in _xPositions and
                 // _yPositions are not used here.
-                cmd = $"ERRORMAP2D/a0 ({_zAxis},{_xAxis}), {Zone}, {_xBase.ToString("F6", CultureInfo.InvariantCulture)}, {_xStep.ToString("F6", CultureInfo.InvariantCulture)}, {_yBase.ToString("F6", CultureInfo.InvariantCulture)}, {_yStep.ToString("F6", CultureInfo.InvariantCulture)}, {_corrVarNameZ}, {_xAxis}, {_yAxis}";
+                cmd = string.Create(CultureInfo.InvariantCulture, $"ERRORMAP2D/a0 ({_zAxis},{_xAxis}), {Zone}, {_xBase:F6}, {_xStep:F6}, {_yBase:F6}, {_yStep:F6}, {_corrVarNameZ}, {_xAxis}, {_yAxis}");
             }
             else
             {

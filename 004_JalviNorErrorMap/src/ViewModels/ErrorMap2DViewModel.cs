@@ -1086,13 +1086,13 @@ namespace JalviNor.ErrorMap.ViewModels
             if (_applyX)
             {
                 string recv = "";
-                _acsManager.Transaction($"ERRORMAPA2D/0 {axes},{Zone},{_angleRad.ToString("F8", CultureInfo.InvariantCulture)}", ref recv);
+                _acsManager.Transaction(string.Create(CultureInfo.InvariantCulture, $"ERRORMAPA2D/0 {axes},{Zone},{_angleRad:F8}"), ref recv);
                 results.Add(string.IsNullOrWhiteSpace(recv) ? "/0: OK" : $"/0: {recv.Trim()}");
             }
             if (_applyY)
             {
                 string recv = "";
-                _acsManager.Transaction($"ERRORMAPA2D/1 {axes},{Zone},{_angleRad.ToString("F8", CultureInfo.InvariantCulture)}", ref recv);
+                _acsManager.Transaction(string.Create(CultureInfo.InvariantCulture, $"ERRORMAPA2D/1 {axes},{Zone},{_angleRad:F8}"), ref recv);
                 results.Add(string.IsNullOrWhiteSpace(recv) ? "/1: OK" : $"/1: {recv.Trim()}");
             }
             ErrorMapCmdResult = results.Count > 0 ? string.Join("  |  ", results) : "Nothing sent";
